@@ -1,0 +1,100 @@
+using System;
+using System.Collections.ObjectModel;
+using System.Windows;
+using IxriRo.ViewModel.Alarms;
+using System.Collections.Generic;
+using System.Linq;
+
+namespace IxriRo.Model
+{
+    /// <summary>
+    /// Wrapper over a UI-bound collection; mutations are marshalled to the WPF dispatcher and run
+    /// later, so Count read right after Add or Remove still shows the old size.
+    /// </summary>
+    public class AlarmsCollection
+    {
+        private ObservableCollection<AlarmViewModel> Alarms { get; set; }
+        public int Count { get { return Alarms.Count; } }
+        private Object LockObj { get; } = new Object();
+
+        public AlarmsCollection(ObservableCollection<AlarmViewModel> alarms)
+        {
+            Alarms = alarms;
+        }
+
+        public AlarmViewModel this[int n]
+        {
+            get
+            {
+                return Alarms[n];
+            }
+            set
+            {
+                Alarms[n] = value;
+            }
+        }
+
+        /// <summary>
+        /// The lock only covers readers that use this method; dispatcher mutations do not take it.
+        /// </summary>
+        public AlarmViewModel FirstOrDefault(Func<AlarmViewModel, bool> predicate)
+        {
+            lock (LockObj)
+            {
+                return Alarms.FirstOrDefault(predicate);
+            }
+        }
+
+
+        /// <summary>
+        /// Newest alarm goes to the top. Once the list reaches 500 after insertion, the oldest at
+        /// the end is dropped, so the list holds at most 499 items.
+        /// </summary>
+        public void Add(AlarmViewModel alarmView)
+        {
+            Application.Current.Dispatcher.BeginInvoke(
+                new Action(() =>
+                {
+                    Alarms.Insert(0, alarmView);
+                    if (Alarms.Count >= 500)
+                    {
+                        Alarms.RemoveAt(Alarms.Count - 1);
+                    }
+                }), null);
+        }
+
+        /// <summary>
+        /// Bulk items go to the end, without the cap that single Add applies.
+        /// </summary>
+        public void Add(List<AlarmViewModel> alarms)
+        {
+            Application.Current.Dispatcher.BeginInvoke(
+                new Action(() =>
+                {
+                    alarms.ForEach(alarm => Alarms.Add(alarm));
+                }), null);
+        }
+
+        public void Remove(AlarmViewModel alarmView)
+        {
+            Application.Current.Dispatcher.BeginInvoke(
+                new Action(() => Alarms.Remove(alarmView)), null);
+        }
+
+        /// <summary>
+        /// The index is resolved when the dispatcher runs, not when this is called, so earlier
+        /// queued inserts can shift which item is removed.
+        /// </summary>
+        public void Remove(int index)
+        {
+            Application.Current.Dispatcher.BeginInvoke(
+                new Action(() => Alarms.RemoveAt(index)), null);
+        }
+
+        public void Clear()
+        {
+            Application.Current.Dispatcher.BeginInvoke(
+                new Action(() => Alarms.Clear()), null);
+        }
+    }
+}

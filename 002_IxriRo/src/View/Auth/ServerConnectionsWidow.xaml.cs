@@ -1,0 +1,26 @@
+using System;
+using System.Windows;
+using IxriRo.Domain;
+
+namespace IxriRo.View.Auth
+{
+    public partial class ServerConnectionsWidow
+    {
+        public ServerConnectionsWidow(IClosableViewModel vm)
+        {
+            InitializeComponent();
+            DataContext = vm;
+
+            vm.ClosingRequest += Vm_ClosingRequest;
+        }
+
+        /// <summary>
+        /// Passes the view model's DialogResult to the caller of ShowDialog, then closes.
+        /// </summary>
+        private void Vm_ClosingRequest(object sender, EventArgs e)
+        {
+            DialogResult = (sender as IClosableViewModel).DialogResult;
+            Close();
+        }
+    }
+}

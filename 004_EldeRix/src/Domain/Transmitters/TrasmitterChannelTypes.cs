@@ -1,0 +1,12 @@
+namespace EldeRix.Domain.Transmitters
+{
+	public enum TrasmitterChannelTypes
+	{
+		/// <summary>
+		/// Channel type decides which keep-alive timeout applies, GPRS or CSD.
+		/// </summary>
+		GPRS,
+
+		CSD
+	}
+}

@@ -1,0 +1,11 @@
+using System;
+
+namespace EldeRix.Protocols.Macroscop
+{
+	public interface IMacroscopProtocol : IProtocol
+	{
+		event Action<IMacroscopProtocol> SettingsChanged;
+
+		MacroscopSettings Settings { get; }
+	}
+}
