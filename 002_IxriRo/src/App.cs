@@ -12,8 +12,6 @@ namespace IxriRo
 	using System.IO;
 	using IxriRo.View.Users;
 	using TordeMex.Domain;
-	using TordeMex.Network;
-	using TordeMex.Extensions;
 	using Extensions;
 	using Extensions.Collections;
 	using Model;

@@ -38,12 +38,12 @@ namespace IxriRo.Model
                         IsInputConnection = true;
                         break;
 
-                    case ConnectionTypes.ComClient:
+                    case ConnectionTypes.COMClient:
                         TypeText = "COM клиент";
                         IsInputConnection = false;
                         break;
 
-                    case ConnectionTypes.CSDComServer:
+                    case ConnectionTypes.CSDReceiver:
                         TypeText = "CSD сервер";
                         IsInputConnection = true;
                         break;
@@ -88,7 +88,7 @@ namespace IxriRo.Model
 
                 switch (_protocolType)
                 {
-                    case ProtocolTypes.Iguard:
+                    case ProtocolTypes.IGuard:
                         ProtocolTypeText = "IGuard";
                         break;
 
@@ -394,15 +394,15 @@ namespace IxriRo.Model
                     // Type is treated as flags. IsTCP and IsCOM are mask bits, so the order
                     // matters. CSDComServer is tested before the general COM mask so that it gets
                     // the bare port name with no baud rate.
-                    if ((Type & ConnectionTypes.IsTCP) > 0)
+                    if ((Type & (ConnectionTypes.TCPClient | ConnectionTypes.TCPServer)) > 0)
                     {
                         Address = $"{IP}:{TCPPort}";
                     }
-                    else if ((Type & ConnectionTypes.CSDComServer) > 0)
+                    else if ((Type & ConnectionTypes.CSDReceiver) > 0)
                     {
                         Address = ComPort;
                     }
-                    else if ((Type & ConnectionTypes.IsCOM) > 0)
+                    else if ((Type & (ConnectionTypes.COMClient | ConnectionTypes.COMServer | ConnectionTypes.CSDReceiver)) > 0)
                     {
                         Address = $"{ComPort}:{COMBaudRate}";
                     }   

@@ -29,8 +29,7 @@ namespace IxriRo.Model
         }
 
         /// <summary>
-        /// Derived from Status, but no PropertyChanged is raised for it, so bindings keep the text
-        /// from their first read.
+        /// Derived from Status; the Status setter raises PropertyChanged for it too.
         /// </summary>
         public string StatusText
         {
@@ -38,10 +37,10 @@ namespace IxriRo.Model
             {
                 switch (Status)
                 {
-                    case TranslatedMsgStatus.ErrorConnectionIsLost:
+                    case TranslatedMsgStatus.NotConnected:
                         return "Ошибка при отправке. Отсутствует соединение";
 
-                    case TranslatedMsgStatus.SuccessfullySend:
+                    case TranslatedMsgStatus.Success:
                         return "Успешно отправлено";
 
                     // Any status other than the two handled ones throws when this is read,
@@ -65,6 +64,7 @@ namespace IxriRo.Model
                 {
                     status = value;
                     RaisePropertyChanged("Status");
+                    RaisePropertyChanged("StatusText");
                 }
             }
         }

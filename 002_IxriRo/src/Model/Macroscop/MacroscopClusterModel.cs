@@ -87,7 +87,7 @@ namespace IxriRo.Model.Macroscop
         public static MacroscopClusterModel GetDefault()
         {
             // A blank entry has ID 0, empty collections and IsNew set.
-            return new MacroscopClusterModel(0, ProtocolTypes.mitano_Macroscop, ConnectionTypes.mitano_Recognitor,
+            return new MacroscopClusterModel(0, ProtocolTypes.Macroscop, ConnectionTypes.WebClient,
                 false, "Описание", false, new MacroscopServerModel[0], new MacroscopWorkplaceModel[0], new MacroscopClusterProfileModel[0],
                 true);
         }

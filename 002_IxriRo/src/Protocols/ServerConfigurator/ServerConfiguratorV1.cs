@@ -8,21 +8,20 @@ using System.Windows;
 using Extensions;
 using Extensions.Templates;
 using IxriRo.Domain;
-using IxriRo.Exceptions;
 using IxriRo.Log;
 using IxriRo.Model;
 using IxriRo.Model.Macroscop;
 using IxriRo.ViewModel.Alarms;
 using TordeMex;
 using TordeMex.ConfigurationMessages;
-using TordeMex.ConfigurationMessages.Answers;
-using TordeMex.ConfigurationMessages.Auth;
-using TordeMex.ConfigurationMessages.Connections;
-using TordeMex.ConfigurationMessages.Events;
-using TordeMex.ConfigurationMessages.Initialize;
-using TordeMex.ConfigurationMessages.KeepAlive;
-using TordeMex.ConfigurationMessages.ServerInfoMessages;
-using TordeMex.ConfigurationMessages.Users;
+using static TordeMex.ConfigurationMessages.Answers;
+using static TordeMex.ConfigurationMessages.Auth;
+using static TordeMex.ConfigurationMessages.Connections;
+using static TordeMex.ConfigurationMessages.Events;
+using static TordeMex.ConfigurationMessages.Initialize;
+using static TordeMex.ConfigurationMessages.KeepAlive;
+using static TordeMex.ConfigurationMessages.ServerInfoMessages;
+using static TordeMex.ConfigurationMessages.Users;
 using System.Security.Cryptography;
 using System.Security;
 using System.Reflection;
@@ -57,7 +56,7 @@ namespace IxriRo.Protocols.ServerConfigurator
         private bool ConnectionClosing { get; set; }
         private bool Restarting { get; set; }
 
-        public ProtocolTypes Type { get; } = ProtocolTypes.InternalConfigurator;
+        public ProtocolTypes Type { get; } = ProtocolTypes.ServerConfigurator;
         public byte Version { get; } = 1;
         private int ReadTimeout { get; set; } = 5000;
 
@@ -2251,6 +2250,7 @@ namespace IxriRo.Protocols.ServerConfigurator
             _appController.AlarmsGroups.Clear();
             _appController.MacroscopClusters.Clear();
             _appController?.OnMacroscopConnectionsChanged();
+            IsInit = true;
             Write(new Begin());
         }
     }

@@ -2,7 +2,6 @@ using System;
 using System.IO;
 using System.Reactive.Linq;
 using IxriRo.Domain;
-using IxriRo.ViewModel.Commands;
 using IxriRo.ViewModel.Connections;
 using ReactiveUI;
 

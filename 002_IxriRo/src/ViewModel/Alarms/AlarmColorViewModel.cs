@@ -202,7 +202,7 @@ namespace IxriRo.ViewModel.Alarms
                 // with a first argument of 0 and the protocol type fixed.
                 if (IsNew)
                 {
-                    AlarmColor = new AlarmColor(0, TordeMex.ProtocolTypes.MITANO, Code, Attribute, Description, Color, AlarmsGroups.Where(ag => ag.IsSelected).Select(ag => ag.GetAlarmGroup()).ToList());
+                    AlarmColor = new AlarmColor(0, TordeMex.ProtocolTypes.IGuard, Code, Attribute, Description, Color, AlarmsGroups.Where(ag => ag.IsSelected).Select(ag => ag.GetAlarmGroup()).ToList());
                 }
             }
         }

@@ -1,0 +1,9 @@
+namespace IxriRo.Domain
+{
+    /// <summary>
+    /// Общий интерфейс ViewModel окон приложения
+    /// </summary>
+    public interface IViewModel
+    {
+    }
+}
