@@ -157,7 +157,7 @@ namespace EldeRix
                         IProtocolFactory protocolFactory = null;
                         switch (r[i].Type)
                         {
-                            case ConnectionTypes.IncomingTCP:
+                            case ConnectionTypes.TCPServer:
                                 {
                                     if (r[i].Protocol == ProtocolTypes.IGuard)
                                     {
@@ -178,7 +178,7 @@ namespace EldeRix
                                     }
                                     break;
                                 }
-                            case ConnectionTypes.OutgoingTCP:
+                            case ConnectionTypes.TCPClient:
                                 {
                                     if (r[i].Protocol == ProtocolTypes.Surgard)
                                     {
@@ -196,7 +196,7 @@ namespace EldeRix
                                     }
                                     break;
                                 }
-                            case ConnectionTypes.IncomingCSD:
+                            case ConnectionTypes.CSDReceiver:
                                 {
                                     if (r[i].Protocol == ProtocolTypes.IGuard)
                                     {
@@ -214,7 +214,7 @@ namespace EldeRix
                                     }
                                     break;
                                 }
-                            case ConnectionTypes.OutgoingSerialPort:
+                            case ConnectionTypes.COMClient:
                                 {
                                     if (r[i].Protocol == ProtocolTypes.Surgard)
                                     {
@@ -232,7 +232,7 @@ namespace EldeRix
                                     }
                                     break;
                                 }
-                            case ConnectionTypes.OutgoingWeb:
+                            case ConnectionTypes.WebClient:
                                 {
                                     if (r[i].Protocol == ProtocolTypes.Macroscop && AppSettings.Instance.MacroscopEnabled)
                                     {
@@ -416,7 +416,7 @@ namespace EldeRix
                     try
                     {
                         this.Connections.Clear();
-                        // DevicesCollection is not cleared here.
+                        DevicesCollection.Instance.Clear();
                         TransmittersCollection.Instance.Clear();
                     }
                     catch (Exception) { }
@@ -432,6 +432,8 @@ namespace EldeRix
             {
                 try
                 {
+                    // As on database loss: the protocol is closed first, so its reopen thread ends and the process can exit.
+                    r.Protocol?.Close();
                     r.Connection.Stop();
                 }
                 catch (Exception e)

@@ -227,19 +227,17 @@ namespace EldeRix.DataBase
                                 `zone_number`
                             FROM `events`
                             LEFT JOIN `objects` ON `events`.`object_id` = `objects`.`id` 
-                            WHERE `id` = '{eventID}'"
+                            WHERE `events`.`id` = '{eventID}'"
                                                                        ).Rows;
             if (row.Count == 0)
             {
                 return null;
             }
             var r = row[0];
-            // event_code is unboxed as ushort here and then widened, while the other readers unbox
-            // it as uint. Unboxing only succeeds for the exact boxed type. object_num has no
-            // DBNull guard in this method.
+            // object_num has no DBNull guard in this method.
             return new DBEvent((uint)r["id"], (uint)r["object_id"], (uint)r["object_num"], (uint)r["connection_id"],
                 (DateTime)r["event_datetime"], (DateTime)r["receive_datetime"],
-                (byte)r["event_attribute"], (uint)(ushort)r["event_code"], (byte)r["section_number"], (byte)r["zone_number"]);
+                (byte)r["event_attribute"], (uint)r["event_code"], (byte)r["section_number"], (byte)r["zone_number"]);
         }
 
         public DBEvent[] GetEventsArchive(uint objID, bool usePeriod, DateTime startPeriod, DateTime endPeriod,

@@ -26,13 +26,13 @@ namespace EldeRix.Protocols
 
             switch (msg.FromProtocol)
             {
-                case ProtocolTypes.GuardV1:
+                case ProtocolTypes.IGuard:
                     switch (msg.ToProtocol)
                     {
                         case ProtocolTypes.Surgard:
                             return GuardV1ToSurgardConvert(msg);
 
-                        case ProtocolTypes.ServerConfigLocal:
+                        case ProtocolTypes.ServerConfigurator:
                             return GuardV1ToServerConfigConvert(msg);
 
                         case ProtocolTypes.Macroscop:
@@ -48,7 +48,7 @@ namespace EldeRix.Protocols
                         case ProtocolTypes.Surgard:
                             return SystemToSurgardConvert(msg);
 
-                        case ProtocolTypes.ServerConfigLocal:
+                        case ProtocolTypes.ServerConfigurator:
                             return SystemToServerConfigConvert(msg);
                         default:
                             return null;
@@ -57,7 +57,7 @@ namespace EldeRix.Protocols
                 // These protocols are only ever conversion targets, so a message coming from them
                 // gives null.
                 case ProtocolTypes.Surgard:
-                case ProtocolTypes.ServerConfigLocal:
+                case ProtocolTypes.ServerConfigurator:
                 case ProtocolTypes.Macroscop:
                     return null;
 
@@ -77,9 +77,9 @@ namespace EldeRix.Protocols
                     return DBEventToSurgard(msg);
 
                 case ProtocolTypes.System:
-                case ProtocolTypes.GuardV1:
+                case ProtocolTypes.IGuard:
                 case ProtocolTypes.Macroscop:
-                case ProtocolTypes.ServerConfigLocal:
+                case ProtocolTypes.ServerConfigurator:
                 default:
                     throw new NotSupportedException();
             }

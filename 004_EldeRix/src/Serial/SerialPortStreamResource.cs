@@ -20,7 +20,7 @@ namespace EldeRix.Serial
 
         public string Address { get; private set; }
 
-        public ConnectionTypes Type { get; } = ConnectionTypes.Com;
+        public ConnectionTypes Type { get; } = ConnectionTypes.COMClient;
         /// <summary>
         /// Default read timeout, in the units passed to ComPort.Read.
         /// </summary>

@@ -16,7 +16,7 @@ namespace EldeRix.Protocols.IGuard
 
 		public IProtocol Auth(IConnection connection, IStreamResource stream)
 		{
-			if (connection.Type == ConnectionTypes.TCP)
+			if (connection.Type == ConnectionTypes.TCPServer)
 			{
 				byte[] buffer = new byte[128];
 				int len = stream.Read(buffer, 15000);

@@ -23,7 +23,7 @@ namespace EldeRix.Protocols.Macroscop
     {
         public byte Version { get; } = 2;
 
-        public TordeMex.ProtocolTypes Type { get; } = TordeMex.ProtocolTypes.MacroscopV2;
+        public TordeMex.ProtocolTypes Type { get; } = TordeMex.ProtocolTypes.Macroscop;
 
         public event Action<IMacroscopProtocol> SettingsChanged;
         private WebClientStreamResource _client;

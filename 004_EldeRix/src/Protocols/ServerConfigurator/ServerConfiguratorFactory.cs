@@ -21,7 +21,7 @@ namespace EldeRix.Protocols.ServerConfigurator
 
         public IProtocol Auth(IConnection connection, IStreamResource stream)
         {
-            if (connection.Type == ConnectionTypes.ManagerConfigurator)
+            if (connection.Type == ConnectionTypes.Configurator)
             {
                 // The connection must also implement IServer, or the cast throws
                 // InvalidCastException.

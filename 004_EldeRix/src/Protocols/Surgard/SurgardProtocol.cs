@@ -82,7 +82,7 @@ namespace EldeRix.Protocols.Surgard
 
             // Reloads events stored as not sent for this resource; only those newer than two days
             // are queued again.
-            var msgs = DataBase.DBResource.Instance.GetTranslatedEvents(TranslatedMsgStatus.NotSent, streamResource.ID);
+            var msgs = DataBase.DBResource.Instance.GetTranslatedEvents(TranslatedMsgStatus.NotConnected, streamResource.ID);
             if (msgs == null)
                 return;
 
@@ -167,7 +167,7 @@ namespace EldeRix.Protocols.Surgard
                 if (!StreamResource.IsStarted)
                 {
                     DBResource.Instance.InsertTranslatedEvent(new TranslatedEventInfo(data.ConcreteMessage.ID, DateTime.Now,
-                        TranslatedMsgStatus.NotSent, StreamResource.ID));
+                        TranslatedMsgStatus.NotConnected, StreamResource.ID));
                     MessagesBuffer.Enqueue(data);
                     WaitReopen();
                     Log.WriteLine($"Не удалось отправить сообщение. Соединение не установлено. Ожидание переподключения....");
@@ -209,7 +209,7 @@ namespace EldeRix.Protocols.Surgard
                         try
                         {
                             DBResource.Instance.InsertTranslatedEvent(new TranslatedEventInfo(msg.ConcreteMessage.ID, DateTime.Now,
-                                TranslatedMsgStatus.NotSent, StreamResource.ID));
+                                TranslatedMsgStatus.NotConnected, StreamResource.ID));
                             MessagesBuffer.Enqueue(msg);
                         }
                         catch (Exception) { }
@@ -227,7 +227,7 @@ namespace EldeRix.Protocols.Surgard
                     if (enqueue)
                     {
                         DBResource.Instance.InsertTranslatedEvent(new TranslatedEventInfo(msg.ConcreteMessage.ID, DateTime.Now,
-                            TranslatedMsgStatus.NotSent, StreamResource.ID));
+                            TranslatedMsgStatus.NotConnected, StreamResource.ID));
                         MessagesBuffer.Enqueue(msg);
                     }
 
@@ -243,7 +243,7 @@ namespace EldeRix.Protocols.Surgard
                 if (enqueue)
                 {
                     DBResource.Instance.InsertTranslatedEvent(new TranslatedEventInfo(msg.ConcreteMessage.ID, DateTime.Now,
-                        TranslatedMsgStatus.NotSent, StreamResource.ID));
+                        TranslatedMsgStatus.NotConnected, StreamResource.ID));
                     MessagesBuffer.Enqueue(msg);
                 }
                 WaitReopen();
@@ -252,7 +252,7 @@ namespace EldeRix.Protocols.Surgard
             }
 
             DBResource.Instance.InsertTranslatedEvent(new TranslatedEventInfo(msg.ConcreteMessage.ID, DateTime.Now,
-                TranslatedMsgStatus.Sent, StreamResource.ID));
+                TranslatedMsgStatus.Success, StreamResource.ID));
 
             var recvData = new byte[bytes];
             Array.Copy(ReceiveBuffer, recvData, bytes);

@@ -242,6 +242,16 @@ namespace EldeRix.Serial.CSD
             return Read(buffer, timeout);
         }
 
+        /// <summary>
+        /// count is ignored as in the overload above; the reply is copied to buffer at offset.
+        /// </summary>
+        public int Read(byte[] buffer, int offset, int count, int timeout)
+        {
+            byte[] result = Resource.Read(timeout);
+            Array.Copy(result, 0, buffer, offset, result.Length);
+            return result.Length;
+        }
+
         public void Restart()
         {
             try
@@ -268,6 +278,29 @@ namespace EldeRix.Serial.CSD
         {
             Resource.Write(buffer);
             return buffer.Length;
+        }
+
+        /// <summary>
+        /// Writes synchronously and returns a completed result, then runs the callback.
+        /// </summary>
+        public IAsyncResult BeginWrite(byte[] buffer, AsyncCallback callback, object state)
+        {
+            return BeginWrite(buffer, 0, buffer.Length, callback, state);
+        }
+
+        public IAsyncResult BeginWrite(byte[] buffer, int offset, int size, AsyncCallback callback, object state)
+        {
+            byte[] data = new byte[size];
+            Array.Copy(buffer, offset, data, 0, size);
+            Resource.Write(data);
+            var result = new CSDReadAsyncResult(state, data, callback) { Offset = offset, Size = size, IsCompleted = true, CompletedSynchronously = true };
+            callback?.Invoke(result);
+            return result;
+        }
+
+        public int EndWrite(IAsyncResult asyncResult)
+        {
+            return (asyncResult as CSDReadAsyncResult)?.Size ?? 0;
         }
 
         #endregion

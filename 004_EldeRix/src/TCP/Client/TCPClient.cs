@@ -17,7 +17,7 @@ namespace EldeRix.TCP.Client
         public event Action<object, IConnection> Connected;
         public event Action<IConnection> IsStartedChanged;
         
-        public ConnectionTypes Type { get; } = ConnectionTypes.TCP;
+        public ConnectionTypes Type { get; } = ConnectionTypes.TCPClient;
         public string Address { get; private set; }
         public uint ID { get; }
         public bool IsStarted { get; set; }

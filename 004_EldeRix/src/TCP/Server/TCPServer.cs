@@ -21,7 +21,7 @@ namespace EldeRix.TCP.Server
         public ObservableCollection<IProtocol> Clients { get; }
         public string Address { get; private set; }
 
-        public ConnectionTypes Type => ConnectionTypes.Server;
+        public ConnectionTypes Type { get; }
 
         public bool IsStarted { get; private set; }
 
@@ -43,6 +43,8 @@ namespace EldeRix.TCP.Server
 
         public TCPServer(uint id, IProtocolFactory protocol, int port, string description, bool used)
         {
+            // ID 0 is only the configurator server (StartConfigServer); the factories check this type.
+            Type = id == 0 ? ConnectionTypes.Configurator : ConnectionTypes.TCPServer;
             Log = Logger.GetLogger(Logger.LoggerTypes.File, this, $"{description} {Type} {protocol.Type} {port}");
             // ID 0 marks a server with no stored record. Debug logging is turned off, and Start
             // keeps the constructor values.

@@ -12,7 +12,7 @@ namespace EldeRix.TCP.Web
     /// </summary>
     public class WebClientStreamResource : WebClient, IConnection, IStreamResource
     {
-        public ConnectionTypes Type { get; } = ConnectionTypes.Http;
+        public ConnectionTypes Type { get; } = ConnectionTypes.WebClient;
 
         public WebClientStreamResource(uint id, bool isUsed = false)
 
