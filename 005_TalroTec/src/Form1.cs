@@ -241,12 +241,13 @@ namespace TalroTec
 
     void ShowToolTipMessage(string title, string message, ToolTipIcon icon)
     {
-      notifyIcon1.ShowBalloonTip(5000, title, message, icon);
+      ShowToolTipMessage(title, message, icon, 5000);
     }
 
     void ShowToolTipMessage(string title, string message, ToolTipIcon icon, int timeout)
     {
-      notifyIcon1.ShowBalloonTip(timeout, title, message, icon);
+      // Shown from the UI thread: Mono leaves a balloon shown from a task thread unpainted.
+      MainDispatcher.BeginInvoke(new Action(() => notifyIcon1.ShowBalloonTip(timeout, title, message, icon)));
     }
 
     public Task StopServerAsync()
