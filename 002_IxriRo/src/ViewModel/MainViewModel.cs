@@ -1,16 +1,22 @@
 using System;
+using System.Collections.Generic;
+using System.Collections.ObjectModel;
 using System.Collections.Specialized;
 using System.ComponentModel;
 using System.Linq;
+using System.Windows;
 using System.Windows.Data;
 using Extensions.Templates;
 using IxriRo.Domain;
 using IxriRo.Model;
+using IxriRo.Model.Macroscop;
 using IxriRo.Protocols.ServerConfigurator;
 using IxriRo.View;
 using IxriRo.View.Transmitters;
 using IxriRo.ViewModel.Alarms;
+using IxriRo.ViewModel.Connections.Macroscop;
 using IxriRo.ViewModel.Transmitters;
+using ReactiveUI;
 using TordeMex.Domain;
 
 namespace IxriRo.ViewModel
@@ -20,7 +26,7 @@ namespace IxriRo.ViewModel
     /// подключения, кластеры Macroscop. Данные приходят от сервера в коллекции приложения
     /// (IAppController), пока ConfigProtocol.IsInit показывается загрузка.
     /// </summary>
-    public class MainViewModel : PropertyChangedBase, IViewModel
+    public partial class MainViewModel : PropertyChangedBase, IViewModel
     {
         /// <summary>
         /// Просьба к окну выделить поле поиска передатчиков
@@ -47,7 +53,10 @@ namespace IxriRo.ViewModel
         public ICollectionView Objects { get; }
         public ICollectionView Alarms { get; }
         public ICollectionView Connections { get; }
-        public ICollectionView MacroscopClusters { get; }
+        /// <summary>
+        /// Кластеры Macroscop (дерево вкладки Macroscop)
+        /// </summary>
+        public ObservableCollection<MacroscopClusterViewModel> MacroscopClusters { get; } = new ObservableCollection<MacroscopClusterViewModel>();
 
         #region Выбранные элементы
         private TransmitterInfoModel _selectedTransmitter;
@@ -132,7 +141,104 @@ namespace IxriRo.ViewModel
         public bool AccessToChange
         {
             get => _accessToChange;
-            set { if (_accessToChange != value) { _accessToChange = value; RaisePropertyChanged(nameof(AccessToChange)); } }
+            set
+            {
+                if (_accessToChange != value)
+                {
+                    _accessToChange = value;
+                    RaisePropertyChanged(nameof(AccessToChange));
+                    // Снятие разрешения без сохранения отменяет изменения: дерево снова показывает данные сервера
+                    if (value)
+                        foreach (var cluster in MacroscopClusters)
+                            cluster.SetAccessToChange(true);
+                    else
+                        ReloadMacroscopClusters();
+                }
+            }
+        }
+
+        /// <summary>
+        /// Удаленные из дерева кластеры, которые еще не удалены на сервере
+        /// </summary>
+        private readonly List<MacroscopClusterModel> _removedMacroscopClusters = new List<MacroscopClusterModel>();
+
+        /// <summary>
+        /// Добавить кластер Macroscop
+        /// </summary>
+        public ReactiveUI.ReactiveCommand<object> AddMacroscopClusterCommand { get; }
+        /// <summary>
+        /// Сохранить изменения кластеров Macroscop на сервере
+        /// </summary>
+        public ReactiveUI.ReactiveCommand<object> SaveMacroscopClustersCommand { get; }
+
+        /// <summary>
+        /// Приводит дерево к App.MacroscopClusters, которые держат актуальными сообщения сервера;
+        /// несохраненные изменения отменяются
+        /// </summary>
+        private void ReloadMacroscopClusters()
+        {
+            _removedMacroscopClusters.Clear();
+            var models = App.MacroscopClusters.ToList();
+            foreach (var cluster in MacroscopClusters.Where(c => !models.Contains(c.Source)).ToList())
+                MacroscopClusters.Remove(cluster);
+            foreach (var cluster in MacroscopClusters)
+                cluster.Load();
+            foreach (var model in models.Where(m => MacroscopClusters.All(c => c.Source != m)))
+                MacroscopClusters.Add(NewMacroscopCluster(model));
+        }
+
+        private MacroscopClusterViewModel NewMacroscopCluster(MacroscopClusterModel model)
+        {
+            var cluster = new MacroscopClusterViewModel(model, RemoveMacroscopCluster);
+            cluster.SetAccessToChange(AccessToChange);
+            return cluster;
+        }
+
+        private void RemoveMacroscopCluster(MacroscopClusterViewModel cluster)
+        {
+            MacroscopClusters.Remove(cluster);
+            if (cluster.Model.IsNew)
+                return;
+            cluster.Model.IsRemoved = true;
+            _removedMacroscopClusters.Add(cluster.Model);
+        }
+
+        /// <summary>
+        /// Удаляет, добавляет и изменяет кластеры на сервере; при ошибке разрешение на изменение остается,
+        /// при успехе дерево заполняется заново, а сообщения сервера приводят его к сохраненному
+        /// </summary>
+        private void SaveMacroscopClusters()
+        {
+            string error = null;
+            bool ok = true;
+            foreach (var model in _removedMacroscopClusters.ToList())
+            {
+                if (!(ok = ConfigProtocol.ConnectionDeleted(model, out error)))
+                    break;
+                _removedMacroscopClusters.Remove(model);
+            }
+            foreach (var cluster in MacroscopClusters.Where(c => c.Model.IsNew || c.IsChanged).ToList())
+            {
+                if (!ok)
+                    break;
+                var model = cluster.GetModel();
+                ok = model.IsNew ? ConfigProtocol.ConnectionAdded(model, out error)
+                                 : ConfigProtocol.ConnectionChanged(model, out error);
+                if (ok)
+                {
+                    // Добавленный получил ID от сервера: повторное сохранение его уже изменяет
+                    model.IsNew = false;
+                    cluster.IsChanged = false;
+                }
+            }
+            if (!ok)
+            {
+                if (!string.IsNullOrEmpty(error))
+                    MessageBox.Show(error, "Ошибка", MessageBoxButton.OK, MessageBoxImage.Error);
+                return;
+            }
+
+            AccessToChange = false;
         }
         #endregion
 
@@ -177,7 +283,21 @@ namespace IxriRo.ViewModel
             app.Alarms.CollectionChanged += alarmsChanged;
             View.Closed += (s, e) => app.Alarms.CollectionChanged -= alarmsChanged;
             Connections = new ListCollectionView(app.Connections) { Filter = FilterConnection };
-            MacroscopClusters = new ListCollectionView(app.MacroscopClusters);
+            // Сервер добавил, изменил или удалил кластер (из потока сокета)
+            Action macroscopChanged = () => View.Dispatcher.BeginInvoke(new Action(() =>
+            {
+                if (!AccessToChange)
+                    ReloadMacroscopClusters();
+            }));
+            app.MacroscopConnectionsChanged += macroscopChanged;
+            View.Closed += (s, e) => app.MacroscopConnectionsChanged -= macroscopChanged;
+            ReloadMacroscopClusters();
+
+            AddMacroscopClusterCommand = ReactiveUI.ReactiveCommand.Create(this.WhenAnyValue(x => x.AccessToChange));
+            AddMacroscopClusterCommand.Subscribe(_ => MacroscopClusters.Add(NewMacroscopCluster(MacroscopClusterModel.GetDefault())));
+
+            SaveMacroscopClustersCommand = ReactiveUI.ReactiveCommand.Create(this.WhenAnyValue(x => x.AccessToChange));
+            SaveMacroscopClustersCommand.Subscribe(_ => SaveMacroscopClusters());
 
             ReloadCommand = ReactiveUI.ReactiveCommand.Create();
             ReloadCommand.Subscribe(_ => ConfigProtocol.Reinitialize());
@@ -196,6 +316,8 @@ namespace IxriRo.ViewModel
 
             ExitCommand = ReactiveUI.ReactiveCommand.Create();
             ExitCommand.Subscribe(_ => View.Close());
+
+            CreateDialogCommands();
         }
 
         /// <summary>

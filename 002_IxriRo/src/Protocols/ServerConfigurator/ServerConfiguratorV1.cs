@@ -938,6 +938,7 @@ namespace IxriRo.Protocols.ServerConfigurator
                     MacroscopClusterProfileModel[] profiles = msg.ClusterProfiles.Select(p => new MacroscopClusterProfileModel(p[0], p[1])).ToArray();
 
                     existMsg.Refresh(msg.IsStarted, msg.Description, msg.IsUsed, serversList, workplacesList, profiles);
+                    _appController.OnMacroscopConnectionsChanged();
 
 
                     break;

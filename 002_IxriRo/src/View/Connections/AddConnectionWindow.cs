@@ -24,5 +24,11 @@
             this.DialogResult = (sender as IClosableViewModel).DialogResult;
             this.Close();
         }
+
+        private void ComboBox_DropDownOpened(object sender, System.EventArgs e)
+        {
+            // Список COM-портов сервера перечитывается при каждом раскрытии
+            (this.DataContext as IxriRo.ViewModel.Connections.AddConnectionViewModel)?.LoadPortNames();
+        }
     }
 }

@@ -185,9 +185,8 @@ namespace IxriRo.ViewModel.Alarms
         /// </summary>
         public void Save()
         {
-            // The parameterless constructor never assigns AlarmColor, so an object built by it
-            // that reaches this branch has AlarmColor null.
-            if (Changed)
+            // A new row has no AlarmColor yet, so it goes to the IsNew branch below.
+            if (Changed && !IsNew)
             {
                 AlarmColor.Code = Code;
                 AlarmColor.Attribute = Attribute;
@@ -198,8 +197,8 @@ namespace IxriRo.ViewModel.Alarms
             //если новый объект
             else
             {
-                // Reached only when nothing was changed; a new scheme gets a model object here,
-                // with a first argument of 0 and the protocol type fixed.
+                // A new scheme gets a model object here, with a first argument of 0 and the
+                // protocol type fixed.
                 if (IsNew)
                 {
                     AlarmColor = new AlarmColor(0, TordeMex.ProtocolTypes.IGuard, Code, Attribute, Description, Color, AlarmsGroups.Where(ag => ag.IsSelected).Select(ag => ag.GetAlarmGroup()).ToList());

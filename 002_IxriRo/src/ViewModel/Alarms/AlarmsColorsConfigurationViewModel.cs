@@ -179,7 +179,8 @@ namespace IxriRo.ViewModel.Alarms
             AddCommand.Subscribe(_ =>
             {
                 //добавляем новый объект
-                SelectedAlarmColor = new AlarmColorViewModel();
+                // Новой строке нужен свой список групп (его читают SelectedGroupsText и Save)
+                SelectedAlarmColor = new AlarmColorViewModel { AlarmsGroups = new MyBindingList<AlarmGroupViewModel>(alarmsGroups.Select(ag => new AlarmGroupViewModel(ag)).ToList()) };
                 AlarmsColors.Add(SelectedAlarmColor);
             });
             DeleteCommand = ReactiveCommand.Create(this.WhenAny(t => t.SelectedAlarmColor, ac => ac.Value != null));
