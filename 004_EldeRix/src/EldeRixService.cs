@@ -328,6 +328,10 @@ namespace EldeRix
                             // the device's retranslation list; IDs with no loaded connection are
                             // ignored.
                             uint[] retr = retranslation?.Select(info => info.ToDBConnection.ID).ToArray();
+                            // Маршрут Macroscop (macroscop_translations) тоже делает свое подключение получателем
+                            var macroscopRoute = DBResource.Instance.GetMacroscopTranslationConfig(device.ID);
+                            if (macroscopRoute != null && macroscopRoute.ConnectionID != 0)
+                                retr = (retr ?? new uint[0]).Concat(new[] { macroscopRoute.ConnectionID }).ToArray();
                             if (retr != null)
                             {
                                 device.ReLoadListeners(

@@ -182,6 +182,7 @@ namespace EldeRix.Serial
                 Port.Open();
                 PortStream = Port.GetStream();
                 IsStarted = true;
+                OnIsStartedChanged(this);
             }
             catch (Exception e)
             {
@@ -204,6 +205,7 @@ namespace EldeRix.Serial
             {
                 // IsStarted is cleared even when Close fails.
                 IsStarted = false;
+                OnIsStartedChanged(this);
             }
         }
 

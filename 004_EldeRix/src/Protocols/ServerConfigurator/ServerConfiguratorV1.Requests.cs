@@ -91,6 +91,10 @@ namespace EldeRix.Protocols.ServerConfigurator
         private void ReloadListeners(Device device)
         {
             uint[] retr = DB.GetRetranslationsConfig(device.ID)?.Select(info => info.ToDBConnection.ID).ToArray() ?? new uint[0];
+            // Маршрут Macroscop - как в EldeRixService.Init
+            var macroscopRoute = DB.GetMacroscopTranslationConfig(device.ID);
+            if (macroscopRoute != null && macroscopRoute.ConnectionID != 0)
+                retr = retr.Concat(new[] { macroscopRoute.ConnectionID }).ToArray();
             device.ReLoadListeners(Connections.Where(c => retr.Contains(c.Connection.ID)).Select(c => c.Protocol));
         }
 
@@ -178,6 +182,16 @@ namespace EldeRix.Protocols.ServerConfigurator
             m.SimNumOne = t.Sim1Num;
             m.SimNumTwo = t.Sim2Num;
             m.ChannelsStatus = m.ChannelsStatus ?? new byte[0];
+            // Состояние связи - у передатчика в памяти (протокол i-Guard)
+            var live = TransmittersCollection.Instance.GetTransmitter(t.ID);
+            if (live != null)
+            {
+                m.IsConnected = live.IsConnected;
+                m.ReconnectWait = live.ReconnectWait;
+                m.SWVersion = live.SWVersion;
+                m.SWRevision = live.SWRevision;
+                m.IP = live.IP;
+            }
             return m;
         }
 

@@ -509,7 +509,11 @@ namespace EldeRix.Protocols.ServerConfigurator
                     Broadcast(info);
                 }
                 _lastDBConnected = dbConnected;
-                foreach (var ci in _watchedCollection ?? Enumerable.Empty<ConnectionInfo>())
+                var current = (_watchedCollection ?? Enumerable.Empty<ConnectionInfo>()).ToArray();
+                // Убранные из коллекции (удаление, потеря БД) больше не рассылаются
+                lock (Watched)
+                    Watched.RemoveWhere(c => current.All(ci => ci.Connection != c));
+                foreach (var ci in current)
                     Watch(ci);
             }
             catch (Exception ex)
@@ -525,9 +529,27 @@ namespace EldeRix.Protocols.ServerConfigurator
                 if (!Watched.Add(ci.Connection))
                     return;
             }
-            ci.Connection.IsStartedChanged += c => ConnectionChangedToAll(c.ID);
+            ci.Connection.IsStartedChanged += c => WatchedChanged(ci.Connection);
             if (ci.Protocol is Macroscop.IMacroscopProtocol macroscop)
-                macroscop.SettingsChanged += p => ConnectionChangedToAll(ci.Connection.ID);
+                macroscop.SettingsChanged += p => WatchedChanged(ci.Connection);
+        }
+
+        /// <summary>
+        /// Вызывается и из финализатора TCPServer, и при потере БД: исключения не выпускаются.
+        /// </summary>
+        private static void WatchedChanged(IConnection connection)
+        {
+            lock (Watched)
+                if (!Watched.Contains(connection))
+                    return;
+            try
+            {
+                ConnectionChangedToAll(connection.ID);
+            }
+            catch (Exception ex)
+            {
+                Log.WriteLine($"Состояние подключения {connection.ID} не разослано. {ex.Message}");
+            }
         }
 
         private static void Unwatch(ConnectionInfo ci)

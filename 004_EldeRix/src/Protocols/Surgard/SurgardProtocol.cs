@@ -141,6 +141,8 @@ namespace EldeRix.Protocols.Surgard
                 if (bytes == 1 && ReceiveBuffer[0] == (byte) 0x06)
                 {
                     Log.Debug("Успешно отправлено");
+                    // Приемник снова отвечает: очередь неотправленных уходит и без разрыва связи
+                    StartSendMessagesInBuffer();
                 }
                 else
                 {
@@ -166,7 +168,7 @@ namespace EldeRix.Protocols.Surgard
                 // resent after reconnect.
                 if (!StreamResource.IsStarted)
                 {
-                    DBResource.Instance.InsertTranslatedEvent(new TranslatedEventInfo(data.ConcreteMessage.ID, DateTime.Now,
+                    InsertTranslatedEvent(new TranslatedEventInfo(data.ConcreteMessage.ID, DateTime.Now,
                         TranslatedMsgStatus.NotConnected, StreamResource.ID));
                     MessagesBuffer.Enqueue(data);
                     WaitReopen();
@@ -208,7 +210,7 @@ namespace EldeRix.Protocols.Surgard
                     {
                         try
                         {
-                            DBResource.Instance.InsertTranslatedEvent(new TranslatedEventInfo(msg.ConcreteMessage.ID, DateTime.Now,
+                            InsertTranslatedEvent(new TranslatedEventInfo(msg.ConcreteMessage.ID, DateTime.Now,
                                 TranslatedMsgStatus.NotConnected, StreamResource.ID));
                             MessagesBuffer.Enqueue(msg);
                         }
@@ -226,7 +228,7 @@ namespace EldeRix.Protocols.Surgard
                 {
                     if (enqueue)
                     {
-                        DBResource.Instance.InsertTranslatedEvent(new TranslatedEventInfo(msg.ConcreteMessage.ID, DateTime.Now,
+                        InsertTranslatedEvent(new TranslatedEventInfo(msg.ConcreteMessage.ID, DateTime.Now,
                             TranslatedMsgStatus.NotConnected, StreamResource.ID));
                         MessagesBuffer.Enqueue(msg);
                     }
@@ -242,7 +244,7 @@ namespace EldeRix.Protocols.Surgard
             {
                 if (enqueue)
                 {
-                    DBResource.Instance.InsertTranslatedEvent(new TranslatedEventInfo(msg.ConcreteMessage.ID, DateTime.Now,
+                    InsertTranslatedEvent(new TranslatedEventInfo(msg.ConcreteMessage.ID, DateTime.Now,
                         TranslatedMsgStatus.NotConnected, StreamResource.ID));
                     MessagesBuffer.Enqueue(msg);
                 }
@@ -251,13 +253,22 @@ namespace EldeRix.Protocols.Surgard
                 return false;
             }
 
-            DBResource.Instance.InsertTranslatedEvent(new TranslatedEventInfo(msg.ConcreteMessage.ID, DateTime.Now,
+            InsertTranslatedEvent(new TranslatedEventInfo(msg.ConcreteMessage.ID, DateTime.Now,
                 TranslatedMsgStatus.Success, StreamResource.ID));
 
             var recvData = new byte[bytes];
             Array.Copy(ReceiveBuffer, recvData, bytes);
             Log.Debug($"Read : {Encoding.Default.GetString(recvData)}");
             return true;
+        }
+
+        /// <summary>
+        /// Результат пересылки - в translated_events и вошедшим конфигураторам (Events.Sended / ErrorSended)
+        /// </summary>
+        private void InsertTranslatedEvent(TranslatedEventInfo info)
+        {
+            DBResource.Instance.InsertTranslatedEvent(info);
+            ServerConfigurator.ServerConfiguratorV1.SendTranslatedToAll(info);
         }
 
         private void WaitReopen()
