@@ -152,122 +152,14 @@ namespace EldeRix
                     // loop instead of throwing.
                     for (int i = 0; i < r?.Length; i++)
                     {
-                        IConnection currentConnection = null;
-                        var currentProtocol = (EldeRix.Protocols.IProtocol)null;
-                        IProtocolFactory protocolFactory = null;
-                        switch (r[i].Type)
-                        {
-                            case ConnectionTypes.TCPServer:
-                                {
-                                    if (r[i].Protocol == ProtocolTypes.IGuard)
-                                    {
-                                        if (r[i].Settings.ConnectionSetting is TCPServerConnectionSetting serverSetting)
-                                        {
-                                            protocolFactory = new IGuardProtocolFactory();
-                                            currentConnection = new TCPServer(r[i].ID, protocolFactory, serverSetting.Port, serverSetting.Description, serverSetting.IsUsed);
-                                            Log.Debug($"Добавление подключения ID={r[i].ID} Type={r[i].Type} Protocol={r[i].Protocol} Port={serverSetting.Port}");
-                                        }
-                                    }
-                                    else
-                                    {
-                                        Log.WriteLine($"Данный протокол не поддерживается во входящих подключениях {r[i].Protocol}");
-                                        // continue skips the rest of this row; a supported
-                                        // protocol with the wrong settings type falls through with
-                                        // no connection and is skipped silently.
-                                        continue;
-                                    }
-                                    break;
-                                }
-                            case ConnectionTypes.TCPClient:
-                                {
-                                    if (r[i].Protocol == ProtocolTypes.Surgard)
-                                    {
-                                        if (r[i].Settings.ConnectionSetting is TCPClientConnectionSetting clientSettings)
-                                        {
-                                            currentConnection = new TCPClient(r[i].ID, clientSettings.IP, clientSettings.Port, clientSettings.Description, clientSettings.IsUsed);
-                                            currentProtocol = new SurgardProtocol(currentConnection.GetStreamResource());
-                                            Log.Debug($"Добавление подключения ID={r[i].ID} Type={r[i].Type} Protocol={r[i].Protocol} Port={clientSettings.Port}");
-                                        }
-                                    }
-                                    else
-                                    {
-                                        Log.WriteLine($"Данный протокол не поддерживается в исходящих подключениях {r[i].Protocol}");
-                                        continue;
-                                    }
-                                    break;
-                                }
-                            case ConnectionTypes.CSDReceiver:
-                                {
-                                    if (r[i].Protocol == ProtocolTypes.IGuard)
-                                    {
-                                        if (r[i].Settings.ConnectionSetting is CSDServerConnectionSetting setting)
-                                        {
-                                            protocolFactory = new IGuardProtocolFactory();
-                                            currentConnection = new CSDServer(r[i].ID, protocolFactory, setting.Port, setting.Description, setting.IsUsed);
-                                            Log.Debug($"Добавление подключения ID={r[i].ID} Type={r[i].Type} Protocol={r[i].Protocol} Port={setting.Port}");
-                                        }
-                                    }
-                                    else
-                                    {
-                                        Log.WriteLine($"Данный протокол не поддерживается во входящих подключениях {r[i].Protocol}");
-                                        continue;
-                                    }
-                                    break;
-                                }
-                            case ConnectionTypes.COMClient:
-                                {
-                                    if (r[i].Protocol == ProtocolTypes.Surgard)
-                                    {
-                                        if (r[i].Settings.ConnectionSetting is SerialPortConnectionSetting serialPortSettings)
-                                        {
-                                            currentConnection = new SerialPortStreamResource(serialPortSettings.ComPortName, serialPortSettings.ComPortSpeed, r[i].ID, serialPortSettings.IsUsed, serialPortSettings.Description);
-                                            currentProtocol = new SurgardProtocol(currentConnection.GetStreamResource());
-                                            Log.Debug($"Добавление подключения ID={r[i].ID} Type={r[i].Type} Protocol={r[i].Protocol} Port={serialPortSettings.ComPortName}");
-                                        }
-                                    }
-                                    else
-                                    {
-                                        Log.WriteLine($"Данный протокол не поддерживается в исходящих подключениях {r[i].Protocol}");
-                                        continue;
-                                    }
-                                    break;
-                                }
-                            case ConnectionTypes.WebClient:
-                                {
-                                    if (r[i].Protocol == ProtocolTypes.Macroscop && AppSettings.Instance.MacroscopEnabled)
-                                    {
-                                        // No settings type check here; Macroscop rows are skipped
-                                        // when MacroscopEnabled is off, and the message then says
-                                        // the protocol is unsupported.
-                                        currentConnection = new WebClientStreamResource(r[i].ID, r[i].Settings.ConnectionSetting.IsUsed);
-                                        currentProtocol = new MacroscopProtocolV2(currentConnection.GetStreamResource());
-                                        Log.Debug($"Добавление подключения ID={r[i].ID} Type={r[i].Type} Protocol={r[i].Protocol}" +
-                                            $" Description={r[i].Settings.ConnectionSetting.Description}");
-                                    }
-                                    else
-                                    {
-                                        Log.WriteLine($"Данный протокол не поддерживается в исходящих подключениях {r[i].Protocol}");
-                                        continue;
-                                    }
-                                    break;
-                                }
-                            default:
-                                {
-                                    Log.WriteLine($"Данный тип подключения не поддерживается {r[i].Type}");
-                                    continue;
-                                }
-                        }
+                        ConnectionInfo info = CreateConnection(r[i], Log);
+                        IConnection currentConnection = info?.Connection;
+                        var currentProtocol = info?.Protocol;
                         if (currentConnection != null)
                         {
                             try
                             {
-                                // Incoming servers have no protocol of their own, so their type
-                                // comes from the factory; outgoing ones always set
-                                // currentProtocol, so the factory is not used for them.
-                                Connections.Add(new ConnectionInfo(currentConnection, currentProtocol?.Type ?? protocolFactory.Type)
-                                {
-                                    Protocol = currentProtocol
-                                });
+                                Connections.Add(info);
                                 // Unused connections stay registered, so the configurator still
                                 // sees them, but they are never started.
                                 if (!currentConnection.IsUsed)
@@ -365,6 +257,127 @@ namespace EldeRix
                 Log.WriteLine($"Ошибка при запуске сервера конфигурации. {ex}");
                 throw;
             }
+        }
+
+        /// <summary>
+        /// Подключение и его протокол по записи БД; null - не поддерживается
+        /// </summary>
+        internal static ConnectionInfo CreateConnection(DBConnectionInfo row, ILogger Log)
+        {
+            IConnection currentConnection = null;
+            var currentProtocol = (EldeRix.Protocols.IProtocol)null;
+            IProtocolFactory protocolFactory = null;
+            switch (row.Type)
+            {
+                case ConnectionTypes.TCPServer:
+                    {
+                        if (row.Protocol == ProtocolTypes.IGuard)
+                        {
+                            if (row.Settings.ConnectionSetting is TCPServerConnectionSetting serverSetting)
+                            {
+                                protocolFactory = new IGuardProtocolFactory();
+                                currentConnection = new TCPServer(row.ID, protocolFactory, serverSetting.Port, serverSetting.Description, serverSetting.IsUsed);
+                                Log.Debug($"Добавление подключения ID={row.ID} Type={row.Type} Protocol={row.Protocol} Port={serverSetting.Port}");
+                            }
+                        }
+                        else
+                        {
+                            Log.WriteLine($"Данный протокол не поддерживается во входящих подключениях {row.Protocol}");
+                            // return null skips this row; a supported
+                            // protocol with the wrong settings type falls through with
+                            // no connection and is skipped silently.
+                            return null;
+                        }
+                        break;
+                    }
+                case ConnectionTypes.TCPClient:
+                    {
+                        if (row.Protocol == ProtocolTypes.Surgard)
+                        {
+                            if (row.Settings.ConnectionSetting is TCPClientConnectionSetting clientSettings)
+                            {
+                                currentConnection = new TCPClient(row.ID, clientSettings.IP, clientSettings.Port, clientSettings.Description, clientSettings.IsUsed);
+                                currentProtocol = new SurgardProtocol(currentConnection.GetStreamResource());
+                                Log.Debug($"Добавление подключения ID={row.ID} Type={row.Type} Protocol={row.Protocol} Port={clientSettings.Port}");
+                            }
+                        }
+                        else
+                        {
+                            Log.WriteLine($"Данный протокол не поддерживается в исходящих подключениях {row.Protocol}");
+                            return null;
+                        }
+                        break;
+                    }
+                case ConnectionTypes.CSDReceiver:
+                    {
+                        if (row.Protocol == ProtocolTypes.IGuard)
+                        {
+                            if (row.Settings.ConnectionSetting is CSDServerConnectionSetting setting)
+                            {
+                                protocolFactory = new IGuardProtocolFactory();
+                                currentConnection = new CSDServer(row.ID, protocolFactory, setting.Port, setting.Description, setting.IsUsed);
+                                Log.Debug($"Добавление подключения ID={row.ID} Type={row.Type} Protocol={row.Protocol} Port={setting.Port}");
+                            }
+                        }
+                        else
+                        {
+                            Log.WriteLine($"Данный протокол не поддерживается во входящих подключениях {row.Protocol}");
+                            return null;
+                        }
+                        break;
+                    }
+                case ConnectionTypes.COMClient:
+                    {
+                        if (row.Protocol == ProtocolTypes.Surgard)
+                        {
+                            if (row.Settings.ConnectionSetting is SerialPortConnectionSetting serialPortSettings)
+                            {
+                                currentConnection = new SerialPortStreamResource(serialPortSettings.ComPortName, serialPortSettings.ComPortSpeed, row.ID, serialPortSettings.IsUsed, serialPortSettings.Description);
+                                currentProtocol = new SurgardProtocol(currentConnection.GetStreamResource());
+                                Log.Debug($"Добавление подключения ID={row.ID} Type={row.Type} Protocol={row.Protocol} Port={serialPortSettings.ComPortName}");
+                            }
+                        }
+                        else
+                        {
+                            Log.WriteLine($"Данный протокол не поддерживается в исходящих подключениях {row.Protocol}");
+                            return null;
+                        }
+                        break;
+                    }
+                case ConnectionTypes.WebClient:
+                    {
+                        if (row.Protocol == ProtocolTypes.Macroscop && AppSettings.Instance.MacroscopEnabled)
+                        {
+                            // No settings type check here; Macroscop rows are skipped
+                            // when MacroscopEnabled is off, and the message then says
+                            // the protocol is unsupported.
+                            currentConnection = new WebClientStreamResource(row.ID, row.Settings.ConnectionSetting.IsUsed);
+                            currentProtocol = new MacroscopProtocolV2(currentConnection.GetStreamResource());
+                            Log.Debug($"Добавление подключения ID={row.ID} Type={row.Type} Protocol={row.Protocol}" +
+                                $" Description={row.Settings.ConnectionSetting.Description}");
+                        }
+                        else
+                        {
+                            Log.WriteLine($"Данный протокол не поддерживается в исходящих подключениях {row.Protocol}");
+                            return null;
+                        }
+                        break;
+                    }
+                default:
+                    {
+                        Log.WriteLine($"Данный тип подключения не поддерживается {row.Type}");
+                        return null;
+                    }
+            }
+            if (currentConnection == null)
+                return null;
+            // Incoming servers have no protocol of their own, so their type
+            // comes from the factory; outgoing ones always set
+            // currentProtocol, so the factory is not used for them.
+            return new ConnectionInfo(currentConnection, currentProtocol?.Type ?? protocolFactory.Type)
+            {
+                Protocol = currentProtocol
+            };
         }
 
         /// <summary>

@@ -112,7 +112,7 @@ namespace EldeRix.Protocols.ServerConfigurator
             if (replace)
                 RemoveConnection(id);
             var db = DB.GetConnectionInfo(id);
-            var ci = db == null ? null : BuildConnection(db);
+            var ci = db == null ? null : EldeRixService.CreateConnection(db, Log);
             if (ci != null)
             {
                 Connections.Add(ci);
@@ -161,45 +161,6 @@ namespace EldeRix.Protocols.ServerConfigurator
             // Stop не запущенного COM-порта падает (его лог создается в Start)
             if (ci.Connection.IsStarted)
                 ci.Connection.Stop();
-        }
-
-        /// <summary>
-        /// Подключение и его протокол по записи БД, так же как EldeRixService.Init; null - не поддерживается.
-        /// </summary>
-        internal static ConnectionInfo BuildConnection(DBConnectionInfo r)
-        {
-            IConnection connection = null;
-            IProtocol protocol = null;
-            IProtocolFactory factory = null;
-            var setting = r.Settings?.ConnectionSetting;
-            if (r.Type == ConnectionTypes.TCPServer && r.Protocol == ProtocolTypes.IGuard && setting is TCPServerConnectionSetting tcpServer)
-            {
-                factory = new IGuardProtocolFactory();
-                connection = new TCPServer(r.ID, factory, tcpServer.Port, tcpServer.Description, tcpServer.IsUsed);
-            }
-            else if (r.Type == ConnectionTypes.TCPClient && r.Protocol == ProtocolTypes.Surgard && setting is TCPClientConnectionSetting tcpClient)
-            {
-                connection = new TCPClient(r.ID, tcpClient.IP, tcpClient.Port, tcpClient.Description, tcpClient.IsUsed);
-                protocol = new SurgardProtocol(connection.GetStreamResource());
-            }
-            else if (r.Type == ConnectionTypes.CSDReceiver && r.Protocol == ProtocolTypes.IGuard && setting is CSDServerConnectionSetting csd)
-            {
-                factory = new IGuardProtocolFactory();
-                connection = new CSDServer(r.ID, factory, csd.Port, csd.Description, csd.IsUsed);
-            }
-            else if (r.Type == ConnectionTypes.COMClient && r.Protocol == ProtocolTypes.Surgard && setting is SerialPortConnectionSetting serial)
-            {
-                connection = new SerialPortStreamResource(serial.ComPortName, serial.ComPortSpeed, r.ID, serial.IsUsed, serial.Description);
-                protocol = new SurgardProtocol(connection.GetStreamResource());
-            }
-            else if (r.Type == ConnectionTypes.WebClient && r.Protocol == ProtocolTypes.Macroscop && AppSettings.Instance.MacroscopEnabled)
-            {
-                connection = new TCP.Web.WebClientStreamResource(r.ID, setting?.IsUsed ?? false);
-                protocol = new MacroscopProtocolV2(connection.GetStreamResource());
-            }
-            if (connection == null)
-                return null;
-            return new ConnectionInfo(connection, protocol?.Type ?? factory.Type) { Protocol = protocol };
         }
 
         #endregion

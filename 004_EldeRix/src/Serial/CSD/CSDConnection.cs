@@ -350,19 +350,28 @@ namespace EldeRix.Serial.CSD
             }
         }
 
+        /// <summary>
+        /// RING: ATA и ожидание CONNECT; событие Ring - когда вызов уже соединен.
+        /// </summary>
         private void Answer()
         {
             bool connected;
             lock (CmdLock)
             {
-                Thread.Sleep(200);
-                DrainLines();
-                Log.WriteLine($"Входящий вызов {CallerNumber}");
-                Write(Encoding.ASCII.GetBytes(CSDOutMessages.Answer + "\r"));
-                var answer = WaitLine(60000, CSDInMessages.Connect, CSDInMessages.NoCarrier, "NO ANSWER", "BUSY", "ERROR");
-                connected = answer != null && answer.StartsWith(CSDInMessages.Connect);
-                Log.WriteLine($"{CSDOutMessages.Answer} -> {answer}");
-                Answering = 0;
+                try
+                {
+                    Thread.Sleep(200);
+                    DrainLines();
+                    Log.WriteLine($"Входящий вызов {CallerNumber}");
+                    Write(Encoding.ASCII.GetBytes(CSDOutMessages.Answer + "\r"));
+                    var answer = WaitLine(60000, CSDInMessages.Connect, CSDInMessages.NoCarrier, "NO ANSWER", "BUSY", "ERROR");
+                    connected = answer != null && answer.StartsWith(CSDInMessages.Connect);
+                    Log.WriteLine($"{CSDOutMessages.Answer} -> {answer}");
+                }
+                finally
+                {
+                    Answering = 0;
+                }
             }
             if (connected)
             {

@@ -1,0 +1,235 @@
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.IO;
+using System.Net;
+using System.Net.Sockets;
+using System.Linq;
+using System.Runtime.CompilerServices;
+using System.Security.Cryptography;
+using System.Text;
+using System.Threading;
+using EldeRix.DataBase;
+using EldeRix.Domain;
+using EldeRix.Domain.Connections;
+using EldeRix.Domain.Devices;
+using EldeRix.Protocols;
+using EldeRix.Protocols.IGuard.Messages;
+using EldeRix.Protocols.ServerConfigurator;
+using EldeRix.Protocols.Surgard;
+using EldeRix.Protocols.SystemMessages;
+using EldeRix.TCP;
+using EldeRix.TCP.Client;
+using TordeMex;
+using TordeMex.ConfigurationMessages;
+using Xunit;
+
+namespace Tests.Server
+{
+    /// <summary>
+    /// An alarm of an object routed to a Sur-Gard TCP client connection, joined as EldeRixService.Init joins it
+    /// (TCPClient + SurgardProtocol, Start then StartReceive, the Device's listeners), against a loopback receiver
+    /// that answers 0x06 unless told to stay silent, and a MariaDB test database made from schema.sql.
+    /// </summary>
+    public class SurgardTests : IDisposable
+    {
+        private const string DbName = "elderix_test_surgard";
+        private readonly TcpListener _listener = new TcpListener(IPAddress.Loopback, 0);
+        private readonly List<string> _received = new List<string>();
+        private volatile bool _silent;
+        private Socket _socket;
+        private Socket _configurator;
+
+        private static string RepoRoot([CallerFilePath] string source = "")
+        {
+            var dir = new DirectoryInfo(Path.GetDirectoryName(source));
+            while (!File.Exists(Path.Combine(dir.FullName, "AlarmMonitoring.slnx")))
+                dir = dir.Parent;
+            return dir.FullName;
+        }
+
+        private static string Sql(string db, string sql)
+        {
+            var psi = new ProcessStartInfo("mariadb", $"-h127.0.0.1 -uelderix -pelderix -N --default-character-set=utf8mb4 {db}")
+            {
+                UseShellExecute = false, RedirectStandardInput = true, RedirectStandardOutput = true, RedirectStandardError = true
+            };
+            using (var p = Process.Start(psi))
+            {
+                p.StandardInput.Write(sql);
+                p.StandardInput.Close();
+                string output = p.StandardOutput.ReadToEnd();
+                string err = p.StandardError.ReadToEnd();
+                p.WaitForExit();
+                Assert.True(p.ExitCode == 0, err);
+                return output.Trim();
+            }
+        }
+
+        public SurgardTests()
+        {
+            ClientPcMessageHelper.Init();
+            _listener.Start();
+            int port = ((IPEndPoint)_listener.LocalEndpoint).Port;
+            Sql("", $"DROP DATABASE IF EXISTS {DbName}; CREATE DATABASE {DbName} CHARACTER SET utf8mb4 COLLATE utf8mb4_unicode_ci;");
+            Sql(DbName, File.ReadAllText(Path.Combine(RepoRoot(), "004_EldeRix", "db", "schema.sql")));
+            Sql(DbName, "INSERT INTO connections(id,type,protocol) VALUES (2,1,18);" +
+                "INSERT INTO connections_params VALUES (2,'{\"$type\":\"EldeRix.Protocols.Surgard.SurgardSettings, EldeRix\",\"KeepAliveTimeout\":1," +
+                "\"ConnectionSetting\":{\"$type\":\"EldeRix.TCP.Client.TCPClientConnectionSetting, EldeRix\",\"IsUsed\":true," +
+                $"\"Description\":\"Sur-Gard\",\"IP\":\"127.0.0.1\",\"Port\":{port}}}}}');" +
+                "INSERT INTO transmitters(id,password) VALUES (100,1);" +
+                "INSERT INTO objects(id,object_num,transmitter_id) VALUES (1,123,100);" +
+                "INSERT INTO events VALUES (1,1,1,NOW(),NOW(),1,130,1,5),(2,1,1,NOW(),NOW(),3,350,0,0);");
+            DBResource.SetResource(new MySqlDbResource("127.0.0.1", "3306", "elderix", "elderix", DbName));
+            AppSettings.Instance.DBConnected = true;
+        }
+
+        public void Dispose()
+        {
+            _socket?.Close();
+            _configurator?.Close();
+            _listener.Stop();
+        }
+
+        /// <summary>
+        /// The receiver: each message up to 0x14 is kept, and answered with 0x06 unless silent.
+        /// </summary>
+        private void Receive()
+        {
+            var message = new StringBuilder();
+            var buffer = new byte[256];
+            int n;
+            while ((n = _socket.Receive(buffer)) > 0)
+                for (int i = 0; i < n; i++)
+                {
+                    message.Append((char)buffer[i]);
+                    if (buffer[i] != 0x14)
+                        continue;
+                    lock (_received)
+                        _received.Add(message.ToString());
+                    message.Clear();
+                    if (!_silent)
+                        _socket.Send(new byte[] { 0x06 });
+                }
+        }
+
+        /// <summary>
+        /// A configurator session signed in as the seed user admin/admin and initialised, with 002's framing.
+        /// </summary>
+        private void SignIn()
+        {
+            var listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            _configurator = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp) { ReceiveTimeout = 30000 };
+            _configurator.Connect(IPAddress.Loopback, ((IPEndPoint)listener.LocalEndpoint).Port);
+            var accepted = listener.AcceptSocket();
+            listener.Stop();
+            new ServerConfiguratorV1(null, new ConnectionsCollection(), new TCPStreamResource(0, accepted), new ChangesNotifier<uint>());
+            const string address = "127.0.0.1:6565";
+            using (var aes = new RijndaelManaged { Padding = PaddingMode.ISO10126, Mode = CipherMode.CBC, BlockSize = 128 })
+            {
+                aes.Key = aes.IV = Encoding.Default.GetBytes(address + address).Take(16).ToArray();
+                byte[] plain = Encoding.Default.GetBytes("admin");
+                Write(new Auth.ClientInfo { Address = address, Login = "admin", ClientVersion = new Version(1, 0),
+                    Password = Convert.ToBase64String(aes.CreateEncryptor().TransformFinalBlock(plain, 0, plain.Length)) });
+            }
+            Assert.True(Assert.IsType<Auth.AuthAnswer>(Read()).Successful);
+            // The session gets pushes once its initial load is done.
+            Write(new Initialize.Begin());
+            while (!Assert.IsType<ClientPcMessagesList>(Read()).Messages.OfType<Initialize.End>().Any())
+                Write(new Answers.Success());
+            Write(new Answers.Success());
+        }
+
+        private void Write(IClientPcMessage msg)
+        {
+            byte[] data = Encoding.UTF8.GetBytes(msg.SerializeMessage());
+            _configurator.Send(BitConverter.GetBytes((ushort)data.Length).Concat(data).ToArray());
+        }
+
+        private IClientPcMessage Read()
+        {
+            byte[] ReadBytes(int count)
+            {
+                var buffer = new byte[count];
+                for (int total = 0; total < count;)
+                    total += _configurator.Receive(buffer, total, count - total, SocketFlags.None);
+                return buffer;
+            }
+            return Encoding.UTF8.GetString(ReadBytes(BitConverter.ToInt32(ReadBytes(4), 0))).DeserializeMessage();
+        }
+
+        /// <summary>
+        /// The next forwarding result pushed to the configurator (each pushed list is acknowledged as the client does).
+        /// </summary>
+        private Events.Sended ReadSended()
+        {
+            while (true)
+            {
+                var list = Assert.IsType<ClientPcMessagesList>(Read());
+                Write(new Answers.Success());
+                var item = list.Messages.OfType<Events.Sended>().FirstOrDefault();
+                if (item != null)
+                    return item;
+            }
+        }
+
+        private static string Status(uint eventId) =>
+            Sql(DbName, $"SELECT status FROM translated_events WHERE event_id={eventId} AND connection_id=2");
+
+        private bool Received(string message)
+        {
+            lock (_received)
+                return _received.Contains(message);
+        }
+
+        [Fact]
+        public void AlarmIsSentAndAckedSilenceQueuesItAndTheAnswerResendsIt()
+        {
+            SignIn();
+            var client = new TCPClient(2, "127.0.0.1", 0, "Sur-Gard", true);
+            var protocol = new SurgardProtocol(client.GetStreamResource());
+            client.Start();
+            protocol.StartReceive();
+            _socket = _listener.AcceptSocket();
+            new Thread(() => { try { Receive(); } catch (SocketException) { } }) { IsBackground = true }.Start();
+            var device = new Device(1, 123, true, null);
+            device.ReLoadListeners(new IProtocol[] { protocol });
+            try
+            {
+                IMessage Alarm(uint id, GuardV1AlarmMessage.GuardClassifiers attribute, ushort code, byte section, byte zone) =>
+                    new GuardMessage(new GuardV1AlarmMessage { ID = id, ObjectNum = 123, Attribute = attribute, Code = code, Section = section, ZoneNum = zone });
+
+                device.Listeners[0].Send(Alarm(1, GuardV1AlarmMessage.GuardClassifiers.Event, 130, 1, 5));
+                Assert.True(Received("5011 180123E13001005\x14"));
+                Assert.Equal(((byte)TranslatedMsgStatus.Success).ToString(), Status(1));
+                var sended = ReadSended();
+                Assert.Equal(typeof(Events.Sended), sended.GetType());
+                Assert.Equal((1u, 2u), (sended.ID, sended.SendedConnectionID));
+
+                _silent = true;
+                // The link-restored system event of the object: code 350, restore.
+                device.Listeners[0].Send(new SystemMessage(new SystemMsgDeviceConnected(1, 123, DateTime.Now, 2)));
+                Assert.True(Received("5011 180123R35000000\x14"));
+                Assert.Equal(((byte)TranslatedMsgStatus.NotConnected).ToString(), Status(2));
+                sended = ReadSended();
+                Assert.Equal(typeof(Events.ErrorSended), sended.GetType());
+                Assert.Equal(2u, sended.ID);
+
+                // Once the receiver answers again, the next acknowledged keep-alive sends the queue.
+                _silent = false;
+                var sw = Stopwatch.StartNew();
+                while (Status(2) != ((byte)TranslatedMsgStatus.Success).ToString() && sw.Elapsed < TimeSpan.FromSeconds(20))
+                    Thread.Sleep(200);
+                Assert.Equal(((byte)TranslatedMsgStatus.Success).ToString(), Status(2));
+                sended = ReadSended();
+                Assert.Equal(typeof(Events.Sended), sended.GetType());
+                Assert.Equal(2u, sended.ID);
+            }
+            finally
+            {
+                protocol.Close();
+            }
+        }
+    }
+}
