@@ -1,28 +1,20 @@
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
-using System.IO;
 using System.Net;
 using System.Net.Sockets;
-using System.Linq;
-using System.Runtime.CompilerServices;
-using System.Security.Cryptography;
 using System.Text;
 using System.Threading;
-using EldeRix.DataBase;
-using EldeRix.Domain;
-using EldeRix.Domain.Connections;
 using EldeRix.Domain.Devices;
 using EldeRix.Protocols;
 using EldeRix.Protocols.IGuard.Messages;
-using EldeRix.Protocols.ServerConfigurator;
 using EldeRix.Protocols.Surgard;
 using EldeRix.Protocols.SystemMessages;
-using EldeRix.TCP;
 using EldeRix.TCP.Client;
 using TordeMex;
 using TordeMex.ConfigurationMessages;
 using Xunit;
+using static Tests.Server.ServerTestSupport;
 
 namespace Tests.Server
 {
@@ -38,56 +30,26 @@ namespace Tests.Server
         private readonly List<string> _received = new List<string>();
         private volatile bool _silent;
         private Socket _socket;
-        private Socket _configurator;
-
-        private static string RepoRoot([CallerFilePath] string source = "")
-        {
-            var dir = new DirectoryInfo(Path.GetDirectoryName(source));
-            while (!File.Exists(Path.Combine(dir.FullName, "AlarmMonitoring.slnx")))
-                dir = dir.Parent;
-            return dir.FullName;
-        }
-
-        private static string Sql(string db, string sql)
-        {
-            var psi = new ProcessStartInfo("mariadb", $"-h127.0.0.1 -uelderix -pelderix -N --default-character-set=utf8mb4 {db}")
-            {
-                UseShellExecute = false, RedirectStandardInput = true, RedirectStandardOutput = true, RedirectStandardError = true
-            };
-            using (var p = Process.Start(psi))
-            {
-                p.StandardInput.Write(sql);
-                p.StandardInput.Close();
-                string output = p.StandardOutput.ReadToEnd();
-                string err = p.StandardError.ReadToEnd();
-                p.WaitForExit();
-                Assert.True(p.ExitCode == 0, err);
-                return output.Trim();
-            }
-        }
+        private ConfiguratorSession _configurator;
 
         public SurgardTests()
         {
             ClientPcMessageHelper.Init();
             _listener.Start();
             int port = ((IPEndPoint)_listener.LocalEndpoint).Port;
-            Sql("", $"DROP DATABASE IF EXISTS {DbName}; CREATE DATABASE {DbName} CHARACTER SET utf8mb4 COLLATE utf8mb4_unicode_ci;");
-            Sql(DbName, File.ReadAllText(Path.Combine(RepoRoot(), "004_EldeRix", "db", "schema.sql")));
-            Sql(DbName, "INSERT INTO connections(id,type,protocol) VALUES (2,1,18);" +
+            CreateAndUseDatabase(DbName, "INSERT INTO connections(id,type,protocol) VALUES (2,1,18);" +
                 "INSERT INTO connections_params VALUES (2,'{\"$type\":\"EldeRix.Protocols.Surgard.SurgardSettings, EldeRix\",\"KeepAliveTimeout\":1," +
                 "\"ConnectionSetting\":{\"$type\":\"EldeRix.TCP.Client.TCPClientConnectionSetting, EldeRix\",\"IsUsed\":true," +
                 $"\"Description\":\"Sur-Gard\",\"IP\":\"127.0.0.1\",\"Port\":{port}}}}}');" +
                 "INSERT INTO transmitters(id,password) VALUES (100,1);" +
                 "INSERT INTO objects(id,object_num,transmitter_id) VALUES (1,123,100);" +
                 "INSERT INTO events VALUES (1,1,1,NOW(),NOW(),1,130,1,5),(2,1,1,NOW(),NOW(),3,350,0,0);");
-            DBResource.SetResource(new MySqlDbResource("127.0.0.1", "3306", "elderix", "elderix", DbName));
-            AppSettings.Instance.DBConnected = true;
         }
 
         public void Dispose()
         {
             _socket?.Close();
-            _configurator?.Close();
+            _configurator?.Dispose();
             _listener.Stop();
         }
 
@@ -113,67 +75,6 @@ namespace Tests.Server
                 }
         }
 
-        /// <summary>
-        /// A configurator session signed in as the seed user admin/admin and initialised, with 002's framing.
-        /// </summary>
-        private void SignIn()
-        {
-            var listener = new TcpListener(IPAddress.Loopback, 0);
-            listener.Start();
-            _configurator = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp) { ReceiveTimeout = 30000 };
-            _configurator.Connect(IPAddress.Loopback, ((IPEndPoint)listener.LocalEndpoint).Port);
-            var accepted = listener.AcceptSocket();
-            listener.Stop();
-            new ServerConfiguratorV1(null, new ConnectionsCollection(), new TCPStreamResource(0, accepted), new ChangesNotifier<uint>());
-            const string address = "127.0.0.1:6565";
-            using (var aes = new RijndaelManaged { Padding = PaddingMode.ISO10126, Mode = CipherMode.CBC, BlockSize = 128 })
-            {
-                aes.Key = aes.IV = Encoding.Default.GetBytes(address + address).Take(16).ToArray();
-                byte[] plain = Encoding.Default.GetBytes("admin");
-                Write(new Auth.ClientInfo { Address = address, Login = "admin", ClientVersion = new Version(1, 0),
-                    Password = Convert.ToBase64String(aes.CreateEncryptor().TransformFinalBlock(plain, 0, plain.Length)) });
-            }
-            Assert.True(Assert.IsType<Auth.AuthAnswer>(Read()).Successful);
-            // The session gets pushes once its initial load is done.
-            Write(new Initialize.Begin());
-            while (!Assert.IsType<ClientPcMessagesList>(Read()).Messages.OfType<Initialize.End>().Any())
-                Write(new Answers.Success());
-            Write(new Answers.Success());
-        }
-
-        private void Write(IClientPcMessage msg)
-        {
-            byte[] data = Encoding.UTF8.GetBytes(msg.SerializeMessage());
-            _configurator.Send(BitConverter.GetBytes((ushort)data.Length).Concat(data).ToArray());
-        }
-
-        private IClientPcMessage Read()
-        {
-            byte[] ReadBytes(int count)
-            {
-                var buffer = new byte[count];
-                for (int total = 0; total < count;)
-                    total += _configurator.Receive(buffer, total, count - total, SocketFlags.None);
-                return buffer;
-            }
-            return Encoding.UTF8.GetString(ReadBytes(BitConverter.ToInt32(ReadBytes(4), 0))).DeserializeMessage();
-        }
-
-        /// <summary>
-        /// The next forwarding result pushed to the configurator (each pushed list is acknowledged as the client does).
-        /// </summary>
-        private Events.Sended ReadSended()
-        {
-            while (true)
-            {
-                var list = Assert.IsType<ClientPcMessagesList>(Read());
-                Write(new Answers.Success());
-                var item = list.Messages.OfType<Events.Sended>().FirstOrDefault();
-                if (item != null)
-                    return item;
-            }
-        }
-
         private static string Status(uint eventId) =>
             Sql(DbName, $"SELECT status FROM translated_events WHERE event_id={eventId} AND connection_id=2");
 
@@ -186,7 +87,8 @@ namespace Tests.Server
         [Fact]
         public void AlarmIsSentAndAckedSilenceQueuesItAndTheAnswerResendsIt()
         {
-            SignIn();
+            _configurator = ConfiguratorSession.InThisProcess();
+            _configurator.SignInAsAdminAndLoad();
             var client = new TCPClient(2, "127.0.0.1", 0, "Sur-Gard", true);
             var protocol = new SurgardProtocol(client.GetStreamResource());
             client.Start();
@@ -203,7 +105,7 @@ namespace Tests.Server
                 device.Listeners[0].Send(Alarm(1, GuardV1AlarmMessage.GuardClassifiers.Event, 130, 1, 5));
                 Assert.True(Received("5011 180123E13001005\x14"));
                 Assert.Equal(((byte)TranslatedMsgStatus.Success).ToString(), Status(1));
-                var sended = ReadSended();
+                var sended = _configurator.ReadItem<Events.Sended>();
                 Assert.Equal(typeof(Events.Sended), sended.GetType());
                 Assert.Equal((1u, 2u), (sended.ID, sended.SendedConnectionID));
 
@@ -212,7 +114,7 @@ namespace Tests.Server
                 device.Listeners[0].Send(new SystemMessage(new SystemMsgDeviceConnected(1, 123, DateTime.Now, 2)));
                 Assert.True(Received("5011 180123R35000000\x14"));
                 Assert.Equal(((byte)TranslatedMsgStatus.NotConnected).ToString(), Status(2));
-                sended = ReadSended();
+                sended = _configurator.ReadItem<Events.Sended>();
                 Assert.Equal(typeof(Events.ErrorSended), sended.GetType());
                 Assert.Equal(2u, sended.ID);
 
@@ -222,7 +124,7 @@ namespace Tests.Server
                 while (Status(2) != ((byte)TranslatedMsgStatus.Success).ToString() && sw.Elapsed < TimeSpan.FromSeconds(20))
                     Thread.Sleep(200);
                 Assert.Equal(((byte)TranslatedMsgStatus.Success).ToString(), Status(2));
-                sended = ReadSended();
+                sended = _configurator.ReadItem<Events.Sended>();
                 Assert.Equal(typeof(Events.Sended), sended.GetType());
                 Assert.Equal(2u, sended.ID);
             }
