@@ -1,5 +1,5 @@
 #!/usr/bin/env python3
-"""Stand-in for an i-Guard transmitter (a MITANO-type alarm transmitter on GPRS): a TCP client that
+"""Stand-in for an i-Guard alarm transmitter on GPRS: a TCP client that
 signs in to the EldeRix i-Guard TCP server with an Init frame, then sends the alarms and keep-alives
 it is given and prints each frame and the server's answer. Loopback use only: host and port are arguments.
 
