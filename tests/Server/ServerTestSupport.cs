@@ -256,11 +256,16 @@ namespace Tests.Server
             }
 
             /// <summary>
+            /// A session with a running service's configurator port, not signed in.
+            /// </summary>
+            public static ConfiguratorSession ToService(int port) => new ConfiguratorSession(port, $"127.0.0.1:{port}");
+
+            /// <summary>
             /// A session with a running service's configurator port, signed in as admin and loaded.
             /// </summary>
             public static ConfiguratorSession SignedInToService(int port)
             {
-                var session = new ConfiguratorSession(port, $"127.0.0.1:{port}");
+                var session = ToService(port);
                 session.SignInAsAdminAndLoad();
                 return session;
             }
