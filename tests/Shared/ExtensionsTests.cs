@@ -2,6 +2,10 @@ using System;
 using System.IO;
 using Extensions.CheckSum;
 using Extensions.Log;
+using System.Net;
+using System.Net.Sockets;
+using EldeRix.Protocols.IGuard;
+using EldeRix.TCP;
 using Xunit;
 
 namespace Tests.Shared
@@ -23,27 +27,27 @@ namespace Tests.Shared
             Assert.EndsWith(" : first line", lines[0]);
         }
 
-        // Кадр собирается так же, как IGuardExtensions.WritePacked: сумма при нулях в байтах 1-2,
-        // записана старшим байтом вперед
-        private static byte[] Frame(params byte[] payload)
-        {
-            byte[] msg = new byte[payload.Length + 5];
-            msg[0] = (byte)(payload.Length + 4);
-            Array.Copy(payload, 0, msg, 3, payload.Length);
-            ushort crc = Crc16.BytesToCrc16(msg, 1, 0xffff);
-            msg[1] = (byte)(crc >> 8);
-            msg[2] = (byte)crc;
-            return msg;
-        }
-
         [Fact]
         public void IGuardFrameCheckPassesAWrittenFrameAndFailsAChangedByte()
         {
-            byte[] frame = Frame(0, 1, 0x10, 0xAB, 0xCD);
-            Assert.True(frame.CheckCrc16(1));
+            // кадр пишет сам сервер (IGuardExtensions.WritePacked) в сокет
+            var listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            using (var client = new TcpClient())
+            {
+                client.Connect(IPAddress.Loopback, ((IPEndPoint)listener.LocalEndpoint).Port);
+                using (var accepted = listener.AcceptSocket())
+                {
+                    listener.Stop();
+                    byte[] frame = new TCPStreamResource(0, accepted).WritePacked(0x02, 1, new byte[] { 0x10, 0xAB, 0xCD });
+                    byte[] received = new byte[frame.Length];
+                    Assert.Equal(frame.Length, client.GetStream().Read(received, 0, received.Length));
+                    Assert.True(received.CheckCrc16(1));
 
-            frame[6] ^= 0x01;
-            Assert.False(frame.CheckCrc16(1));
+                    received[6] ^= 0x01;
+                    Assert.False(received.CheckCrc16(1));
+                }
+            }
         }
     }
 }
