@@ -148,10 +148,9 @@ namespace IxriRo.ViewModel
                     _accessToChange = value;
                     RaisePropertyChanged(nameof(AccessToChange));
                     // Снятие разрешения без сохранения отменяет изменения: дерево снова показывает данные сервера
-                    if (value)
-                        foreach (var cluster in MacroscopClusters)
-                            cluster.SetAccessToChange(true);
-                    else
+                    foreach (var cluster in MacroscopClusters)
+                        cluster.SetAccessToChange(value);
+                    if (!value)
                         ReloadMacroscopClusters();
                 }
             }

@@ -66,6 +66,8 @@ namespace IxriRo.ViewModel.Connections
                 PortNames.Add(port);
             if (!string.IsNullOrEmpty(current) && !PortNames.Contains(current))
                 PortNames.Add(current);
+            // Очистка списка сбросила выбранный порт через привязку ComboBox.SelectedItem
+            Connection.ComPort = current;
         }
     }
 }
