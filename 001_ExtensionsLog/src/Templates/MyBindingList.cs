@@ -37,8 +37,7 @@ namespace Extensions.Templates {
 
     protected override void OnListChanged(ListChangedEventArgs e) {
       base.OnListChanged(e);
-      if (RaiseListChangedEvents)
-        ListChanged?.Invoke(this, new ListChangedEventArgsWithRemovedItem(e, removedItem));
+      ListChanged?.Invoke(this, new ListChangedEventArgsWithRemovedItem(e, removedItem));
     }
   }
 }

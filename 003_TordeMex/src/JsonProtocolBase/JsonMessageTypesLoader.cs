@@ -98,11 +98,8 @@ namespace JsonProtocolBase.JsonMessages
         /// </summary>
         internal static Type FindClass(Type kindType, string name, Type baseType)
         {
-            foreach (var pair in _kinds)
-                if (kindType.IsAssignableFrom(pair.Key) && pair.Value.TryGetValue(name ?? "", out var kind)
-                    && _classes.TryGetValue(kind, out var cls) && baseType.IsAssignableFrom(cls))
-                    return cls;
-            return null;
+            var kind = FindKind(kindType, name);
+            return kind != null && _classes.TryGetValue(kind, out var cls) && baseType.IsAssignableFrom(cls) ? cls : null;
         }
     }
 }

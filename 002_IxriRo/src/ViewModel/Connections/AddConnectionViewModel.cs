@@ -133,22 +133,7 @@ namespace IxriRo.ViewModel.Connections
         /// </summary>
         public void LoadPortNames()
         {
-            var info = ConfigProtocol.GetServerInfo(out var error);
-            if (info == null)
-            {
-                if (!string.IsNullOrEmpty(error))
-                    MessageBox.Show(error, "Ошибка", MessageBoxButton.OK, MessageBoxImage.Error);
-                return;
-            }
-
-            var current = Connection.ComPort;
-            PortNames.Clear();
-            foreach (var port in info.COMPorts ?? new string[0])
-                PortNames.Add(port);
-            if (!string.IsNullOrEmpty(current) && !PortNames.Contains(current))
-                PortNames.Add(current);
-            // Очистка списка сбросила выбранный порт через привязку ComboBox.SelectedItem
-            Connection.ComPort = current;
+            ChangeConnectionViewModel.LoadPortNames(ConfigProtocol, Connection, PortNames);
         }
     }
 }

@@ -52,7 +52,15 @@ namespace IxriRo.ViewModel.Connections
         /// </summary>
         public void LoadPortNames()
         {
-            var info = ConfigProtocol.GetServerInfo(out var error);
+            LoadPortNames(ConfigProtocol, Connection, PortNames);
+        }
+
+        /// <summary>
+        /// Заполняет список COM-портами сервера, сохраняя выбранный порт подключения
+        /// </summary>
+        internal static void LoadPortNames(IServerConfigurator configProtocol, ConnectionInfoModel connection, ObservableCollection<string> portNames)
+        {
+            var info = configProtocol.GetServerInfo(out var error);
             if (info == null)
             {
                 if (!string.IsNullOrEmpty(error))
@@ -60,14 +68,14 @@ namespace IxriRo.ViewModel.Connections
                 return;
             }
 
-            var current = Connection.ComPort;
-            PortNames.Clear();
+            var current = connection.ComPort;
+            portNames.Clear();
             foreach (var port in info.COMPorts ?? new string[0])
-                PortNames.Add(port);
-            if (!string.IsNullOrEmpty(current) && !PortNames.Contains(current))
-                PortNames.Add(current);
+                portNames.Add(port);
+            if (!string.IsNullOrEmpty(current) && !portNames.Contains(current))
+                portNames.Add(current);
             // Очистка списка сбросила выбранный порт через привязку ComboBox.SelectedItem
-            Connection.ComPort = current;
+            connection.ComPort = current;
         }
     }
 }
