@@ -71,6 +71,7 @@ namespace EldeRix
 
         private Timer CheckDBTimer { get; set; }
         private bool Initialized { get; set; }
+        private readonly object _checkDBLock = new object();
 
         public EldeRixService()
         {
@@ -127,9 +128,8 @@ namespace EldeRix
             if (!Initialized)
             {
                 DBResource.SetResource(new MySqlDbResource(AppSettings.Instance.DBHost, AppSettings.Instance.DBPort, AppSettings.Instance.DBLogin, AppSettings.Instance.DBPassword, AppSettings.Instance.DBName));
-                // Runs the check on the calling thread, so it can overlap with a timer callback
-                // that is already running.
-                this.CheckDBTimer_Callback(null);
+                // The timer runs the check at once; checks never overlap (see CheckDBTimer_Callback).
+                CheckDBTimer?.Change(0, -1);
             }
         }
 
@@ -386,6 +386,8 @@ namespace EldeRix
         /// </summary>
         private void CheckDBTimer_Callback(object state)
         {
+            // A settings change re-arms the timer while a check may be running; the next one waits for it.
+            lock (_checkDBLock)
             try
             {
                 if (DBResource.Instance.CheckConnection())

@@ -29,15 +29,15 @@ namespace Tests.Server
             var work = TempFolder("elderix-macroscop-");
             var bin = CopyBuild(work, DbName, ConfiguratorPort, ("MacroscopEnabled", "true"));
 
-            // Workplace 1 (by IP) has monitor 1 disabled and 2 enabled; workplace 2 (by login) is the duplicate.
+            // Workplace 1 (by IP) has monitor 1 disabled, 8 (unknown to the video server) and 9 enabled; workplace 2 (by login) is the duplicate.
             CreateDatabase(DbName, "INSERT INTO connections(id,type,protocol) VALUES (1,2,1),(5,128,20);" +
                 "INSERT INTO connections_params(connection_id,params) VALUES (1,'{\"$type\":\"EldeRix.Protocols.IGuard.IGuardSettings, EldeRix\"," +
                 "\"ReconnectTimeout\":10,\"SendLostConnectionTimeout\":0,\"SendConnectedAtStarted\":false,\"ConnectionSetting\":{\"$type\":" +
                 $"\"EldeRix.TCP.Server.TCPServerConnectionSetting, EldeRix\",\"IsUsed\":true,\"Description\":\"i-Guard\",\"Port\":{IGuardPort}}}}}')," +
                 "(5,'{\"$type\":\"EldeRix.Protocols.Macroscop.MacroscopSettings, EldeRix\",\"Servers\":[{\"ID\":1,\"IP\":\"127.0.0.1\"," +
                 $"\"Port\":{MacroscopPort},\"Login\":\"root\",\"Password\":\"секрет\",\"Description\":\"\",\"Note\":\"\"}}],\"Workplaces\":[" +
-                "{\"ID\":1,\"IP\":\"127.0.0.1\",\"Login\":\"\",\"Description\":\"\",\"MonitorNumber\":[1,2],\"MonitorDescription\":[\"\",\"\"]," +
-                "\"MonitorEnabled\":[false,true],\"UseLoginToRequest\":false,\"AutoincrementMonitorNumber\":false}," +
+                "{\"ID\":1,\"IP\":\"127.0.0.1\",\"Login\":\"\",\"Description\":\"\",\"MonitorNumber\":[1,8,9],\"MonitorDescription\":[\"\",\"\",\"\"]," +
+                "\"MonitorEnabled\":[false,true,true],\"UseLoginToRequest\":false,\"AutoincrementMonitorNumber\":false}," +
                 "{\"ID\":2,\"IP\":\"\",\"Login\":\"op2\",\"Description\":\"\",\"MonitorNumber\":[1],\"MonitorDescription\":[\"\"]," +
                 "\"MonitorEnabled\":[true],\"UseLoginToRequest\":true,\"AutoincrementMonitorNumber\":false}]," +
                 "\"ConnectionSetting\":{\"$type\":\"EldeRix.Domain.DefaultConnectionSetting, EldeRix\",\"IsUsed\":true,\"Description\":\"Macroscop\"}}');" +
@@ -59,13 +59,13 @@ namespace Tests.Server
                     // The video server comes up after the sign-in: the poll's change is pushed to the session.
                     macroscop = Start("python3", $"{Path.Combine(root, "stubs", "macroscop-server", "macroscop_server.py")} --port {MacroscopPort} " +
                         $"--login root --password секрет --version 3.1.0 --profile p-alarm=Тревога --profile p-day=День " +
-                        $"--workplace 127.0.0.1=1,2 --workplace op2=1 --record {record}");
+                        $"--workplace 127.0.0.1=1,9 --workplace op2=1 --record {record}");
                     var change = client.ReadItem<Connections.ChangeMacroscop>(c => c.ServersVersions?.FirstOrDefault() == "3.1.0");
                     Assert.True(change.ServersAvailable.Single());
                     Assert.Equal(new[] { "p-alarm:Тревога", "p-day:День" }, change.ClusterProfiles.Select(p => p[0] + ":" + p[1]));
                 }
 
-                // Code 302 is outside 100-199 and is sent first; 130 switches the route's profile.
+                // Code 302 is outside 100-199 and is sent first; 130 switches the route's profile, on monitor 9 after 8 is refused.
                 Run("python3", $"{Path.Combine(root, "stubs", "iguard-transmitter", "iguard_transmitter.py")} 127.0.0.1 {IGuardPort} 101 1234 " +
                     "alarm=12,E,302 alarm=12,E,130");
                 Assert.True(WaitFor(() => ReadShared(record).Split('\n').Count(l => l.Length > 0) >= 2, 15), ReadShared(record));
@@ -73,7 +73,7 @@ namespace Tests.Server
                 var lines = ReadShared(record).Split(new[] { '\n' }, StringSplitOptions.RemoveEmptyEntries).OrderBy(l => l);
                 Assert.Equal(new[]
                 {
-                    "{\"workplace\": \"127.0.0.1\", \"monitor\": 2, \"profile\": \"p-alarm\"}",
+                    "{\"workplace\": \"127.0.0.1\", \"monitor\": 9, \"profile\": \"p-alarm\"}",
                     "{\"workplace\": \"op2\", \"monitor\": 1, \"profile\": \"p-alarm\"}"
                 }, lines);
             }

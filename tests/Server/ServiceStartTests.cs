@@ -1,4 +1,7 @@
 using System.IO;
+using System.Linq;
+using System.Text.RegularExpressions;
+using System.Threading;
 using Xunit;
 using static Tests.Server.ServerTestSupport;
 
@@ -6,7 +9,8 @@ namespace Tests.Server
 {
     /// <summary>
     /// EldeRix started as users start it (mono-service, ru_RU.UTF-8) against its own MariaDB database on 127.0.0.1
-    /// (user elderix/elderix) holding a connection row of each kind; stopped with SIGTERM.
+    /// (user elderix/elderix) holding a connection row of each kind; started with a wrong database password that is
+    /// corrected in EldeRix.exe.config while it runs; stopped with SIGTERM.
     /// </summary>
     public class ServiceStartTests
     {
@@ -18,7 +22,7 @@ namespace Tests.Server
         public void ServiceStartsLoadsConnectionsListensAndStopsOnSigterm()
         {
             var work = TempFolder("elderix-test-");
-            var bin = CopyBuild(work, DbName, ConfiguratorPort);
+            var bin = CopyBuild(work, DbName, ConfiguratorPort, ("DBPassword", "wrong"));
 
             string iguard = "\"$type\":\"EldeRix.Protocols.IGuard.IGuardSettings, EldeRix\",\"ReconnectTimeout\":10,\"SendLostConnectionTimeout\":60,\"SendConnectedAtStarted\":true";
             string surgard = "\"$type\":\"EldeRix.Protocols.Surgard.SurgardSettings, EldeRix\",\"KeepAliveTimeout\":30";
@@ -31,7 +35,8 @@ namespace Tests.Server
                     Row(3, surgard, "EldeRix.Serial.SerialPortConnectionSetting", "\"Description\":\"Sur-Gard COM\",\"ComPortName\":\"ttyNone\",\"ComPortSpeed\":9600,\"DataBits\":8,\"StopBits\":1"),
                     Row(4, iguard, "EldeRix.Serial.CSD.CSDServerConnectionSetting", "\"Description\":\"i-Guard CSD\",\"Port\":\"ttyNone\""),
                     Row(5, "\"$type\":\"EldeRix.Protocols.Macroscop.MacroscopSettings, EldeRix\",\"Servers\":[],\"Workplaces\":[]",
-                        "EldeRix.Domain.DefaultConnectionSetting", "\"Description\":\"Macroscop\"")) + ";");
+                        "EldeRix.Domain.DefaultConnectionSetting", "\"Description\":\"Macroscop\"")) + ";" +
+                "INSERT INTO transmitters(id,password) VALUES (101,1234); INSERT INTO objects(id,object_num,transmitter_id) VALUES (7,12,101);");
 
             var lockFile = Path.Combine(work, "elderix.lock");
             var statusFile = Path.Combine(work, "status");
@@ -39,14 +44,29 @@ namespace Tests.Server
             try
             {
                 var logDir = Path.Combine(work, "Log");
-                Assert.True(WaitFor(() => ReadLogs(logDir, "main.log").Contains("Сервер запущен"), 60), ReadLogs(logDir, "main.log"));
-                // "Сервер запущен" may come before the connections' start tasks end.
-                foreach (var port in new[] { ConfiguratorPort, IGuardPort })
-                    Assert.True(WaitFor(() => CanConnect(port), 30), $"port {port} does not accept");
+                // The configurator listens without the database; the checks fail until the password is corrected.
+                Assert.True(WaitFor(() => CanConnect(ConfiguratorPort), 60), "the configurator port does not accept");
+                Thread.Sleep(1500);
+                var configPath = Path.Combine(bin, "EldeRix.exe.config");
+                File.WriteAllText(configPath, File.ReadAllText(configPath).Replace("value=\"wrong\"", "value=\"elderix\""));
+                // Init opens the i-Guard port, then loads the transmitters ("Сервер запущен" may stay in the log's buffer).
+                Assert.True(WaitFor(() => CanConnect(IGuardPort), 60), ReadLogs(logDir, "main.log"));
+                Thread.Sleep(1000);
                 Assert.Equal("4", File.ReadAllText(statusFile).Trim());
+                // SendConnectedAtStarted: the transmitter's first sign-in stores one link event per object.
+                using (var transmitter = Connect(IGuardPort, 10000))
+                {
+                    transmitter.Send(Init(101, 1234));
+                    Assert.Equal(new byte[] { 0x0C, 0x00 }, Answer(transmitter).Skip(5));
+                    Assert.True(WaitFor(() => Sql(DbName, "SELECT COUNT(*) FROM events WHERE event_code=350") != "0", 10));
+                    Thread.Sleep(1000);
+                    Assert.Equal("1", Sql(DbName, "SELECT COUNT(*) FROM events WHERE event_code=350"));
+                }
 
                 StopService(service, lockFile);
+                Assert.Contains("Сервер запущен", ReadLogs(logDir, "main.log"));
                 Assert.Contains("Остановка сервера", ReadLogs(logDir, "main.log"));
+                Assert.Single(Regex.Matches(ReadLogs(logDir, "main.log"), "Чтение всех подключений из БД"));
                 Assert.Equal("1", File.ReadAllText(statusFile).Trim());
                 Assert.False(File.Exists(lockFile));
             }

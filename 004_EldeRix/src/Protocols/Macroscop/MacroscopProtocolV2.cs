@@ -265,8 +265,9 @@ namespace EldeRix.Protocols.Macroscop
                     {
                         _log.WriteLine($"Ошибка при выполнении запроса ErrorCode={ans.ErrorCode} Message={ans.Message}");
                         // A monitor that returns an error is dropped from this call's candidates,
-                        // so it is never retried within the loop.
+                        // so it is never retried within the loop; i steps back to the one that takes its place.
                         monNumsIndexes.Remove((ushort)msg.MonitorNum);
+                        i--;
                         continue;
                     }
                     else
