@@ -88,12 +88,11 @@ namespace TalroTec
 
                 if (ServerService.Status == ServiceControllerStatus.Running)
                 {
-                  ServerStarted = true;
-
-                  StartBtn.Visible = false;
-
-                  notifyIcon1.Icon = Properties.Resources.IconON;
-                  StopBtn.Visible = true;
+                  // Seen once: from here the watchdog checks the service.
+                  WaitStartingServerTimer.Dispose();
+                  // The menu and icon switch on the UI thread: Mono's tray icon set from this timer
+                  // thread fails to paint and ends the app.
+                  CheckServiceStatus();
 
                   StartCheckStartedServerTimer();
                 }
@@ -103,6 +102,8 @@ namespace TalroTec
 
               }
             });
+            // Polls with the watchdog's period for a service started by other means.
+            WaitStartingServerTimer.Change(5 * 1000, 5 * 1000);
           }
         }
       }

@@ -68,17 +68,21 @@ namespace Tests.Tray
         }
 
         [Fact]
-        public void MenuStartsAndStopsServiceAndWatchdogRestartsKilledOne()
+        public void SeesHandStartedServiceWatchdogRestartsKilledOneMenuStopsAndStarts()
         {
             string lockFile = Path.Combine(Path.GetTempPath(), "tray-test-" + Guid.NewGuid().ToString("N") + ".lock");
-            UseService(Path.Combine(RepoRoot(), "004_EldeRix", "bin", "Debug", "net48", "EldeRix.exe"), lockFile);
+            string exe = Path.Combine(RepoRoot(), "004_EldeRix", "bin", "Debug", "net48", "EldeRix.exe");
+            UseService(exe, lockFile);
             Form1 form = new Form1(false);
             try
             {
                 Assert.True(Member<ToolStripMenuItem>(form, "StartBtn").Available);
 
-                form.StartServer();
-                PumpUntil(() => Member<bool>(form, "ServerStarted"));
+                // Started by hand as the README starts the server, with the same lock and status files.
+                var hand = new System.Diagnostics.ProcessStartInfo("mono-service", $"-l:{lockFile} -d:{Path.GetDirectoryName(exe)} EldeRix.exe") { UseShellExecute = false };
+                hand.EnvironmentVariables["MONO_SERVICE_STATUS_FILE"] = lockFile + ".status";
+                System.Diagnostics.Process.Start(hand);
+                PumpUntil(() => Member<bool>(form, "ServerStarted"), 20);
                 Assert.True(Member<bool>(form, "ServerStarted"));
                 Assert.Equal("4", Read(lockFile + ".status"));
                 Assert.True(Member<ToolStripMenuItem>(form, "StopBtn").Available);
@@ -95,6 +99,11 @@ namespace Tests.Tray
                 Assert.False(Member<bool>(form, "ServerStarted"));
                 Assert.False(File.Exists(lockFile));
                 Assert.True(Member<ToolStripMenuItem>(form, "StartBtn").Available);
+
+                form.StartServer();
+                PumpUntil(() => Member<bool>(form, "ServerStarted"));
+                Assert.True(Member<bool>(form, "ServerStarted"));
+                Assert.Equal("4", Read(lockFile + ".status"));
             }
             finally
             {
