@@ -87,8 +87,9 @@ namespace IxriRo.ViewModel
             AddConnectionCommand.Subscribe(_ =>
                 new AddConnectionWindow(new AddConnectionViewModel(ConfigProtocol, p)) { Owner = View }.ShowDialog());
 
+            // A Macroscop connection is changed in the Macroscop tab
             ChangeConnectionCommand = ReactiveCommand.Create(this.WhenAnyValue(t => t.SelectedConnection)
-                .Select(c => c != null && (c.IsInputConnection ? p.ChangeInputConnections : p.ChangeOutputConnections)));
+                .Select(c => c != null && c.ProtocolType != ProtocolTypes.Macroscop && (c.IsInputConnection ? p.ChangeInputConnections : p.ChangeOutputConnections)));
             ChangeConnectionCommand.Subscribe(_ =>
             {
                 var vm = new ChangeConnectionViewModel(ConfigProtocol, SelectedConnection);

@@ -262,6 +262,8 @@ namespace IxriRo.ViewModel
         {
             View = view;
             App = app;
+            // Первая вкладка, которую пользователь может видеть ("Тревоги" видна всегда)
+            _selectedTabIndex = UserPermissions.VisibleTransmitters ? 0 : UserPermissions.VisibleObjects ? 1 : 2;
 
             Transmitters = new ListCollectionView(app.Transmitters) { Filter = FilterTransmitter };
             Objects = new ListCollectionView(app.Objects) { Filter = FilterObject };

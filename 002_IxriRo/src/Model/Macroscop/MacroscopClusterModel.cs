@@ -198,6 +198,7 @@ namespace IxriRo.Model.Macroscop
                         }
 
                         existingWP.UseLoginToRequest = wp.UseLoginToRequest;
+                        existingWP.AutoincrementMonitor = wp.AutoincrementMonitor;
                     }
                     else
                     {

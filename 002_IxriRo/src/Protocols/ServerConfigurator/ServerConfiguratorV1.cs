@@ -638,6 +638,7 @@ namespace IxriRo.Protocols.ServerConfigurator
             }
 
             objToChange.Type = recObj.Type;
+            objToChange.Number = recObj.Number;
             objToChange.Description = recObj.Description;
             objToChange.Handled = recObj.Handled;
             
@@ -1028,6 +1029,7 @@ namespace IxriRo.Protocols.ServerConfigurator
             if(exInfo != null)
             {
                 exInfo.SendedTime = receiveCommand.SendedTime;
+                exInfo.Status = receiveCommand.Status;
                 return;
             }
             InfoAboutSendAlarmModel info = new InfoAboutSendAlarmModel(_appController.Connections.FirstOrDefault(c => c.ID == receiveCommand.SendedConnectionID),
