@@ -1,8 +1,7 @@
-using System;
-using System.Runtime.InteropServices;
 using System.Security;
 using System.Windows;
 using System.Windows.Controls;
+using TordeMex.Domain;
 
 namespace IxriRo.View.Common
 {
@@ -36,7 +35,7 @@ namespace IxriRo.View.Common
 
             box.PasswordChanged -= Box_PasswordChanged;
             if (!(bool)box.GetValue(UpdatingProperty))
-                box.Password = ToPlain(e.NewValue as SecureString);
+                box.Password = (e.NewValue as SecureString)?.GetString() ?? string.Empty;
             box.PasswordChanged += Box_PasswordChanged;
         }
 
@@ -51,23 +50,6 @@ namespace IxriRo.View.Common
             finally
             {
                 box.SetValue(UpdatingProperty, false);
-            }
-        }
-
-        private static string ToPlain(SecureString value)
-        {
-            if (value == null || value.Length == 0)
-                return string.Empty;
-
-            IntPtr ptr = IntPtr.Zero;
-            try
-            {
-                ptr = Marshal.SecureStringToGlobalAllocUnicode(value);
-                return Marshal.PtrToStringUni(ptr);
-            }
-            finally
-            {
-                Marshal.ZeroFreeGlobalAllocUnicode(ptr);
             }
         }
     }
