@@ -49,6 +49,14 @@ class Modem:
     def send(self, data):
         os.write(self.fd, data)
 
+    def online(self):
+        self.data_mode = True
+        self.result('CONNECT %d' % self.args.speed)
+        # what the caller sent before the line was up follows CONNECT
+        if self.from_caller:
+            self.send(self.from_caller)
+            self.from_caller = b''
+
     def result(self, *lines):
         for line in lines:
             self.send(b'\r\n' + line.encode() + b'\r\n')
@@ -114,23 +122,12 @@ class Modem:
             if self.ringing_since and self.caller:
                 self.ringing_since = None
                 self.connected = True
-                self.data_mode = True
                 log('call connected')
-                self.result('CONNECT %d' % self.args.speed)
-                # what the caller sent before the line was up follows CONNECT
-                if self.from_caller:
-                    self.send(self.from_caller)
-                    self.from_caller = b''
-                return
+                return self.online()
             return self.result('NO CARRIER')
         if body == 'O':
             if self.connected:
-                self.data_mode = True
-                self.result('CONNECT %d' % self.args.speed)
-                if self.from_caller:
-                    self.send(self.from_caller)
-                    self.from_caller = b''
-                return
+                return self.online()
             return self.result('NO CARRIER')
         if body in ('H', 'H0'):
             self.hangup('hung up by ATH')
