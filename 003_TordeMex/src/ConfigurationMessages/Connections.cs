@@ -568,6 +568,8 @@ namespace TordeMex.ConfigurationMessages
 				ServersPasswords = new String[serversCount];
 				ServersDescriptions = new String[serversCount];
 				ServersNotes = new String[serversCount];
+				ServersVersions = new String[serversCount];
+				ServersAvailable = new Boolean[serversCount];
 				WorkplacesID = new UInt32[wpCount];
 				WorkplaceIP = new String[wpCount];
 				WorkplaceLogins = new String[wpCount];
