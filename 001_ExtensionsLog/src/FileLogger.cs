@@ -71,6 +71,7 @@ namespace Extensions.Log {
         oldWriter?.Flush();
         oldWriter?.Close();
       }
+      isOpen = true;
 
     }
 
