@@ -131,10 +131,16 @@ namespace TalroTec
       CheckServiceStatus();
 
       // CheckServiceStatus only queues its Refresh, so this reads the status from an earlier
-      // Refresh.
-      if (ServerService.Status == ServiceControllerStatus.Stopped)
+      // Refresh. A service removed since then throws here; CheckServiceStatus reports it.
+      try
       {
-        RestartServerAsync();
+        if (ServerService.Status == ServiceControllerStatus.Stopped)
+        {
+          RestartServerAsync();
+        }
+      }
+      catch (InvalidOperationException)
+      {
       }
     }
 
@@ -163,10 +169,13 @@ namespace TalroTec
         try
         {
           ServerService.Refresh();
+          // Refresh only drops the cached status; a missing service throws when Status is read.
+          _ = ServerService.Status;
         }
         catch (Exception e)
         {
           MessageBox.Show("Ошибка. Попробуйте переустановить сервер");
+          return;
         }
         
         if (ServerService.Status == ServiceControllerStatus.Running && ServerStarted == false)

@@ -68,6 +68,28 @@ namespace Tests.Tray
         }
 
         [Fact]
+        public void WatchdogTickAfterTheServiceWasRemovedDoesNotThrow()
+        {
+            string lockFile = Path.Combine(Path.GetTempPath(), "tray-test-" + Guid.NewGuid().ToString("N") + ".lock");
+            string exe = Path.Combine(RepoRoot(), "004_EldeRix", "bin", "Debug", "net48", "EldeRix.exe");
+            UseService(exe, lockFile);
+            Form1 form = new Form1(false);
+            Member<System.Threading.Timer>(form, "WaitStartingServerTimer").Dispose();
+            try
+            {
+                UseService("/nonexistent/EldeRix.exe", lockFile);
+                Member<System.ServiceProcess.ServiceController>(form, "ServerService").Refresh();
+                typeof(Form1).GetMethod("CheckStartedServerTimer_Callback", BindingFlags.Instance | BindingFlags.NonPublic)
+                    .Invoke(form, new object[] { null });
+            }
+            finally
+            {
+                UseService(exe, lockFile); // the UI check it queued finds the service again
+                Member<NotifyIcon>(form, "notifyIcon1").Dispose();
+            }
+        }
+
+        [Fact]
         public void SeesHandStartedServiceWatchdogRestartsKilledOneMenuStopsAndStarts()
         {
             string lockFile = Path.Combine(Path.GetTempPath(), "tray-test-" + Guid.NewGuid().ToString("N") + ".lock");
