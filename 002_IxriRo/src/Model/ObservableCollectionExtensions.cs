@@ -15,9 +15,11 @@ namespace IxriRo.Model
             list.Sort(comparison);
             for (int i = 0; i < list.Count; i++)
             {
-                // IndexOf finds the first equal item, so duplicates still end up in sorted order.
-                // Each step costs O(n), so the whole sort is O(n²).
-                collection.Move(collection.IndexOf(list[i]), i);
+                // The search starts at i, past the items already placed, so an equal item placed
+                // earlier is not moved again. Each step costs O(n), so the whole sort is O(n²).
+                int j = i;
+                while (!EqualityComparer<T>.Default.Equals(collection[j], list[i])) j++;
+                collection.Move(j, i);
             }
         }
     }

@@ -98,16 +98,20 @@ namespace IxriRo.TCP
 
         /// <summary>
         /// The timeout applies to this one call; the earlier value is put back after Receive
-        /// returns.
+        /// returns or throws.
         /// </summary>
         public int Read(byte[] buffer, int timeout)
         {
             var prev = StreamResource.ReceiveTimeout;
             StreamResource.ReceiveTimeout = timeout;
-            var result = StreamResource.Receive(buffer);
-            StreamResource.ReceiveTimeout = prev;
-
-            return result;
+            try
+            {
+                return StreamResource.Receive(buffer);
+            }
+            finally
+            {
+                StreamResource.ReceiveTimeout = prev;
+            }
         }
 
         public int Read(byte[] buffer, int count, int timeout)
@@ -115,20 +119,28 @@ namespace IxriRo.TCP
             var prev = StreamResource.ReceiveTimeout;
             StreamResource.ReceiveTimeout = timeout;
             // Reads up to count bytes into the buffer starting at offset 0.
-            var result = StreamResource.Receive(buffer, count, SocketFlags.None);
-            StreamResource.ReceiveTimeout = prev;
-
-            return result;
+            try
+            {
+                return StreamResource.Receive(buffer, count, SocketFlags.None);
+            }
+            finally
+            {
+                StreamResource.ReceiveTimeout = prev;
+            }
         }
 
         public int Read(byte[] buffer, int offset, int count, int timeout)
         {
             var prev = StreamResource.ReceiveTimeout;
             StreamResource.ReceiveTimeout = timeout;
-            var result = StreamResource.Receive(buffer, offset, count, SocketFlags.None);
-            StreamResource.ReceiveTimeout = prev;
-
-            return result;
+            try
+            {
+                return StreamResource.Receive(buffer, offset, count, SocketFlags.None);
+            }
+            finally
+            {
+                StreamResource.ReceiveTimeout = prev;
+            }
         }
 
 
@@ -140,12 +152,17 @@ namespace IxriRo.TCP
         public int Write(byte[] buffer, int timeout)
         {
             // The timeout applies to this one call; the earlier value is put back after Send
-            // returns.
+            // returns or throws.
             var prev = StreamResource.SendTimeout;
             StreamResource.SendTimeout = timeout;
-            var result = StreamResource.Send(buffer);
-            StreamResource.SendTimeout = prev;
-            return result;
+            try
+            {
+                return StreamResource.Send(buffer);
+            }
+            finally
+            {
+                StreamResource.SendTimeout = prev;
+            }
         }
 
 
