@@ -250,6 +250,7 @@ namespace IxriRo.Protocols.ServerConfigurator
             {
                 Log.WriteLine($"Ошибка при отправке KeepAlive. {e}");
                 Close("Сервер не отвечает. Соединение разорвано");
+                return;
             }
            
 
@@ -645,7 +646,12 @@ namespace IxriRo.Protocols.ServerConfigurator
             if (objToChange.Transmitter.ID != recObj.TransmitterID)
             {
                 objToChange.Transmitter.Objects.Remove(objToChange);
-                objToChange.Transmitter = _appController.Transmitters.FirstOrDefault(tr => tr.ID == recObj.TransmitterID);
+                objToChange.Transmitter = _appController.Transmitters.FirstOrDefault(tr => tr.ID == recObj.TransmitterID)
+                                          ?? new TransmitterInfoModel()
+                                          {
+                                              ID = recObj.TransmitterID
+                                          };
+                objToChange.Transmitter.Objects.Add(objToChange);
             }
             objToChange.Routes.Clear();
             objToChange.Routes = _appController.Connections.Where(c => recObj.Routes.Contains(c.ID)).ToList();
@@ -933,7 +939,7 @@ namespace IxriRo.Protocols.ServerConfigurator
                     if (existMsg == null)
                     {
                         Log.WriteLine($"Подключение Macroscop с данным ID={id} не найдено");
-                        return;
+                        break;
                     }
 
                     MacroscopClusterProfileModel[] profiles = msg.ClusterProfiles.Select(p => new MacroscopClusterProfileModel(p[0], p[1])).ToArray();
@@ -1184,12 +1190,12 @@ namespace IxriRo.Protocols.ServerConfigurator
             }
         }
         
-        private IClientPcMessage WriteWaitAnswer(IClientPcMessage command)
+        private IClientPcMessage WriteWaitAnswer(IClientPcMessage command, int keepAliveTimeout = 0)
         {
             try
             {
                 _readWait = true;
-                ResetKeepAliveTimer();
+                ResetKeepAliveTimer(keepAliveTimeout);
                 lock(ReadWriteLock)
                 {
                     Write(command);
@@ -1211,7 +1217,7 @@ namespace IxriRo.Protocols.ServerConfigurator
                             _messageReceived = true;
                             IClientPcMessage resultMsg = resultJson.DeserializeMessage();
 
-                            if (!(resultMsg is IClientPcMessageAnswer) && resultMsg.MsgType != ClientPcMessageType.KeepAliveFromServer)
+                            if (!(resultMsg is IClientPcMessageAnswer))
                             {
                                 ReceiveMessagesHandler(resultMsg);
                                 continue;
@@ -1852,13 +1858,12 @@ namespace IxriRo.Protocols.ServerConfigurator
             error = null;
             int defTimeout = ReadTimeout;
             
-            ResetKeepAliveTimer(60000);
             ReadTimeout = 40000;
             Start startCommand = new Start
             {
                 ID = stConnection.ID
             };
-            IClientPcMessage answer = WriteWaitAnswer(startCommand);
+            IClientPcMessage answer = WriteWaitAnswer(startCommand, 60000);
             ReadTimeout = defTimeout;
             if(answer != null)
             {
@@ -1882,7 +1887,6 @@ namespace IxriRo.Protocols.ServerConfigurator
             error = null;
             int defTimeout = ReadTimeout;
 
-            ResetKeepAliveTimer(60000);
             ReadTimeout = 40000;
 
             Stop stopCommand = new Stop
@@ -1890,7 +1894,7 @@ namespace IxriRo.Protocols.ServerConfigurator
                 ID = stConnection.ID
             };
 
-            IClientPcMessage answer = WriteWaitAnswer(stopCommand);
+            IClientPcMessage answer = WriteWaitAnswer(stopCommand, 60000);
             ReadTimeout = defTimeout;
             if(answer != null)
             {
