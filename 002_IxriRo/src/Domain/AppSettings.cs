@@ -98,8 +98,11 @@ namespace IxriRo.Domain
         /// </summary>
         public void Save()
         {
-            // Save() without a mode writes only modified settings. The public properties are not
-            // copied into Config here.
+            // Save() without a mode writes only modified settings, so the properties that Load
+            // reads are copied into Config first.
+            AddOrSetSetting("ServerIP", ServerIP);
+            AddOrSetSetting("ServerPort", ServerPort.ToString());
+            AddOrSetSetting("LogDirectory", LogDirectory);
             Config.Save();            
         }
 

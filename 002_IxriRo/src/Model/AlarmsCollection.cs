@@ -9,7 +9,8 @@ namespace IxriRo.Model
 {
     /// <summary>
     /// Wrapper over a UI-bound collection; mutations are marshalled to the WPF dispatcher and run
-    /// later, so Count read right after Add or Remove still shows the old size.
+    /// later, so Count read right after Add or Remove still shows the old size. They take the same
+    /// lock as FirstOrDefault, so a search from another thread never meets a half-done change.
     /// </summary>
     public class AlarmsCollection
     {
@@ -30,12 +31,13 @@ namespace IxriRo.Model
             }
             set
             {
-                Alarms[n] = value;
+                Application.Current.Dispatcher.BeginInvoke(
+                    new Action(() => { lock (LockObj) Alarms[n] = value; }), null);
             }
         }
 
         /// <summary>
-        /// The lock only covers readers that use this method; dispatcher mutations do not take it.
+        /// Runs on the calling thread under the lock that the dispatcher mutations take.
         /// </summary>
         public AlarmViewModel FirstOrDefault(Func<AlarmViewModel, bool> predicate)
         {
@@ -55,10 +57,13 @@ namespace IxriRo.Model
             Application.Current.Dispatcher.BeginInvoke(
                 new Action(() =>
                 {
-                    Alarms.Insert(0, alarmView);
-                    if (Alarms.Count >= 500)
+                    lock (LockObj)
                     {
-                        Alarms.RemoveAt(Alarms.Count - 1);
+                        Alarms.Insert(0, alarmView);
+                        if (Alarms.Count >= 500)
+                        {
+                            Alarms.RemoveAt(Alarms.Count - 1);
+                        }
                     }
                 }), null);
         }
@@ -71,14 +76,14 @@ namespace IxriRo.Model
             Application.Current.Dispatcher.BeginInvoke(
                 new Action(() =>
                 {
-                    alarms.ForEach(alarm => Alarms.Add(alarm));
+                    lock (LockObj) alarms.ForEach(alarm => Alarms.Add(alarm));
                 }), null);
         }
 
         public void Remove(AlarmViewModel alarmView)
         {
             Application.Current.Dispatcher.BeginInvoke(
-                new Action(() => Alarms.Remove(alarmView)), null);
+                new Action(() => { lock (LockObj) Alarms.Remove(alarmView); }), null);
         }
 
         /// <summary>
@@ -88,13 +93,13 @@ namespace IxriRo.Model
         public void Remove(int index)
         {
             Application.Current.Dispatcher.BeginInvoke(
-                new Action(() => Alarms.RemoveAt(index)), null);
+                new Action(() => { lock (LockObj) Alarms.RemoveAt(index); }), null);
         }
 
         public void Clear()
         {
             Application.Current.Dispatcher.BeginInvoke(
-                new Action(() => Alarms.Clear()), null);
+                new Action(() => { lock (LockObj) Alarms.Clear(); }), null);
         }
     }
 }

@@ -8,12 +8,13 @@ namespace IxriRo.Model
 {
     /// <summary>
     /// Wrapper over a UI-bound list. Reads run directly on the calling thread, while writes are
-    /// queued to the dispatcher and applied later.
+    /// queued to the dispatcher and applied later; both take the same lock.
     /// </summary>
     public class ConnectionsCollection
     {
         private ObservableCollection<ConnectionInfoModel> Connections { get; set; }
         public int Count { get { return Connections.Count; } }
+        private Object LockObj { get; } = new Object();
 
         public ConnectionsCollection(ObservableCollection<ConnectionInfoModel> connections)
         {
@@ -28,38 +29,39 @@ namespace IxriRo.Model
             }
             set
             {
-                Connections[n] = value;
+                Application.Current.Dispatcher.BeginInvoke(
+                    new Action(() => { lock (LockObj) Connections[n] = value; }), null);
             }
         }
 
         /// <summary>
-        /// Deferred LINQ: enumerating after queued writes have run sees the changed list.
+        /// A list taken under the lock: writes queued later do not change it.
         /// </summary>
         public IEnumerable<ConnectionInfoModel> Where(Func<ConnectionInfoModel, bool> predicate)
         {
-            return Connections.Where(predicate);
+            lock (LockObj) return Connections.Where(predicate).ToList();
         }
 
         public IEnumerable<TResult> Select<TResult>(Func<ConnectionInfoModel, TResult> selector)
         {
-            return Connections.Select(selector);
+            lock (LockObj) return Connections.Select(selector).ToList();
         }
 
         public ConnectionInfoModel Get(Func<ConnectionInfoModel, bool> predicate)
         {
-            return Connections.FirstOrDefault(predicate);
+            lock (LockObj) return Connections.FirstOrDefault(predicate);
         }
 
         public void Add(ConnectionInfoModel device)
         {
             Application.Current.Dispatcher.BeginInvoke(
-                new Action(() => Connections.Add(device)), null);
+                new Action(() => { lock (LockObj) Connections.Add(device); }), null);
         }
 
         public void Remove(ConnectionInfoModel device)
         {
             Application.Current.Dispatcher.BeginInvoke(
-                new Action(() => Connections.Remove(device)), null);
+                new Action(() => { lock (LockObj) Connections.Remove(device); }), null);
         }
 
         /// <summary>
@@ -68,13 +70,13 @@ namespace IxriRo.Model
         public void Remove( Func<ConnectionInfoModel, bool> func)
         {
             Application.Current.Dispatcher.BeginInvoke(
-                new Action(() => Connections.Remove(Connections.FirstOrDefault(func))), null);
+                new Action(() => { lock (LockObj) Connections.Remove(Connections.FirstOrDefault(func)); }), null);
         }
 
         public void Clear()
         {
             Application.Current.Dispatcher.BeginInvoke(
-                new Action(() => Connections.Clear()), null);
+                new Action(() => { lock (LockObj) Connections.Clear(); }), null);
         }
     }
 }
