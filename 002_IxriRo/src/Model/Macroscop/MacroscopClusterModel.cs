@@ -228,9 +228,11 @@ namespace IxriRo.Model.Macroscop
         public object Clone()
         {
             // MemberwiseClone copies the lock, the Changed subscribers and the Profiles array
-            // reference, so the copy shares them with the original. Its Refresh takes the same
-            // lock and notifies the original's subscribers.
+            // reference; the copy gets its own lock and no subscribers, so its Refresh neither
+            // waits on the original nor notifies the original's subscribers.
             var res = this.MemberwiseClone() as MacroscopClusterModel;
+            res._lock = new ReaderWriterLockSlim(LockRecursionPolicy.NoRecursion);
+            res.Changed = null;
             // Only the server and workplace lists get new lists of cloned elements. Profiles stays
             // shared, which holds up because Refresh replaces that array rather than changing it
             // in place.

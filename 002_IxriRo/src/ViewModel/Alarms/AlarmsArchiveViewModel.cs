@@ -171,9 +171,9 @@ namespace IxriRo.ViewModel.Alarms
             // filter logic.
             AlarmsFilter.ListChanged += AlarmsFilter_ListChanged;
             ServerConfigurator = configurator;
-            // The range starts as today to today; the command later extends ToDate to the end of
-            // its day.
-            FromDate = ToDate = DateTime.Now;
+            // The range starts as today to today, from midnight; the command later extends ToDate
+            // to the end of its day.
+            FromDate = ToDate = DateTime.Today;
             // The command is enabled only while a site is selected, so SelectedObject is non-null
             // when it runs.
             ShowAlarmsCommand = ReactiveCommand.Create(this.WhenAny(t => t.SelectedObject,al=>al.Value!=null));

@@ -126,6 +126,7 @@ namespace IxriRo.ViewModel.Auth
                     }
                     else
                         MessageBox.Show("Соединение не установлено", "Ошибка", MessageBoxButton.OK, MessageBoxImage.Error);
+                    client.Stop();
                 }
                 catch (Exception)
                 {
