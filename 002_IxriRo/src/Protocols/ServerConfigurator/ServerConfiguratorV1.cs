@@ -1248,6 +1248,8 @@ namespace IxriRo.Protocols.ServerConfigurator
             while(totalReaded < len)
             {
                 int readed = StreamResource.Read(ReceiveBuffer, totalReaded, len - totalReaded, ReadTimeout);
+                if (readed == 0)
+                    break; // соединение закрыто посреди кадра
                 totalReaded += readed;
             }
 
