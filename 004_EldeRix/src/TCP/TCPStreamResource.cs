@@ -92,15 +92,20 @@ namespace EldeRix.TCP
 
         /// <summary>
         /// The timeout is in milliseconds and applies to this one Receive call; the previous
-        /// ReceiveTimeout is put back after Receive returns.
+        /// ReceiveTimeout is put back after Receive returns or throws.
         /// </summary>
         public int Read(byte[] buffer, int timeout)
         {
             int lastTimeout = StreamResource.ReceiveTimeout;
             StreamResource.ReceiveTimeout = timeout;
-            var result = StreamResource.Receive(buffer);
-            StreamResource.ReceiveTimeout = lastTimeout;
-            return result;
+            try
+            {
+                return StreamResource.Receive(buffer);
+            }
+            finally
+            {
+                StreamResource.ReceiveTimeout = lastTimeout;
+            }
         }
 
         /// <summary>
@@ -110,18 +115,28 @@ namespace EldeRix.TCP
         {
             int lastTimeout = StreamResource.ReceiveTimeout;
             StreamResource.ReceiveTimeout = timeout;
-            var result = StreamResource.Receive(buffer, count, SocketFlags.None);
-            StreamResource.ReceiveTimeout = lastTimeout;
-            return result;
+            try
+            {
+                return StreamResource.Receive(buffer, count, SocketFlags.None);
+            }
+            finally
+            {
+                StreamResource.ReceiveTimeout = lastTimeout;
+            }
         }
 
         public int Read(byte[] buffer, int offset, int count, int timeout)
         {
             int lastTimeout = StreamResource.ReceiveTimeout;
             StreamResource.ReceiveTimeout = timeout;
-            var result = StreamResource.Receive(buffer, offset, count, SocketFlags.None);
-            StreamResource.ReceiveTimeout = lastTimeout;
-            return result;
+            try
+            {
+                return StreamResource.Receive(buffer, offset, count, SocketFlags.None);
+            }
+            finally
+            {
+                StreamResource.ReceiveTimeout = lastTimeout;
+            }
         }
 
         public int Write(byte[] buffer) => StreamResource.Send(buffer);
@@ -130,9 +145,14 @@ namespace EldeRix.TCP
         {
             int lastTimeout = StreamResource.SendTimeout;
             StreamResource.SendTimeout = timeout;
-            var result = StreamResource.Send(buffer);
-            StreamResource.SendTimeout = lastTimeout;
-            return result;
+            try
+            {
+                return StreamResource.Send(buffer);
+            }
+            finally
+            {
+                StreamResource.SendTimeout = lastTimeout;
+            }
         }
 
         /// <summary>

@@ -321,14 +321,18 @@ namespace EldeRix.TCP.Client
         {
             try
             {
-                // The timeout is restored only on success; if Receive throws, StreamResource keeps
-                // the temporary value.
                 var to = StreamResource.ReadTimeout;
                 StreamResource.ReadTimeout = timeout;
 
-                var res = Connection.Client.Receive(buffer, count, SocketFlags.None);
-
-                StreamResource.ReadTimeout = to;
+                int res;
+                try
+                {
+                    res = Connection.Client.Receive(buffer, count, SocketFlags.None);
+                }
+                finally
+                {
+                    StreamResource.ReadTimeout = to;
+                }
 
                 Log.Debug(string.Format("Read [timeout={0}] : {1}", timeout, BitConverter.ToString(buffer).Replace('-', ' ')));
 
@@ -355,11 +359,14 @@ namespace EldeRix.TCP.Client
                 var to = StreamResource.ReadTimeout;
                 StreamResource.ReadTimeout = timeout;
 
-                var res = StreamResource.Read(buffer, offset, count, timeout);
-
-                StreamResource.ReadTimeout = to;
-
-                return res;
+                try
+                {
+                    return StreamResource.Read(buffer, offset, count, timeout);
+                }
+                finally
+                {
+                    StreamResource.ReadTimeout = to;
+                }
             }
             catch(Exception)
             {
