@@ -5,6 +5,7 @@ using System.Net;
 using System.Net.Sockets;
 using System.Text;
 using System.Threading;
+using System.Threading.Tasks;
 using EldeRix.Domain.Devices;
 using EldeRix.Protocols;
 using EldeRix.Protocols.IGuard.Messages;
@@ -21,7 +22,7 @@ namespace Tests.Server
     /// <summary>
     /// An alarm of an object routed to a Sur-Gard TCP client connection, joined as EldeRixService.Init joins it
     /// (TCPClient + SurgardProtocol, Start then StartReceive, the Device's listeners), against a loopback receiver
-    /// that answers 0x06 unless told to stay silent, and a MariaDB test database made from schema.sql.
+    /// that answers 0x06 (or NAK) unless told to stay silent, and a MariaDB test database made from schema.sql.
     /// </summary>
     public class SurgardTests : IDisposable
     {
@@ -29,6 +30,7 @@ namespace Tests.Server
         private readonly TcpListener _listener = new TcpListener(IPAddress.Loopback, 0);
         private readonly List<string> _received = new List<string>();
         private volatile bool _silent;
+        private volatile byte _answer = 0x06;
         private Socket _socket;
         private ConfiguratorSession _configurator;
 
@@ -54,7 +56,7 @@ namespace Tests.Server
         }
 
         /// <summary>
-        /// The receiver: each message up to 0x14 is kept, and answered with 0x06 unless silent.
+        /// The receiver: each message up to 0x14 is kept, and answered with _answer (0x06) unless silent.
         /// </summary>
         private void Receive()
         {
@@ -71,7 +73,7 @@ namespace Tests.Server
                         _received.Add(message.ToString());
                     message.Clear();
                     if (!_silent)
-                        _socket.Send(new byte[] { 0x06 });
+                        _socket.Send(new byte[] { _answer });
                 }
         }
 
@@ -84,11 +86,14 @@ namespace Tests.Server
                 return _received.Contains(message);
         }
 
-        [Fact]
-        public void AlarmIsSentAndAckedSilenceQueuesItAndTheAnswerResendsIt()
+        private static IMessage Alarm(uint id, GuardV1AlarmMessage.GuardClassifiers attribute, ushort code, byte section, byte zone) =>
+            new GuardMessage(new GuardV1AlarmMessage { ID = id, ObjectNum = 123, Attribute = attribute, Code = code, Section = section, ZoneNum = zone });
+
+        /// <summary>
+        /// The connection joined as Init joins it, linked to the receiver, with object 123 routed to it.
+        /// </summary>
+        private (SurgardProtocol, IProtocol) Start()
         {
-            _configurator = ConfiguratorSession.InThisProcess();
-            _configurator.SignInAsAdminAndLoad();
             var client = new TCPClient(2, "127.0.0.1", 0, "Sur-Gard", true);
             var protocol = new SurgardProtocol(client.GetStreamResource());
             client.Start();
@@ -97,12 +102,18 @@ namespace Tests.Server
             new Thread(() => { try { Receive(); } catch (SocketException) { } }) { IsBackground = true }.Start();
             var device = new Device(1, 123, true, null);
             device.ReLoadListeners(new IProtocol[] { protocol });
+            return (protocol, device.Listeners[0]);
+        }
+
+        [Fact]
+        public void AlarmIsSentAndAckedSilenceQueuesItAndTheAnswerResendsIt()
+        {
+            _configurator = ConfiguratorSession.InThisProcess();
+            _configurator.SignInAsAdminAndLoad();
+            var (protocol, listener) = Start();
             try
             {
-                IMessage Alarm(uint id, GuardV1AlarmMessage.GuardClassifiers attribute, ushort code, byte section, byte zone) =>
-                    new GuardMessage(new GuardV1AlarmMessage { ID = id, ObjectNum = 123, Attribute = attribute, Code = code, Section = section, ZoneNum = zone });
-
-                device.Listeners[0].Send(Alarm(1, GuardV1AlarmMessage.GuardClassifiers.Event, 130, 1, 5));
+                listener.Send(Alarm(1, GuardV1AlarmMessage.GuardClassifiers.Event, 130, 1, 5));
                 Assert.True(Received("5011 180123E13001005\x14"));
                 Assert.Equal(((byte)TranslatedMsgStatus.Success).ToString(), Status(1));
                 var sended = _configurator.ReadItem<Events.Sended>();
@@ -111,7 +122,7 @@ namespace Tests.Server
 
                 _silent = true;
                 // The link-restored system event of the object: code 350, restore.
-                device.Listeners[0].Send(new SystemMessage(new SystemMsgDeviceConnected(1, 123, DateTime.Now, 2)));
+                listener.Send(new SystemMessage(new SystemMsgDeviceConnected(1, 123, DateTime.Now, 2)));
                 Assert.True(Received("5011 180123R35000000\x14"));
                 Assert.Equal(((byte)TranslatedMsgStatus.NotConnected).ToString(), Status(2));
                 sended = _configurator.ReadItem<Events.Sended>();
@@ -132,6 +143,35 @@ namespace Tests.Server
             {
                 protocol.Close();
             }
+        }
+
+        [Fact]
+        public void AlarmAnsweredWithNakIsQueuedAndSentOnceTheReceiverAcks()
+        {
+            _answer = 0x15;
+            var (protocol, listener) = Start();
+            try
+            {
+                listener.Send(Alarm(1, GuardV1AlarmMessage.GuardClassifiers.Event, 130, 1, 5));
+                Assert.Equal(((byte)TranslatedMsgStatus.NotConnected).ToString(), Status(1));
+                _answer = 0x06;
+                Assert.True(WaitFor(() => Status(1) == ((byte)TranslatedMsgStatus.Success).ToString(), 20), Status(1));
+            }
+            finally
+            {
+                protocol.Close();
+            }
+        }
+
+        [Fact]
+        public void CloseDuringASendLeavesTheLinkClosed()
+        {
+            _silent = true;
+            var (protocol, listener) = Start();
+            Task.Run(() => listener.Send(Alarm(1, GuardV1AlarmMessage.GuardClassifiers.Event, 130, 1, 5)));
+            Thread.Sleep(1000);
+            protocol.Close();
+            Assert.False(WaitFor(() => _listener.Pending(), 3), "the link was opened again after Close");
         }
     }
 }

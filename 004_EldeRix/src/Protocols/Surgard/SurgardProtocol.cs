@@ -239,8 +239,9 @@ namespace EldeRix.Protocols.Surgard
                 }
             }
 
-            // Any reply of one or more bytes counts as delivered; its content is only logged.
-            if (bytes == 0)
+            // Any reply of one or more bytes counts as delivered, save a NAK (0x15); its content is
+            // only logged.
+            if (bytes == 0 || ReceiveBuffer[0] == 0x15)
             {
                 if (enqueue)
                 {
@@ -249,7 +250,7 @@ namespace EldeRix.Protocols.Surgard
                     MessagesBuffer.Enqueue(msg);
                 }
                 WaitReopen();
-                Log.WriteLine("Ошибка при отправке сообщения. Соединение разорвано.");
+                Log.WriteLine(bytes == 0 ? "Ошибка при отправке сообщения. Соединение разорвано." : "Ошибка при отправке сообщения. Приемник ответил NAK.");
                 return false;
             }
 
@@ -273,8 +274,8 @@ namespace EldeRix.Protocols.Surgard
 
         private void WaitReopen()
         {
-            // Starts at most one reopen thread, and none while the stream is running.
-            if ((ReopenThread != null && ReopenThread.IsAlive) || StreamResource.IsStarted)
+            // Starts at most one reopen thread, and none while the stream is running or after Close.
+            if (Closed || (ReopenThread != null && ReopenThread.IsAlive) || StreamResource.IsStarted)
                 return;
             ReopenThread = new Thread(ReopenThreadWorker);
             ReopenThread.Start();
@@ -320,9 +321,9 @@ namespace EldeRix.Protocols.Surgard
 
         public void Reconnect(IStreamResource resource)
         {
+            StreamResource = resource;
             LoadConfig();
             Closed = false;
-            StreamResource = resource;
             KeepAliveTimer?.Dispose();
             // The first keep-alive goes out after 5 seconds, then once every KeepAliveTimeout
             // milliseconds.
