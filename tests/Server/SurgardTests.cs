@@ -11,6 +11,7 @@ using EldeRix.Protocols;
 using EldeRix.Protocols.IGuard.Messages;
 using EldeRix.Protocols.Surgard;
 using EldeRix.Protocols.SystemMessages;
+using EldeRix.TCP;
 using EldeRix.TCP.Client;
 using TordeMex;
 using TordeMex.ConfigurationMessages;
@@ -172,6 +173,24 @@ namespace Tests.Server
             Thread.Sleep(1000);
             protocol.Close();
             Assert.False(WaitFor(() => _listener.Pending(), 3), "the link was opened again after Close");
+        }
+
+        [Fact]
+        public void RestartAndStartAfterADropConnectAgain()
+        {
+            var stream = new TCPStreamResource(2, Connect(((IPEndPoint)_listener.LocalEndpoint).Port, 0));
+            _listener.AcceptSocket().Close();
+            stream.Restart();
+            Assert.True(stream.IsStarted);
+            var peer = _listener.AcceptSocket();
+            peer.LingerState = new LingerOption(true, 0);
+            peer.Close();
+            Assert.ThrowsAny<SocketException>(() => stream.Read(new byte[8], 1000));
+            Assert.False(stream.IsStarted);
+            stream.Start();
+            Assert.True(stream.IsStarted);
+            _listener.AcceptSocket().Close();
+            stream.Stop();
         }
     }
 }

@@ -6,8 +6,8 @@ using EldeRix.Domain;
 namespace EldeRix.TCP
 {
     /// <summary>
-    /// Wraps one socket as an IStreamResource. Every member forwards to that socket, and ID is
-    /// whatever number the creator passes in.
+    /// Wraps one socket as an IStreamResource. Every member forwards to that socket (Start and
+    /// Restart put a new one in its place), and ID is whatever number the creator passes in.
     /// </summary>
     public class TCPStreamResource : IStreamResource
     {
@@ -38,7 +38,13 @@ namespace EldeRix.TCP
             set => StreamResource.SendTimeout = value;
         }
 
-        private Socket StreamResource { get; }
+        private Socket StreamResource { get; set; }
+
+        /// <summary>
+        /// The remote end point the socket had when wrapped; a dropped or disconnected socket no
+        /// longer reports its own.
+        /// </summary>
+        private EndPoint RemoteEndPoint { get; }
 
         public int ReceiveBufferSize
         {
@@ -55,6 +61,7 @@ namespace EldeRix.TCP
         public TCPStreamResource(uint id, Socket socket)
         {
             StreamResource = socket;
+            RemoteEndPoint = socket.RemoteEndPoint;
             ID = id;
         }
 
@@ -157,7 +164,8 @@ namespace EldeRix.TCP
 
         /// <summary>
         /// Disconnect errors are swallowed so that a socket that has already dropped still reaches
-        /// the reconnect to the same remote end point.
+        /// the reconnect to the same remote end point. A disconnected socket can't connect again,
+        /// so a new socket makes the connection.
         /// </summary>
         public void Restart()
         {
@@ -169,21 +177,25 @@ namespace EldeRix.TCP
             {
             }
 
-            var ip = ((IPEndPoint)StreamResource.RemoteEndPoint).Address;
-            var port = ((IPEndPoint)StreamResource.RemoteEndPoint).Port;
+            var ip = ((IPEndPoint)RemoteEndPoint).Address;
+            var port = ((IPEndPoint)RemoteEndPoint).Port;
+            StreamResource.Close();
+            StreamResource = new Socket(RemoteEndPoint.AddressFamily, SocketType.Stream, ProtocolType.Tcp);
             StreamResource.Connect(ip, port);
         }
 
         /// <summary>
-        /// Returns at once when already connected. Otherwise it reconnects to the address and port
-        /// the socket already holds as its remote end point.
+        /// Returns at once when already connected. Otherwise a new socket connects to the address
+        /// and port the socket had as its remote end point, as in Restart.
         /// </summary>
         public void Start()
         {
             if (StreamResource.Connected)
                 return;
-            var ip = ((IPEndPoint)StreamResource.RemoteEndPoint).Address;
-            var port = ((IPEndPoint)StreamResource.RemoteEndPoint).Port;
+            var ip = ((IPEndPoint)RemoteEndPoint).Address;
+            var port = ((IPEndPoint)RemoteEndPoint).Port;
+            StreamResource.Close();
+            StreamResource = new Socket(RemoteEndPoint.AddressFamily, SocketType.Stream, ProtocolType.Tcp);
             StreamResource.Connect(ip, port);
         }
 
