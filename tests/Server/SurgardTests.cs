@@ -176,6 +176,39 @@ namespace Tests.Server
         }
 
         [Fact]
+        public void StartAfterAConnectTimeoutConnectsOnceTheReceiverAnswers()
+        {
+            // The receiver's accept queue is full, so the first Start gets no answer within its 3 s.
+            int port = ((IPEndPoint)_listener.LocalEndpoint).Port;
+            _listener.Stop();
+            var receiver = new TcpListener(IPAddress.Loopback, port);
+            receiver.Start(0);
+            var queued = new List<TcpClient>();
+            for (int i = 0; i < 3; i++)
+            {
+                queued.Add(new TcpClient());
+                queued[i].BeginConnect("127.0.0.1", port, null, null);
+            }
+            Thread.Sleep(300);
+            var client = new TCPClient(2, "127.0.0.1", 0, "Sur-Gard", true);
+            try
+            {
+                Assert.Throws<Exception>(() => client.Start());
+                queued.ForEach(c => c.Close());
+                while (receiver.Pending())
+                    receiver.AcceptSocket().Close();
+                Thread.Sleep(1000);
+                client.Start();
+                Assert.True(client.IsStarted);
+                client.Stop();
+            }
+            finally
+            {
+                receiver.Stop();
+            }
+        }
+
+        [Fact]
         public void RestartAndStartAfterADropConnectAgain()
         {
             var stream = new TCPStreamResource(2, Connect(((IPEndPoint)_listener.LocalEndpoint).Port, 0));

@@ -4,6 +4,7 @@ using EldeRix.DataBase;
 using EldeRix.Domain;
 using EldeRix.Log;
 using System.Net.Sockets;
+using System.Threading;
 
 namespace EldeRix.TCP.Client
 {
@@ -82,7 +83,7 @@ namespace EldeRix.TCP.Client
         private int Port { get; set; }
         private ILogger Log { get; set; }
 
-        private bool _isConnecting = false;
+        private int _isConnecting = 0;
 
         /// <summary>
         /// Constructor values only seed the address and log name; Start replaces IP, Port, IsUsed
@@ -139,12 +140,11 @@ namespace EldeRix.TCP.Client
                 throw new Exception("Уже запущено");
             }
 
-            // Guards against a second Start racing the first; this flag is the only guard, and it
-            // is cleared in the outer finally.
-            if (_isConnecting)
+            // Guards against a second Start racing the first; this flag is the only guard, tested
+            // and set in one step, and it is cleared in the outer finally.
+            if (Interlocked.Exchange(ref _isConnecting, 1) == 1)
                 throw new Exception(string.Format("Ошибка при запуске подключения. Сервер {0}:{1} недоступен.", IP, Port));
 
-            _isConnecting = true;
             try
             {
                 TCPClientConnectionSetting set = null;
@@ -181,6 +181,10 @@ namespace EldeRix.TCP.Client
                     if (!result.AsyncWaitHandle.WaitOne(TimeSpan.FromSeconds(3)))
                     {
                         Log.WriteLine(string.Format("Ошибка при запуске подключения. Сервер {0}:{1} недоступен.", IP, Port));
+                        // Closing the client ends its pending connect; the next Start connects a new one.
+                        Connection.Close();
+                        Connection = new TcpClient();
+                        StreamResource = new TCPStreamResource(ID, Connection.Client);
                         throw new Exception(string.Format("Ошибка при запуске подключения. Сервер {0}:{1} недоступен.", IP, Port));
                     }
 
@@ -213,7 +217,7 @@ namespace EldeRix.TCP.Client
             }
             finally
             {
-                _isConnecting = false;
+                _isConnecting = 0;
             }
         }
 
@@ -225,7 +229,7 @@ namespace EldeRix.TCP.Client
         {
             try
             {
-                if (Connection != null && Connection.Connected)
+                if (Connection != null)
                 {
                     Connection.Close();
                 }
