@@ -1,7 +1,13 @@
+using System;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Net.Sockets;
+using System.Threading;
+using System.Threading.Tasks;
+using EldeRix.Domain;
+using EldeRix.Serial.CSD;
+using TordeMex;
 using TordeMex.ConfigurationMessages;
 using Xunit;
 using static Tests.Server.ServerTestSupport;
@@ -85,6 +91,58 @@ namespace Tests.Server
                 modem.WaitForExit(5000);
                 Directory.Delete(work, true);
             }
+        }
+
+        /// <summary>
+        /// A call on a modem line, whose data and hang-up the test raises.
+        /// </summary>
+        private sealed class Line : ICSDConnection
+        {
+            public event Action<byte[]> DataReceived;
+            public event Action Disconnected;
+            public event Action Ring { add { } remove { } }
+            public event Action<IConnection> IsStartedChanged { add { } remove { } }
+            public ConnectionTypes Type => ConnectionTypes.CSDReceiver;
+            public uint ID => 4;
+            public string Address => "";
+            public bool IsStarted => true;
+            public bool IsUsed { get; set; }
+            public byte GSMLevel => 0;
+            public void Receive(params byte[] data) => DataReceived?.Invoke(data);
+            public void HangUp() => Disconnected?.Invoke();
+            public byte[] Read(int timeout) => new byte[0];
+            public void Write(byte[] buf) { }
+            public void Disconnect() { }
+            public void Start() { }
+            public void Stop() { }
+            public IStreamResource GetStreamResource(params object[] prarameters) => null;
+        }
+
+        [Fact]
+        public void ReadAfterAHangUpGetsEachByteOnce()
+        {
+            var line = new Line();
+            var stream = new CSDStreamResource(4, line);
+            stream.BeginRead(new byte[16], null, null);
+            line.HangUp();
+            Thread.Sleep(100);
+            var read = new TaskCompletionSource<int>();
+            stream.BeginRead(new byte[16], r => read.SetResult(stream.EndRead(r)), null);
+            line.Receive(1, 2, 3);
+            Assert.True(read.Task.Wait(5000));
+            Assert.Equal(3, read.Task.Result);
+        }
+
+        [Fact]
+        public void BoundedReadReturnsNoMoreThanItsSize()
+        {
+            var line = new Line();
+            var stream = new CSDStreamResource(4, line);
+            var read = new TaskCompletionSource<int>();
+            stream.BeginRead(new byte[2], 0, 2, r => read.SetResult(stream.EndRead(r)), null);
+            line.Receive(1, 2, 3);
+            Assert.True(read.Task.Wait(5000));
+            Assert.Equal(2, read.Task.Result);
         }
     }
 }

@@ -78,15 +78,15 @@ namespace EldeRix.Serial
         }
 
         /// <summary>
-        /// Copies exactly count bytes but returns the full received length, which can differ from
-        /// count; fewer than count bytes received throws.
+        /// Copies at most count bytes and returns how many were copied; received bytes past count
+        /// are dropped.
         /// </summary>
         public int Read(byte[] buffer, int count, int timeout)
         {
             var res = Port.Read(timeout);
-            Array.Copy(res, buffer, count);
+            Array.Copy(res, buffer, Math.Min(count, res.Length));
             Log.Debug(string.Format("Read : {0}", BitConverter.ToString(res).Replace('-', ' ')));
-            return res.Length;
+            return Math.Min(count, res.Length);
         }
 
         /// <summary>

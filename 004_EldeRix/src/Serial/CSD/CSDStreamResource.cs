@@ -129,6 +129,9 @@ namespace EldeRix.Serial.CSD
 
         private void Resource_Disconnected()
         {
+            // The read ends without EndRead, so its handlers are detached here.
+            Resource.DataReceived -= Resource_DataReceived;
+            Resource.Disconnected -= Resource_Disconnected;
             LastResult = null;
         }
 
@@ -168,15 +171,15 @@ namespace EldeRix.Serial.CSD
         }
 
         /// <summary>
-        /// Returns the count of all received bytes even when fewer were copied, e.g. 40 received
-        /// with Size 32 returns 40.
+        /// Returns the count of bytes copied, e.g. 40 received with Size 32 copies and returns 32;
+        /// the rest are dropped.
         /// </summary>
         public int EndRead(IAsyncResult asyncResult)
         {
             if (LastResult == asyncResult)
             {
-                // Handlers are detached here, so each read must end with EndRead or the next
-                // BeginRead adds a second subscription.
+                // Handlers are detached here, or by a disconnect, so each read must end with one
+                // of them or the next BeginRead adds a second subscription.
                 Resource.DataReceived -= Resource_DataReceived;
                 Resource.Disconnected -= Resource_Disconnected;
                 try
@@ -188,6 +191,7 @@ namespace EldeRix.Serial.CSD
                         if (LastResult.Offset >= 0 && LastResult.Size >= 0)
                         {
                             ReceiveBuffer.CopyTo(0, LastResult.Buffer, LastResult.Offset, Math.Min(ReceiveBuffer.Count, LastResult.Size));
+                            return Math.Min(ReceiveBuffer.Count, LastResult.Size);
                         }
                         // в противном случае, результат записывается в возвращаемый объект
                         else
