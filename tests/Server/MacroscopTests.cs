@@ -2,7 +2,13 @@ using System;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Net;
+using System.Text;
 using System.Threading;
+using System.Threading.Tasks;
+using EldeRix.Protocols.Macroscop;
+using EldeRix.Protocols.Macroscop.Messages;
+using EldeRix.TCP.Web;
 using TordeMex.ConfigurationMessages;
 using Xunit;
 using static Tests.Server.ServerTestSupport;
@@ -86,6 +92,42 @@ namespace Tests.Server
                 if (macroscop != null && !macroscop.HasExited)
                     macroscop.Kill();
                 Directory.Delete(work, true);
+            }
+        }
+
+        [Fact]
+        public void RotationEndsWhenNoMonitorsAnswerCanBeRead()
+        {
+            // A video server that writes its timestamps month first: no answer of it can be read.
+            var http = new HttpListener();
+            http.Prefixes.Add($"http://127.0.0.1:{MacroscopPort + 1}/");
+            http.Start();
+            new Thread(() =>
+            {
+                var answer = Encoding.UTF8.GetBytes("Timestamp: 12.14.2026 10:00:00\nError code: 0\nMessage: OK\n");
+                while (http.IsListening)
+                {
+                    var context = http.GetContext();
+                    context.Response.OutputStream.Write(answer, 0, answer.Length);
+                    context.Response.Close();
+                }
+            }) { IsBackground = true }.Start();
+            CreateAndUseDatabase(DbName, "INSERT INTO connections(id,type,protocol) VALUES (5,128,20);" +
+                "INSERT INTO connections_params(connection_id,params) VALUES (5,'{\"$type\":\"EldeRix.Protocols.Macroscop.MacroscopSettings, EldeRix\"," +
+                $"\"Servers\":[{{\"ID\":1,\"IP\":\"127.0.0.1\",\"Port\":{MacroscopPort + 1},\"Login\":\"root\",\"Password\":\"\"}}],\"Workplaces\":[" +
+                "{\"ID\":1,\"IP\":\"127.0.0.1\",\"MonitorNumber\":[1,2],\"MonitorEnabled\":[true,true],\"AutoincrementMonitorNumber\":true}]," +
+                "\"ConnectionSetting\":{\"$type\":\"EldeRix.Domain.DefaultConnectionSetting, EldeRix\",\"IsUsed\":true}}');" +
+                "INSERT INTO macroscop_translations VALUES (7,5,1,0,0,'p-alarm');");
+            var stream = new WebClientStreamResource(5, true);
+            stream.Start();
+            var send = Task.Run(() => new MacroscopProtocolV2(stream).Send(new MacroscopMessage(new MacroscopV2SetProfileMessage(7))));
+            try
+            {
+                Assert.True(send.Wait(10000), "Send did not return");
+            }
+            finally
+            {
+                http.Close();
             }
         }
     }

@@ -92,11 +92,13 @@ namespace EldeRix.Protocols.Macroscop
 
                         if (duplicationWp != null)
                         {
+                            // Each task gets its own clone because SetProfileRequest writes the
+                            // monitor and client fields into the message it is given; this one is
+                            // taken here, before the next server's fields are written into msg.
+                            var duplicationMsg = msg.Clone();
                             Task.Factory.StartNew(() =>
                             {
-                                // Each task gets its own clone because SetProfileRequest writes
-                                // the monitor and client fields into the message it is given.
-                                return SetProfileRequest(msg.Clone(), duplicationWp);
+                                return SetProfileRequest(duplicationMsg, duplicationWp);
                             });
                         }
                     }
@@ -142,12 +144,12 @@ namespace EldeRix.Protocols.Macroscop
                             // it fails too, the next server is tried.
                             if (transInfo.ReserveWpID != 0)
                             {
-                                // If the reserve ID matches no workplace, reserverWp is null and
-                                // SetProfileRequest throws inside the task.
+                                // If the reserve ID matches no workplace, reserverWp is null and the
+                                // reserve counts as failed.
                                 var reserverWp = _settings.Workplaces.FirstOrDefault(w => w.ID == transInfo.ReserveWpID);
                                 var reserveWPTask = Task.Factory.StartNew(() =>
                                 {
-                                    return SetProfileRequest(msg.Clone(), reserverWp);
+                                    return reserverWp == null ? null : SetProfileRequest(msg.Clone(), reserverWp);
                                 });
                                 reserveWPTask.Wait();
                                 if (reserveWPTask.Status == TaskStatus.Running)
@@ -283,6 +285,9 @@ namespace EldeRix.Protocols.Macroscop
                 catch (Exception e)
                 {
                     _log.WriteLine($"Ошибка при выполнении запроса SetProfile IP={msg.IP} Port={msg.Port} Login={msg.Login}. \r\nError: {e}");
+                    // A failed request drops the monitor as an error code does, so rotation ends too.
+                    monNumsIndexes.Remove((ushort)msg.MonitorNum);
+                    i--;
                 }
             }
             return null;
@@ -387,15 +392,13 @@ namespace EldeRix.Protocols.Macroscop
                                 _settings.Changed = true;
                             }
                             msg.IsAvailable = true;
+                            _lockerProfiles.EnterWriteLock();
                             try
                             {
                                 var profiles = MacroscopV2GetProfilesAnswer.ParseJson(ans.Body).Profiles;
 
-                                _lockerProfiles.EnterWriteLock();
-
-                                // Only new profiles count as a change; a list that merely got
-                                // shorter is not stored.
-                                if (_settings.Profiles == null || profiles.Except(_settings.Profiles).Count() > 0)
+                                // New profiles and removed ones count as a change.
+                                if (_settings.Profiles == null || profiles.Except(_settings.Profiles).Count() > 0 || _settings.Profiles.Except(profiles).Count() > 0)
                                 {
                                     _settings.Profiles = profiles;
                                     _isProfilesChanged = true;

@@ -68,24 +68,24 @@ namespace EldeRix.TCP.Web
         /// </summary>
         new public string DownloadString(string address)
         {
-            var webclinet = new WebClient
+            using (var webclinet = new WebClient
             {
                 Proxy = Proxy,
                 BaseAddress = address,
                 Encoding = Encoding
-            };
-            return webclinet.DownloadString(address);
+            })
+                return webclinet.DownloadString(address);
         }
 
         new public string DownloadString(Uri address)
         {
-            var webclinet = new WebClient
+            using (var webclinet = new WebClient
             {
                 Proxy = Proxy,
                 BaseAddress = address.ToString(),
                 Encoding = Encoding
-            };
-            return webclinet.DownloadString(address);
+            })
+                return webclinet.DownloadString(address);
         }
 
         /// <summary>
