@@ -143,13 +143,17 @@ namespace EldeRix.TCP.Server
             Stopping = true;
             Log.WriteLine($"Начало остановки сервера Port={Port} Type={ProtocolFactory.Type}");
 
-            // Every client is closed before the list is cleared.
-            for (int i = 0; i < Clients.Count; i++)
+            // The list is taken and cleared under the lock, then every client is closed.
+            IProtocol[] clients;
+            lock (_lockObject)
             {
-                Clients[i].Close();
+                clients = Clients.ToArray();
+                Clients.Clear();
             }
-
-            Clients.Clear();
+            for (int i = 0; i < clients.Length; i++)
+            {
+                clients[i].Close();
+            }
             try
             {
                 Listener.Stop();
