@@ -45,5 +45,19 @@ namespace Tests.Client
             }
             listener.Stop();
         }
+
+        [Fact]
+        public void StreamResourceRestartConnectsAgain()
+        {
+            var listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            var socket = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
+            socket.Connect(IPAddress.Loopback, ((IPEndPoint)listener.LocalEndpoint).Port);
+            var resource = new TCPStreamResource(socket);
+            resource.Restart();
+            Assert.True(resource.IsStarted);
+            resource.Stop();
+            listener.Stop();
+        }
     }
 }

@@ -6,8 +6,8 @@ using IxriRo.Domain;
 namespace IxriRo.TCP
 {
     /// <summary>
-    /// Adapts a Socket to IStreamResource. Every member delegates to the socket passed in, which
-    /// this class does not create; Stop closes it.
+    /// Adapts a Socket to IStreamResource. Every member delegates to the socket passed in (Start
+    /// and Restart put a new one in its place); Stop closes it.
     /// </summary>
     public class TCPStreamResource : IStreamResource
     {
@@ -168,6 +168,8 @@ namespace IxriRo.TCP
 
         public void Restart()
         {
+            // Read before Disconnect: a disconnected socket no longer reports its remote endpoint.
+            var remote = (IPEndPoint)StreamResource.RemoteEndPoint;
             // Errors from Disconnect are ignored, so reconnecting is tried even when the link is
             // already down.
             try
@@ -179,21 +181,25 @@ namespace IxriRo.TCP
                 // ignored
             }
 
-            // Reconnects to the endpoint the socket itself still reports as remote.
-            var ip = ((IPEndPoint)StreamResource.RemoteEndPoint).Address;
-            var port = ((IPEndPoint)StreamResource.RemoteEndPoint).Port;
+            // A disconnected socket can't connect again, so a new one connects to the same endpoint.
+            var ip = remote.Address;
+            var port = remote.Port;
+            StreamResource.Close();
+            StreamResource = new Socket(remote.AddressFamily, SocketType.Stream, ProtocolType.Tcp);
             StreamResource.Connect(ip, port);
         }
 
         public void Start()
         {
-            // Does nothing when already connected; otherwise it reuses the socket's
-            // RemoteEndPoint, so the socket must have been connected before.
+            // Does nothing when already connected; otherwise a new socket connects to the old
+            // socket's RemoteEndPoint, so the socket must have been connected before.
             if (StreamResource.Connected)
                 return;
 
             var ip = ((IPEndPoint)StreamResource.RemoteEndPoint).Address;
             var port = ((IPEndPoint)StreamResource.RemoteEndPoint).Port;
+            StreamResource.Close();
+            StreamResource = new Socket(ip.AddressFamily, SocketType.Stream, ProtocolType.Tcp);
             StreamResource.Connect(ip, port);
         }
 
