@@ -6,6 +6,7 @@ using System.Net.Sockets;
 using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
+using EldeRix.DataBase;
 using EldeRix.Domain.Devices;
 using EldeRix.Protocols;
 using EldeRix.Protocols.IGuard.Messages;
@@ -224,6 +225,22 @@ namespace Tests.Server
             Assert.True(stream.IsStarted);
             _listener.AcceptSocket().Close();
             stream.Stop();
+        }
+
+        [Fact]
+        public void NotSentEventOfADeletedObjectIsSentAfterARestart()
+        {
+            Sql(DbName, "INSERT INTO translated_events VALUES (1,NOW(),0,2);");
+            Assert.True(DBResource.Instance.DeleteDevice(1));
+            var (protocol, _) = Start();
+            try
+            {
+                Assert.True(WaitFor(() => Received("5011 180000E13001005\x14"), 20));
+            }
+            finally
+            {
+                protocol.Close();
+            }
         }
     }
 }

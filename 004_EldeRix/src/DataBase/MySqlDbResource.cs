@@ -234,8 +234,8 @@ namespace EldeRix.DataBase
                 return null;
             }
             var r = row[0];
-            // object_num has no DBNull guard in this method.
-            return new DBEvent((uint)r["id"], (uint)r["object_id"], (uint)r["object_num"], (uint)r["connection_id"],
+            // An event whose object row is gone has object number 0, as in GetEvents.
+            return new DBEvent((uint)r["id"], (uint)r["object_id"], r["object_num"] is DBNull ? 0 : (uint)r["object_num"], (uint)r["connection_id"],
                 (DateTime)r["event_datetime"], (DateTime)r["receive_datetime"],
                 (byte)r["event_attribute"], (uint)r["event_code"], (byte)r["section_number"], (byte)r["zone_number"]);
         }
@@ -290,7 +290,7 @@ namespace EldeRix.DataBase
                 var e = eventsRaws[i];
                 if ((uint)e["id"] != lastId)
                 {
-                    events.Add(new DBEvent((uint)e["id"], (uint)e["object_id"], (uint)e["object_num"], (uint)e["connection_id"],
+                    events.Add(new DBEvent((uint)e["id"], (uint)e["object_id"], e["object_num"] is DBNull ? 0 : (uint)e["object_num"], (uint)e["connection_id"],
                                         (DateTime)e["event_datetime"], (DateTime)e["receive_datetime"],
                                         (byte)e["event_attribute"], (uint)e["event_code"], (byte)e["section_number"], (byte)e["zone_number"]));
                     lastId = (uint)e["id"];
@@ -358,9 +358,8 @@ namespace EldeRix.DataBase
             for (int i = 0; i < row.Count; i++)
             {
                 var r = row[i];
-                // object_num is unboxed directly, so an event whose object row was removed makes
-                // this cast throw.
-                treanslatedEvents[i] = new DBEvent((uint)r["id"], (uint)r["object_id"], (uint)r["object_num"],
+                // An event whose object row was removed has object number 0, as in GetEvents.
+                treanslatedEvents[i] = new DBEvent((uint)r["id"], (uint)r["object_id"], r["object_num"] is DBNull ? 0 : (uint)r["object_num"],
                                             (uint)r["connection_id"], (DateTime)r["event_datetime"], (DateTime)r["receive_datetime"],
                                             (byte)r["event_attribute"], (uint)r["event_code"], (byte)r["section_number"], (byte)r["zone_number"]);
             }
