@@ -71,6 +71,7 @@ namespace EldeRix
 
         private Timer CheckDBTimer { get; set; }
         private bool Initialized { get; set; }
+        private List<Task> StartTasks { get; set; } = new List<Task>();
         private readonly object _checkDBLock = new object();
 
         public EldeRixService()
@@ -147,7 +148,7 @@ namespace EldeRix
                 {
                     var r = DBResource.Instance.GetConnections();
 
-                    List<Task> tasks = new List<Task>();
+                    StartTasks = new List<Task>();
                     // The ?. makes the comparison false when r is null, so a null result skips the
                     // loop instead of throwing.
                     for (int i = 0; i < r?.Length; i++)
@@ -171,9 +172,9 @@ namespace EldeRix
                                 continue;
                             }
                             // Each connection starts on its own task so one slow start does not
-                            // hold up the rest; the tasks are never awaited, so "Сервер запущен"
-                            // can be logged before they finish.
-                            tasks.Add(Task.Factory.StartNew(() =>
+                            // hold up the rest; the tasks are awaited only when Init fails, so
+                            // "Сервер запущен" can be logged before they finish.
+                            StartTasks.Add(Task.Factory.StartNew(() =>
                             {
                                 try
                                 {
@@ -402,8 +403,22 @@ namespace EldeRix
                         catch (Exception e)
                         {
                             Log.WriteLine($"Ошибка при инициализации. \r\n{e}");
-                            // Marked disconnected so the retry a second later runs Init again from
-                            // scratch.
+                            // What this Init added is stopped, once its starts have ended, and
+                            // cleared as on database loss, and it is marked disconnected, so the
+                            // retry a second later runs Init again from scratch.
+                            Task.WaitAll(StartTasks.ToArray());
+                            foreach (var connection in Connections)
+                            {
+                                try
+                                {
+                                    connection.Protocol?.Close();
+                                    connection.Connection.Stop();
+                                }
+                                catch (Exception) { }
+                            }
+                            this.Connections.Clear();
+                            DevicesCollection.Instance.Clear();
+                            TransmittersCollection.Instance.Clear();
                             AppSettings.Instance.DBConnected = false;
                             CheckDBTimer.Change(1000, -1);
                             return;

@@ -76,5 +76,33 @@ namespace Tests.Server
                 Directory.Delete(work, true);
             }
         }
+
+        [Fact]
+        public void InitThatFailsAfterStartingConnectionsIsRetriedFromScratch()
+        {
+            var work = TempFolder("elderix-test-");
+            var bin = CopyBuild(work, DbName, ConfiguratorPort);
+            // Init starts the i-Guard server, then fails on reading the objects until their table is back.
+            CreateDatabase(DbName, "INSERT INTO connections(id,type,protocol) VALUES (1,2,1); INSERT INTO connections_params VALUES (1," +
+                "'{\"$type\":\"EldeRix.Protocols.IGuard.IGuardSettings, EldeRix\",\"ConnectionSetting\":{\"$type\":" +
+                $"\"EldeRix.TCP.Server.TCPServerConnectionSetting, EldeRix\",\"IsUsed\":true,\"Port\":{IGuardPort}}}}}'); RENAME TABLE objects TO objects_away;");
+            var lockFile = Path.Combine(work, "elderix.lock");
+            var service = StartService(lockFile, bin);
+            try
+            {
+                var logDir = Path.Combine(work, "Log");
+                Assert.True(WaitFor(() => Regex.Matches(ReadLogs(logDir, "main.log"), "Ошибка при инициализации").Count >= 2, 60));
+                Sql(DbName, "RENAME TABLE objects_away TO objects;");
+                Thread.Sleep(3000);
+                StopService(service, lockFile);
+                Assert.Contains("Сервер запущен", ReadLogs(logDir, "main.log"));
+                Assert.DoesNotContain("Подключение не запущено", ReadLogs(logDir, "main.log"));
+            }
+            finally
+            {
+                KillIfRunning(service);
+                Directory.Delete(work, true);
+            }
+        }
     }
 }
