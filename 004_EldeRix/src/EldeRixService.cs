@@ -382,8 +382,8 @@ namespace EldeRix
         }
 
         /// <summary>
-        /// Healthy: re-checks every 10 s. Init failure or database loss: retries after 1 s. A false
-        /// result from CheckConnection without an exception does not re-arm the timer.
+        /// Healthy: re-checks every 10 s. Init failure, database loss or a false result from
+        /// CheckConnection: retries after 1 s.
         /// </summary>
         private void CheckDBTimer_Callback(object state)
         {
@@ -425,6 +425,10 @@ namespace EldeRix
                         }
                     }
                     CheckDBTimer.Change(10000, -1);
+                }
+                else
+                {
+                    CheckDBTimer.Change(1000, -1);
                 }
             }
             catch (Exception ex)
