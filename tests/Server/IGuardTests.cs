@@ -5,6 +5,7 @@ using EldeRix.DataBase;
 using EldeRix.Domain.Devices;
 using EldeRix.Domain.Transmitters;
 using EldeRix.Protocols.IGuard;
+using EldeRix.Protocols.IGuard.Messages;
 using EldeRix.TCP.Server;
 using TordeMex.ConfigurationMessages;
 using Xunit;
@@ -79,6 +80,10 @@ namespace Tests.Server
             bad[2] ^= 0xFF;
             link.Send(bad);
             Assert.Throws<SocketException>(() => Answer(link));
+            // A message the server sends to the transmitter (type byte first in its data) is one whole frame
+            var sent = new GuardV1AlarmMessage { ObjectNum = 512, Attribute = GuardV1AlarmMessage.GuardClassifiers.Event, Code = 30, AlarmTime = new DateTime(2026, 12, 14) };
+            _server.Clients.Single().Send(new GuardMessage(sent));
+            Assert.Equal(Frame(0x02, 1, sent.ToBytesArray().Skip(1).ToArray()), Answer(link));
 
             var first = _configurator.ReadItem<Events.Receive>();
             var second = _configurator.ReadItem<Events.Receive>();

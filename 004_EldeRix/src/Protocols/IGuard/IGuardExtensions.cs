@@ -33,9 +33,9 @@ namespace EldeRix.Protocols.IGuard
 		public static byte[] WritePacked(this IStreamResource resource, ushort count, byte[] data)
 		{
 			int datalen = data != null ? data.Length : 0;
-			byte[] msg = new byte[datalen + 6];
+			byte[] msg = new byte[datalen + 5];
 			//Размер указывается без учета размера, первого байта, контр.суммы
-			msg[0] = (byte)(datalen + 5);
+			msg[0] = (byte)(datalen + 4);
 			byte[] cnt = BitConverter.GetBytes(count);
 			msg[3] = cnt[1];
 			msg[4] = cnt[0];
