@@ -59,8 +59,17 @@ namespace EldeRix.Log
             if (IsOpen)
             {
                 IsOpen = false;
-                Writer.Flush();
-                Writer.Close();
+                // After a failed write the stream may fail to flush again; it is closed all the same.
+                try
+                {
+                    Writer.Flush();
+                }
+                catch (Exception) { }
+                try
+                {
+                    Writer.Close();
+                }
+                catch (Exception) { }
             }
             if (filePath != null)
                 FilePath = filePath;
@@ -107,6 +116,10 @@ namespace EldeRix.Log
             try
             {
                 temp?.Flush();
+            }
+            catch (Exception) { }
+            try
+            {
                 temp?.Close();
             }
             catch (Exception) { }
@@ -181,6 +194,10 @@ namespace EldeRix.Log
                     try
                     {
                         Writer.Flush();
+                    }
+                    catch { }
+                    try
+                    {
                         Writer.Close();
                     }
                     catch { }
