@@ -47,18 +47,17 @@ namespace EldeRix
         }
 
         /// <summary>
-        /// Fields are long here, so the layout passed to SetServiceStatus follows these
-        /// declarations as written.
+        /// SERVICE_STATUS as SetServiceStatus reads it: seven 32-bit fields (DWORD).
         /// </summary>
         public struct ServiceStatus
         {
-            public long dwServiceType;
+            public int dwServiceType;
             public ServiceState dwCurrentState;
-            public long dwControlsAccepted;
-            public long dwWin32ExitCode;
-            public long dwServiceSpecificExitCode;
-            public long dwCheckPoint;
-            public long dwWaitHint;
+            public int dwControlsAccepted;
+            public int dwWin32ExitCode;
+            public int dwServiceSpecificExitCode;
+            public int dwCheckPoint;
+            public int dwWaitHint;
         }
 
         [DllImport("advapi32.dll", EntryPoint = "SetServiceStatus", SetLastError = true)]

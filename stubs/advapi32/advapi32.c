@@ -2,8 +2,7 @@
    EldeRixService (OnStart/OnStop) under mono-service on Linux. Returns TRUE, as the service
    manager does, and records the reported dwCurrentState ("<number>\n") in the file named by
    the environment variable MONO_SERVICE_STATUS_FILE, where the tray app's ServiceController
-   stand-in reads it. EldeRix's ServiceStatus struct declares dwServiceType as a C# long
-   (8 bytes), so dwCurrentState (a 4-byte enum) is at offset 8. */
+   stand-in reads it. SERVICE_STATUS is seven 32-bit fields, so dwCurrentState is at offset 4. */
 #include <stdio.h>
 #include <stdlib.h>
 
@@ -12,7 +11,7 @@ int SetServiceStatus(void *handle, const void *status)
     const char *path = getenv("MONO_SERVICE_STATUS_FILE");
     (void)handle;
     if (path && *path && status) {
-        int state = *(const int *)((const char *)status + 8);
+        int state = *(const int *)((const char *)status + 4);
         FILE *f = fopen(path, "w");
         if (f) { fprintf(f, "%d\n", state); fclose(f); }
     }
