@@ -465,6 +465,9 @@ namespace EldeRix
         protected override void OnStop()
         {
             Log.WriteLine("Остановка сервера....");
+            // No later check or settings change runs Init after the stop; OnStart subscribes and arms them again.
+            AppSettings.Instance.SettingsChanged -= Instance_SettingsChanged;
+            CheckDBTimer?.Dispose();
             foreach (var r in Connections)
             {
                 try
