@@ -83,8 +83,10 @@ namespace EldeRix.Log
                         using (ZipFile zip = new ZipFile(Path.Combine(backupPath, $"{Path.GetFileName(date)}.zip")))
                         {
                             // A folder that fails to zip stops the remaining folders for this run;
-                            // errors are swallowed by the catch below.
-                            zip.AddDirectory(Path.Combine(date)).CompressionLevel = CompressionLevel.Level7;
+                            // errors are swallowed by the catch below. The level applies to the
+                            // entries added after it is set.
+                            zip.CompressionLevel = CompressionLevel.Level7;
+                            zip.AddDirectory(Path.Combine(date));
                             zip.Save();
                         }
 
