@@ -217,6 +217,8 @@ namespace EldeRix.Log
                     _loggers[i]?.Logger?.Save();
                     _loggers[i]?.Logger?.Close();
                 }
+                // Closed loggers leave the registry, so the daily rollover does not reopen them.
+                _loggers.Clear();
             }
             finally
             {
