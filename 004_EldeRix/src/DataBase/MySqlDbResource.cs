@@ -7,6 +7,7 @@ using Newtonsoft.Json;
 using System;
 using System.Collections.Generic;
 using System.Data;
+using System.Globalization;
 using System.Linq;
 using System.Text;
 
@@ -259,11 +260,10 @@ namespace EldeRix.DataBase
                 query.Append(" AND ");
                 if (usePeriod)
                 {
-                    // The DateTime values are formatted by the current culture. They must come out
-                    // as day.month.year hours:minutes:seconds to match the str_to_date pattern,
-                    // otherwise str_to_date yields NULL and BETWEEN matches nothing.
-                    query.Append($@"`events`.`receive_datetime` BETWEEN str_to_date('{startPeriod}', '%d.%m.%Y %H:%i:%s') 
-                                                                        AND str_to_date('{endPeriod}', '%d.%m.%Y %H:%i:%s')");
+                    // The DateTime values are written as day.month.year hours:minutes:seconds, whatever
+                    // the current culture, to match the str_to_date pattern.
+                    query.Append($@"`events`.`receive_datetime` BETWEEN str_to_date('{startPeriod.ToString("dd.MM.yyyy HH:mm:ss", CultureInfo.InvariantCulture)}', '%d.%m.%Y %H:%i:%s') 
+                                                                        AND str_to_date('{endPeriod.ToString("dd.MM.yyyy HH:mm:ss", CultureInfo.InvariantCulture)}', '%d.%m.%Y %H:%i:%s')");
                     if (useFilters) { query.Append(" AND "); }
                 }
                 if (useFilters)
