@@ -198,7 +198,15 @@ namespace EldeRix.TCP.Server
                 // If Auth throws, the socket is closed and never added to Clients.
                 var prot = ProtocolFactory.Auth(this, new TCPStreamResource(ID, socket));
                 lock (_lockObject)
+                {
+                    // A client whose sign-in ends after Stop took the list is closed, not added.
+                    if (Stopping)
+                    {
+                        prot.Close();
+                        return;
+                    }
                     Clients.Add(prot);
+                }
                 Log.WriteLine($"Клиент подключен {socket.RemoteEndPoint}");
             }
             catch (Exception ex)
