@@ -195,9 +195,13 @@ namespace Tests.Server
             try
             {
                 Assert.Throws<Exception>(() => client.Start());
+                // From here the receiver answers: it takes every connection, late retransmitted ones too.
                 queued.ForEach(c => c.Close());
-                while (receiver.Pending())
-                    receiver.AcceptSocket().Close();
+                Task.Run(() =>
+                {
+                    while (true)
+                        receiver.AcceptSocket().Close();
+                });
                 Thread.Sleep(1000);
                 client.Start();
                 Assert.True(client.IsStarted);
