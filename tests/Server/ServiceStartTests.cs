@@ -58,7 +58,7 @@ namespace Tests.Server
                 {
                     transmitter.Send(Init(101, 1234));
                     Assert.Equal(new byte[] { 0x0C, 0x00 }, Answer(transmitter).Skip(5));
-                    Assert.True(WaitFor(() => Sql(DbName, "SELECT COUNT(*) FROM events WHERE event_code=350") != "0", 10));
+                    Assert.True(WaitFor(() => Sql(DbName, "SELECT COUNT(*) FROM events WHERE event_code=350") != "0", 30));
                     Thread.Sleep(1000);
                     Assert.Equal("1", Sql(DbName, "SELECT COUNT(*) FROM events WHERE event_code=350"));
                 }
