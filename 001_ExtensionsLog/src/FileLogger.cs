@@ -8,7 +8,7 @@ using System.IO;
 namespace Extensions.Log {
   public class FileLogger : ILog {
 
-    public bool isOpen { get; set; }
+    public bool IsOpen { get; set; }
     private Stream Writer { get; set; }
 
     public string FilePath { get; private set; }
@@ -32,12 +32,12 @@ namespace Extensions.Log {
     }
 
     ~FileLogger() {
-      if (isOpen) Writer.Close();
+      if (IsOpen) Writer.Close();
     }
 
     public void Open(string filePath = null) {
-      if (isOpen) {
-        isOpen = false;
+      if (IsOpen) {
+        IsOpen = false;
         Writer.Flush();
         Writer.Close();
       }
@@ -52,7 +52,7 @@ namespace Extensions.Log {
       // it is open.
       Writer = Stream.Synchronized(new FileStream(FilePath, FileMode.Append, FileAccess.Write, FileShare.ReadWrite, BufferSize, true));
 
-      isOpen = true;
+      IsOpen = true;
     }
 
     public void Reopen(string filePath) {
@@ -67,11 +67,11 @@ namespace Extensions.Log {
         Writer = writer;
         Reopening = false;
       }
-      if (isOpen) {
+      if (IsOpen) {
         oldWriter?.Flush();
         oldWriter?.Close();
       }
-      isOpen = true;
+      IsOpen = true;
 
     }
 
@@ -120,12 +120,12 @@ namespace Extensions.Log {
       if (this.Reopening) {
         lock (this.LockObj) { }
       }
-      if (isOpen) {
+      if (IsOpen) {
         try {
           this.Writer.Flush();
           this.Writer.Close();
         } catch { }
-        this.isOpen = false;
+        this.IsOpen = false;
       }
     }
 

@@ -42,25 +42,23 @@ namespace IxriRo.Log
         {
             public FileLog(string filePath) : base(filePath, false) { }
 
-            public bool IsOpen => isOpen;
-
             public LoggerTypes Type => LoggerTypes.File;
 
             void ILogger.WriteLine(string logText)
             {
-                if (isOpen)
+                if (IsOpen)
                     WriteLine(logText);
             }
 
             void ILogger.Debug(string logText)
             {
-                if (isOpen)
+                if (IsOpen)
                     Debug(logText);
             }
 
             void ILogger.Debug(byte[] logText)
             {
-                if (isOpen)
+                if (IsOpen)
                     Debug(logText);
             }
         }
