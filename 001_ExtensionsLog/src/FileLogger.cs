@@ -86,8 +86,8 @@ namespace Extensions.Log {
       });
     }
 
-    public Task WriteLineAsync(string Format, params string[] args) {
-      return this.WriteLineAsync(string.Format(Format, args));
+    public Task WriteLineAsync(string format, params string[] args) {
+      return this.WriteLineAsync(string.Format(format, args));
     }
 
     public void WriteLine(string value) {
@@ -105,8 +105,8 @@ namespace Extensions.Log {
       }
     }
 
-    public void WriteLine(string Format, params string[] args) {
-      this.WriteLine(string.Format(Format, args));
+    public void WriteLine(string format, params string[] args) {
+      this.WriteLine(string.Format(format, args));
     }
 
     public void Save() {
