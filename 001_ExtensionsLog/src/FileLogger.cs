@@ -63,8 +63,7 @@ namespace Extensions.Log {
       lock (LockObj) {
         Reopening = true;
         FilePath = filePath;
-        var writer = Stream.Synchronized(new FileStream(FilePath, FileMode.Append, FileAccess.Write, FileShare.ReadWrite, this.BufferSize, false));
-        Writer = writer;
+        Writer = Stream.Synchronized(new FileStream(FilePath, FileMode.Append, FileAccess.Write, FileShare.ReadWrite, this.BufferSize, false));
         Reopening = false;
       }
       if (IsOpen) {
