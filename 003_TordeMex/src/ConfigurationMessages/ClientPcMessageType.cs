@@ -5,8 +5,8 @@ namespace TordeMex.ConfigurationMessages
     public class ClientPcMessageType : JsonMessageType
     {
         /// <summary>
-        /// Every entry is built by this constructor with the same base argument, so in the shown
-        /// code the entries differ only as separate object instances. Messages return them from
+        /// Every entry is built by this constructor with an empty name; JsonMessageTypesLoader.Load
+        /// names each after its static field. Messages return them from
         /// MsgType; for example, Events.Receive gives ReceiveAlarm.
         /// </summary>
         public ClientPcMessageType():base("")

@@ -52,7 +52,7 @@ namespace TordeMex.ConfigurationMessages
         public static IClientPcMessage DeserializeMessage(this string value)
         {
             // ClientPcMessageType is passed as the type argument, so message kinds are resolved
-            // against this enum.
+            // against its static fields.
             return (IClientPcMessage)DefaultSerializerJsonMessages.DeserializeMessage<ClientPcMessageType>(value);
         }
     }
@@ -87,9 +87,8 @@ namespace TordeMex.ConfigurationMessages
         }
 
         /// <summary>
-        /// The answer implements IClientPcMessageAnswer rather than IClientPcMessage, so
-        /// DeserializeMessage's cast applies to it only if the answer interface also derives from
-        /// IClientPcMessage.
+        /// The answer implements IClientPcMessageAnswer, which derives from IClientPcMessage, so
+        /// DeserializeMessage's cast applies to it too.
         /// </summary>
         public class ServerInfo : IClientPcMessageAnswer
         {
