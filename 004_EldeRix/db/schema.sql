@@ -101,7 +101,7 @@ CREATE TABLE `events_descriptions` (
   PRIMARY KEY (`id`)
 ) ENGINE=InnoDB DEFAULT CHARSET=utf8mb4;
 
--- permissions: the '+'/'-' string of TordeMex UserPermissions. The first user is added by the configurator issue.
+-- permissions: the '+'/'-' string of TordeMex UserPermissions. The first user is added at the end of this file.
 CREATE TABLE `users` (
   `id` INT UNSIGNED NOT NULL AUTO_INCREMENT,
   `login` VARCHAR(64) NOT NULL,
