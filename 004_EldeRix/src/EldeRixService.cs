@@ -265,7 +265,7 @@ namespace EldeRix
         internal static ConnectionInfo CreateConnection(DBConnectionInfo row, ILogger Log)
         {
             IConnection currentConnection = null;
-            var currentProtocol = (EldeRix.Protocols.IProtocol)null;
+            IProtocol currentProtocol = null;
             IProtocolFactory protocolFactory = null;
             switch (row.Type)
             {

@@ -17,7 +17,7 @@ namespace EldeRix.Protocols.IGuard
 			byte[] cnt = BitConverter.GetBytes(count);
 			msg[3] = cnt[1];
 			msg[4] = cnt[0];
-			msg[5] = (byte)type;
+			msg[5] = type;
 			if (data != null)
 			{
 				System.Array.Copy(data, 0, msg, 6, datalen);

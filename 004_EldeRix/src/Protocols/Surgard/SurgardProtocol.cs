@@ -138,7 +138,7 @@ namespace EldeRix.Protocols.Surgard
                     return;
                 }
 
-                if (bytes == 1 && ReceiveBuffer[0] == (byte) 0x06)
+                if (bytes == 1 && ReceiveBuffer[0] == 0x06)
                 {
                     Log.Debug("Успешно отправлено");
                     // Приемник снова отвечает: очередь неотправленных уходит и без разрыва связи
