@@ -562,7 +562,7 @@ namespace EldeRix.DataBase
                                 "ON DUPLICATE KEY UPDATE " +
                                 $"`connection_id`='{config.ConnectionID}',`workplace_id`='{config.WorkplaceID}',`duplication_workplace_id`='{config.DuplicationWpID}',"+
                                 $"`reserve_workplace_id`='{config.ReserveWpID}',`profile_id`=@profileId",
-                        Param("@profileId", config.ProfileID?.ToString())) > 0;
+                        Param("@profileId", config.ProfileID)) > 0;
         }
         public DBMacroscopTranslationInfo GetMacroscopTranslationConfig(uint objID)
         {

@@ -86,7 +86,7 @@ namespace EldeRix.Log
                             // errors are swallowed by the catch below. The level applies to the
                             // entries added after it is set.
                             zip.CompressionLevel = CompressionLevel.Level7;
-                            zip.AddDirectory(Path.Combine(date));
+                            zip.AddDirectory(date);
                             zip.Save();
                         }
 

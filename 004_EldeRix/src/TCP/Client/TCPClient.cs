@@ -281,7 +281,7 @@ namespace EldeRix.TCP.Client
                 var res = StreamResource.Read(buffer);
                 // The whole buffer is logged, not just the res bytes read, so trailing old bytes
                 // appear in the log.
-                Log.Debug(string.Format("Read [timeout={0}] : {1}", ReadTimeout, BitConverter.ToString(buffer).Replace('-',' ').Replace('-', ' ')));
+                Log.Debug(string.Format("Read [timeout={0}] : {1}", ReadTimeout, BitConverter.ToString(buffer).Replace('-', ' ')));
                 return res;
             }
             catch(Exception)
