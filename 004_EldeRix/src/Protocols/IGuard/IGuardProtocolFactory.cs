@@ -3,6 +3,7 @@ using Extensions.Convertings;
 using TordeMex;
 using EldeRix.Domain;
 using EldeRix.Exceptions;
+using EldeRix.Protocols.IGuard.Messages;
 using System.IO;
 using System.Net.Sockets;
 
@@ -50,7 +51,7 @@ namespace EldeRix.Protocols.IGuard
 				throw new InvalidMessageCountException(Converters.GetHexStringFromByteArray(authMsg));
 			}
 			//Проверка типа сообщения
-			if (authMsg[5] != 0x0a)
+			if (authMsg[5] != (byte)GuardMessageTypes.Init)
 			{
 				throw new InvalidMessageTypeException(Converters.GetHexStringFromByteArray(authMsg));
 			}

@@ -7,6 +7,7 @@ using EldeRix.DataBase;
 using EldeRix.DataBase.Data;
 using EldeRix.Domain;
 using EldeRix.Log;
+using EldeRix.Protocols.Surgard.Messages;
 using EldeRix.Protocols.SystemMessages;
 using Extensions.Templates;
 
@@ -48,7 +49,7 @@ namespace EldeRix.Protocols.Surgard
         /// <summary>
         /// Keep-alive frame; the receiver must reply with the single byte 0x06.
         /// </summary>
-        private readonly string _keepAliveMsg = $"1011           @    {(char)0x14}";
+        private readonly string _keepAliveMsg = $"1011           @    {SurgardAlarmMessage.MessageEndSymbol}";
         private Thread SendMessagesBufferThread { get; set; }
 
         public ProtocolTypes Type { get; } = ProtocolTypes.Surgard;
