@@ -197,7 +197,7 @@ namespace EldeRix.DataBase
                 return null;
             }
 
-            var treanslatedEvents = new DBEvent[row.Count];
+            var events = new DBEvent[row.Count];
 
             for (int i = 0; i < row.Count; i++)
             {
@@ -205,11 +205,11 @@ namespace EldeRix.DataBase
                 // object_num comes from a LEFT JOIN, so an event whose object row is gone yields
                 // DBNull here and is reported as object number 0. The other columns are unboxed
                 // directly and must match the exact column types.
-                treanslatedEvents[i] = new DBEvent((uint)r["id"], (uint)r["object_id"], r["object_num"] is DBNull ? 0 : (uint)r["object_num"],
+                events[i] = new DBEvent((uint)r["id"], (uint)r["object_id"], r["object_num"] is DBNull ? 0 : (uint)r["object_num"],
                     (uint)r["connection_id"], (DateTime)r["event_datetime"], (DateTime)r["receive_datetime"],
                     (byte)r["event_attribute"], (uint)r["event_code"], (byte)r["section_number"], (byte)r["zone_number"]);
             }
-            return treanslatedEvents;
+            return events;
         }
 
         public DBEvent GetEventByID(uint eventID)
@@ -353,17 +353,17 @@ namespace EldeRix.DataBase
                 return null;
             }
 
-            var treanslatedEvents = new DBEvent[row.Count];
+            var translatedEvents = new DBEvent[row.Count];
 
             for (int i = 0; i < row.Count; i++)
             {
                 var r = row[i];
                 // An event whose object row was removed has object number 0, as in GetEvents.
-                treanslatedEvents[i] = new DBEvent((uint)r["id"], (uint)r["object_id"], r["object_num"] is DBNull ? 0 : (uint)r["object_num"],
+                translatedEvents[i] = new DBEvent((uint)r["id"], (uint)r["object_id"], r["object_num"] is DBNull ? 0 : (uint)r["object_num"],
                                             (uint)r["connection_id"], (DateTime)r["event_datetime"], (DateTime)r["receive_datetime"],
                                             (byte)r["event_attribute"], (uint)r["event_code"], (byte)r["section_number"], (byte)r["zone_number"]);
             }
-            return treanslatedEvents;
+            return translatedEvents;
         }
         #endregion
         #region DBTransmitter

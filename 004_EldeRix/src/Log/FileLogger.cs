@@ -91,7 +91,7 @@ namespace EldeRix.Log
         /// </summary>
         public void Reopen(string filePath = null)
         {
-            FileStream temp;
+            FileStream oldWriter;
             try
             {
                 _lock.EnterWriteLock();
@@ -105,7 +105,7 @@ namespace EldeRix.Log
                 }
 
                 var newStream = new FileStream(FilePath, FileMode.Append, FileAccess.Write, FileShare.ReadWrite, BufferSize, FileOptions.WriteThrough);
-                temp = Writer;
+                oldWriter = Writer;
                 Writer = newStream;
             }
             finally
@@ -115,12 +115,12 @@ namespace EldeRix.Log
             }
             try
             {
-                temp?.Flush();
+                oldWriter?.Flush();
             }
             catch (Exception) { }
             try
             {
-                temp?.Close();
+                oldWriter?.Close();
             }
             catch (Exception) { }
         }

@@ -377,21 +377,21 @@ namespace EldeRix.Protocols.Macroscop
                 for (int i = 0; i < _settings.Servers.Length; i++)
                 {
                     var request = new MacroscopV2GetProfiles();
-                    var msg = _settings.Servers[i];
-                    request.IP = msg.IP;
-                    request.Port = msg.Port;
-                    request.Login = msg.Login;
-                    request.PasswordMd5 = msg.PasswordMd5;
+                    var server = _settings.Servers[i];
+                    request.IP = server.IP;
+                    request.Port = server.Port;
+                    request.Login = server.Login;
+                    request.PasswordMd5 = server.PasswordMd5;
                     try
                     {
                         var ans = Request(request);
                         if (ans.ErrorCode == 0)
                         {
-                            if (!msg.IsAvailable)
+                            if (!server.IsAvailable)
                             {
                                 _settings.Changed = true;
                             }
-                            msg.IsAvailable = true;
+                            server.IsAvailable = true;
                             _lockerProfiles.EnterWriteLock();
                             try
                             {
@@ -413,22 +413,22 @@ namespace EldeRix.Protocols.Macroscop
                         }
                         else
                         {
-                            if (msg.IsAvailable)
+                            if (server.IsAvailable)
                             {
                                 _settings.Changed = true;
                             }
-                            msg.IsAvailable = false;
+                            server.IsAvailable = false;
                             _log.WriteLine($"Ошибка при выполнении запроса GetProfiles={ans.ErrorCode} Message={ans.Message}");
                         }
                     }
                     catch (Exception e)
                     {
-                        if (msg.IsAvailable)
+                        if (server.IsAvailable)
                         {
                             _settings.Changed = true;
                         }
-                        msg.IsAvailable = false;
-                        _log.WriteLine($"Error when loading profiles IP={msg.IP} Port={msg.Port}. \r\n{e}");
+                        server.IsAvailable = false;
+                        _log.WriteLine($"Error when loading profiles IP={server.IP} Port={server.Port}. \r\n{e}");
                     }
 
                 }
@@ -456,44 +456,44 @@ namespace EldeRix.Protocols.Macroscop
 
                 for (int i = 0; i < _settings.Servers.Length; i++)
                 {
-                    var msg = _settings.Servers[i];
+                    var server = _settings.Servers[i];
                     try
                     {
                         var configRequest = new MacroscopV2GetConfig()
                         {
-                            IP = msg.IP,
-                            Port = msg.Port,
-                            Login = msg.Login,
-                            PasswordMd5 = msg.PasswordMd5
+                            IP = server.IP,
+                            Port = server.Port,
+                            Login = server.Login,
+                            PasswordMd5 = server.PasswordMd5
                         };
                         var ans = Request(configRequest);
 
                         // The server is marked available before the error code is checked, because
                         // any reply counts as available.
-                        if (!msg.IsAvailable)
+                        if (!server.IsAvailable)
                         {
                             _settings.Changed = true;
                         }
-                        msg.IsAvailable = true;
+                        server.IsAvailable = true;
 
                         if (ans.ErrorCode == 0)
                         {
                             var servConfig = MacroscopV2ConfigMessage.ParseJson(ans.Body);
-                            if (msg.Version == null || msg.Version != servConfig.ServerVersion)
+                            if (server.Version == null || server.Version != servConfig.ServerVersion)
                             {
-                                msg.Version = servConfig.ServerVersion;
+                                server.Version = servConfig.ServerVersion;
                                 _settings.Changed = true;
                             }
                         }
                     }
                     catch (Exception e)
                     {
-                        if (msg.IsAvailable)
+                        if (server.IsAvailable)
                         {
                             _settings.Changed = true;
                         }
-                        msg.IsAvailable = false;
-                        _log.WriteLine($"Error when loading config IP={msg.IP} Port={msg.Port}. \r\n{e}");
+                        server.IsAvailable = false;
+                        _log.WriteLine($"Error when loading config IP={server.IP} Port={server.Port}. \r\n{e}");
                     }
                     finally
                     {

@@ -41,11 +41,11 @@ namespace EldeRix.TCP.Server
         private ILogger Log { get; }
         private readonly object _lockObject = new object();
 
-        public TCPServer(uint id, IProtocolFactory protocol, int port, string description, bool used)
+        public TCPServer(uint id, IProtocolFactory protocolFactory, int port, string description, bool used)
         {
             // ID 0 is only the configurator server (StartConfigServer); the factories check this type.
             Type = id == 0 ? ConnectionTypes.Configurator : ConnectionTypes.TCPServer;
-            Log = Logger.GetLogger(Logger.LoggerTypes.File, this, $"{description} {Type} {protocol.Type} {port}");
+            Log = Logger.GetLogger(Logger.LoggerTypes.File, this, $"{description} {Type} {protocolFactory.Type} {port}");
             // ID 0 marks a server with no stored record. Debug logging is turned off, and Start
             // keeps the constructor values.
             if (id == 0)
@@ -55,7 +55,7 @@ namespace EldeRix.TCP.Server
             Port = port;
             Address = $"0.0.0.0:{Port}";
             Clients = new ObservableCollection<IProtocol>();
-            ProtocolFactory = protocol;
+            ProtocolFactory = protocolFactory;
             IsUsed = used;
         }
 

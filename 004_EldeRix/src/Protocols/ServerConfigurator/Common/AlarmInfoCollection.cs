@@ -14,14 +14,11 @@ namespace EldeRix.Protocols.ServerConfigurator.Common
         {
             AlarmsInfo = new MyBindingList<AlarmDescription>();
         }
-        /// <summary>
-        /// The parameter is an alarm description, whatever its name says.
-        /// </summary>
-        public void Add(AlarmDescription color)
+        public void Add(AlarmDescription alarmDescription)
         {
             lock (LockObj)
             {
-                AlarmsInfo.Add(color);
+                AlarmsInfo.Add(alarmDescription);
             } 
         }
     }
