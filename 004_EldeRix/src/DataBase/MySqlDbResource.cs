@@ -271,13 +271,13 @@ namespace EldeRix.DataBase
                     // Each tuple is (event code, attribute) and becomes one row constructor in the
                     // IN list. An empty filter list would produce "IN ()", so useFilters must only
                     // be set with at least one tuple.
-                    string strFiltres = string.Join(",", filters.Select(t => $"('{t.Item1}','{t.Item2}')"));
-                    query.Append($"(`events`.`event_code`, `events`.`event_attribute`) IN ({strFiltres})");
+                    string strFilters = string.Join(",", filters.Select(t => $"('{t.Item1}','{t.Item2}')"));
+                    query.Append($"(`events`.`event_code`, `events`.`event_attribute`) IN ({strFilters})");
                 }
             }
             query.Append(" ORDER BY `events`.`id` DESC");
-            DataRowCollection eventsRaws = Query(query.ToString()).Rows;
-            if (eventsRaws.Count == 0) { return null; }
+            DataRowCollection eventsRows = Query(query.ToString()).Rows;
+            if (eventsRows.Count == 0) { return null; }
 
             List<DBEvent> events = new List<DBEvent>();
 
@@ -285,9 +285,9 @@ namespace EldeRix.DataBase
             // several rows. The ORDER BY keeps those rows next to each other. A new DBEvent is
             // started only when the id changes, and 0 works as the "no previous event" sentinel.
             uint lastId = 0;
-            for (int i = 0; i < eventsRaws.Count; i++)
+            for (int i = 0; i < eventsRows.Count; i++)
             {
-                var e = eventsRaws[i];
+                var e = eventsRows[i];
                 if ((uint)e["id"] != lastId)
                 {
                     events.Add(new DBEvent((uint)e["id"], (uint)e["object_id"], e["object_num"] is DBNull ? 0 : (uint)e["object_num"], (uint)e["connection_id"],
@@ -374,7 +374,7 @@ namespace EldeRix.DataBase
         /// </summary>
         public bool CheckDevicePassword(out uint idInDB, uint transmitterId, uint password)
         {
-            bool isAuthSucces = false;
+            bool isAuthSuccess = false;
             using (MySqlConnection conn = new MySqlConnection(ConnectionString))
             {
                 conn.Open();
@@ -385,14 +385,14 @@ namespace EldeRix.DataBase
                     // ExecuteScalar returns null when no row matched, which leads to the else
                     // branch. The unboxing needs the id column to come back as an unsigned int.
                     idInDB = (uint)objId;
-                    isAuthSucces = true;
+                    isAuthSuccess = true;
                 }
                 else
                 {
                     idInDB = 0;
                 }
             }
-            return isAuthSucces;
+            return isAuthSuccess;
         }
 
         public bool UpdateLastMessageTime(uint id, DateTime time)
@@ -703,12 +703,12 @@ namespace EldeRix.DataBase
 
         public DBEventGroup[] GetEventsGroups()
         {
-            DataRowCollection eventsGroupRaws = Query("SELECT `id`,`name` FROM `events_groups`").Rows;
-            if (eventsGroupRaws.Count == 0) { return null; }
-            DBEventGroup[] eventsGroups = new DBEventGroup[eventsGroupRaws.Count];
-            for (int i = 0; i < eventsGroupRaws.Count; i++)
+            DataRowCollection eventsGroupRows = Query("SELECT `id`,`name` FROM `events_groups`").Rows;
+            if (eventsGroupRows.Count == 0) { return null; }
+            DBEventGroup[] eventsGroups = new DBEventGroup[eventsGroupRows.Count];
+            for (int i = 0; i < eventsGroupRows.Count; i++)
             {
-                var r = eventsGroupRaws[i];
+                var r = eventsGroupRows[i];
                 eventsGroups[i] = new DBEventGroup((uint)r["id"], (string)r["name"]);
             }
             return eventsGroups;
@@ -718,14 +718,14 @@ namespace EldeRix.DataBase
 
         public DBEventDescription[] GetEventsInfo()
         {
-            DataRowCollection eventsInfoRaws = Query(@"SELECT `id`, `protocol_number`, `code`, `attribute`, `description`,
+            DataRowCollection eventsInfoRows = Query(@"SELECT `id`, `protocol_number`, `code`, `attribute`, `description`,
                                 `color`, `groups_id`
                             FROM `events_descriptions`").Rows;
-            if (eventsInfoRaws.Count == 0) { return null; }
-            DBEventDescription[] eventsInfo = new DBEventDescription[eventsInfoRaws.Count];
-            for (int i = 0; i < eventsInfoRaws.Count; i++)
+            if (eventsInfoRows.Count == 0) { return null; }
+            DBEventDescription[] eventsInfo = new DBEventDescription[eventsInfoRows.Count];
+            for (int i = 0; i < eventsInfoRows.Count; i++)
             {
-                var r = eventsInfoRaws[i];
+                var r = eventsInfoRows[i];
 
                 eventsInfo[i] = new DBEventDescription((uint)r["id"], (ProtocolTypes)(byte)r["protocol_number"],
                                                             (uint)r["code"], (uint)r["attribute"],

@@ -57,7 +57,7 @@ namespace EldeRix.Log
                 try
                 {
                     var dates = Directory.EnumerateDirectories(AppSettings.Instance.LogDirectory, "??.??.????");
-                    var monthesNames = new[]
+                    var monthNames = new[]
                     {
                         "Январь", "Февраль", "Март", "Апрель", "Май", "Июнь", "Июль", "Август", "Сентябрь", "Октябрь", "Ноябрь",
                         "Декабрь"
@@ -74,7 +74,7 @@ namespace EldeRix.Log
                         }
 
                         var backupPath = Path.Combine(AppSettings.Instance.AppDirectory, "Log backups",
-                            $"{dirDate.Year}г", monthesNames[dirDate.Month - 1]);
+                            $"{dirDate.Year}г", monthNames[dirDate.Month - 1]);
                         if (!Directory.Exists(backupPath))
                         {
                             Directory.CreateDirectory(backupPath);

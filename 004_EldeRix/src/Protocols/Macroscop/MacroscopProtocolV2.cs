@@ -144,12 +144,12 @@ namespace EldeRix.Protocols.Macroscop
                             // it fails too, the next server is tried.
                             if (transInfo.ReserveWpID != 0)
                             {
-                                // If the reserve ID matches no workplace, reserverWp is null and the
+                                // If the reserve ID matches no workplace, reserveWp is null and the
                                 // reserve counts as failed.
-                                var reserverWp = _settings.Workplaces.FirstOrDefault(w => w.ID == transInfo.ReserveWpID);
+                                var reserveWp = _settings.Workplaces.FirstOrDefault(w => w.ID == transInfo.ReserveWpID);
                                 var reserveWPTask = Task.Factory.StartNew(() =>
                                 {
-                                    return reserverWp == null ? null : SetProfileRequest(msg.Clone(), reserverWp);
+                                    return reserveWp == null ? null : SetProfileRequest(msg.Clone(), reserveWp);
                                 });
                                 reserveWPTask.Wait();
                                 if (reserveWPTask.Status == TaskStatus.Running)

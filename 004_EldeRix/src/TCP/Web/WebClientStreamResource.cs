@@ -68,24 +68,24 @@ namespace EldeRix.TCP.Web
         /// </summary>
         new public string DownloadString(string address)
         {
-            using (var webclinet = new WebClient
+            using (var webClient = new WebClient
             {
                 Proxy = Proxy,
                 BaseAddress = address,
                 Encoding = Encoding
             })
-                return webclinet.DownloadString(address);
+                return webClient.DownloadString(address);
         }
 
         new public string DownloadString(Uri address)
         {
-            using (var webclinet = new WebClient
+            using (var webClient = new WebClient
             {
                 Proxy = Proxy,
                 BaseAddress = address.ToString(),
                 Encoding = Encoding
             })
-                return webclinet.DownloadString(address);
+                return webClient.DownloadString(address);
         }
 
         /// <summary>
