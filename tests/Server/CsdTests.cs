@@ -115,7 +115,7 @@ namespace Tests.Server
             public void Disconnect() { }
             public void Start() { }
             public void Stop() { }
-            public IStreamResource GetStreamResource(params object[] prarameters) => null;
+            public IStreamResource GetStreamResource(params object[] parameters) => null;
         }
 
         [Fact]

@@ -64,7 +64,7 @@ namespace EldeRix.Domain
 		/// <summary>
 		/// The meaning of the parameters depends on the concrete connection type.
 		/// </summary>
-		IStreamResource GetStreamResource(params Object[] prarameters);
+		IStreamResource GetStreamResource(params Object[] parameters);
 	}
 
 	public interface IConnectionSetting

@@ -209,7 +209,7 @@ namespace EldeRix.Serial
             }
         }
 
-        public IStreamResource GetStreamResource(params object[] prarameters)
+        public IStreamResource GetStreamResource(params object[] parameters)
         {
             return this;
         }

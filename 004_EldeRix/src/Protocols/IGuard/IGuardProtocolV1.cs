@@ -57,7 +57,7 @@ namespace EldeRix.Protocols.IGuard
         /// <summary>
         /// Без пакетов дольше этого (ReconnectWaitTimeout + добавка канала) связь считается потерянной
         /// </summary>
-        public int WaitConectionTimeout { get; set; }
+        public int WaitConnectionTimeout { get; set; }
 
         public TrasmitterChannelTypes Channel { get; }
         public Transmitter Transmitter { get; }
@@ -111,7 +111,7 @@ namespace EldeRix.Protocols.IGuard
             ReconnectWaitTimeout = settings.ReconnectTimeout * 1000;
             LostConnectionTimeout = settings.SendLostConnectionTimeout * 1000;
             SendConnectedAtStarted = settings.SendConnectedAtStarted;
-            WaitConectionTimeout = ReconnectWaitTimeout + (Channel == TrasmitterChannelTypes.GPRS ? KeepAliveAddTimeoutGPRS : KeepAliveAddTimeoutCSD);
+            WaitConnectionTimeout = ReconnectWaitTimeout + (Channel == TrasmitterChannelTypes.GPRS ? KeepAliveAddTimeoutGPRS : KeepAliveAddTimeoutCSD);
         }
 
         public void FillDeviceInfo(byte[] data)
@@ -204,9 +204,9 @@ namespace EldeRix.Protocols.IGuard
                             Handle(frame);
                         }
                     }
-                    else if ((DateTime.Now - lastReceive).TotalMilliseconds > WaitConectionTimeout)
+                    else if ((DateTime.Now - lastReceive).TotalMilliseconds > WaitConnectionTimeout)
                     {
-                        WriteLog($"Нет пакетов дольше {WaitConectionTimeout} мс");
+                        WriteLog($"Нет пакетов дольше {WaitConnectionTimeout} мс");
                         break;
                     }
                 }

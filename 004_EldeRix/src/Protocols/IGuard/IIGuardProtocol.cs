@@ -32,7 +32,7 @@ namespace EldeRix.Protocols.IGuard
 			set;
 		}
 
-		int WaitConectionTimeout
+		int WaitConnectionTimeout
 		{
 			get;
 			set;

@@ -10,7 +10,7 @@ namespace EldeRix.Protocols.Macroscop
         /// <summary>
         /// Стандартный код ошибки, который мы устанавливаем для неудачных результатов запросов.
         /// </summary>
-        public const uint StandartErrorCode = 99;
+        public const uint StandardErrorCode = 99;
         public MacroscopWebRequestAnswer(DateTime timestamp, uint errorCode, string message, string body)
         {
             Timestamp = timestamp;
@@ -24,7 +24,7 @@ namespace EldeRix.Protocols.Macroscop
         /// </summary>
         public MacroscopWebRequestAnswer()
         {
-            ErrorCode = StandartErrorCode;
+            ErrorCode = StandardErrorCode;
             Message = "Запрос не выполнен";
         }
         public DateTime Timestamp { get; set; }

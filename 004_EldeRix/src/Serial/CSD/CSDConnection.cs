@@ -130,7 +130,7 @@ namespace EldeRix.Serial.CSD
             IsStartedChanged?.Invoke(this);
         }
 
-        public IStreamResource GetStreamResource(params object[] prarameters)
+        public IStreamResource GetStreamResource(params object[] parameters)
         {
             return new CSDStreamResource(ID, this);
         }

@@ -136,7 +136,7 @@ namespace EldeRix.Serial.CSD
         /// <summary>
         /// Null, как у TCPServer: поток у каждого вызова свой.
         /// </summary>
-        public IStreamResource GetStreamResource(params object[] prarameters)
+        public IStreamResource GetStreamResource(params object[] parameters)
         {
             return null;
         }

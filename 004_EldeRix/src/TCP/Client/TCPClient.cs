@@ -265,7 +265,7 @@ namespace EldeRix.TCP.Client
         /// <summary>
         /// The parameters are ignored and the client itself is the stream resource.
         /// </summary>
-        public IStreamResource GetStreamResource(params object[] prarameters)
+        public IStreamResource GetStreamResource(params object[] parameters)
         {
             return this;
         }

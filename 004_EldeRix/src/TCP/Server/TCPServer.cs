@@ -251,7 +251,7 @@ namespace EldeRix.TCP.Server
         /// <summary>
         /// Returns null because a server has no single stream of its own.
         /// </summary>
-        public IStreamResource GetStreamResource(params object[] prarameters)
+        public IStreamResource GetStreamResource(params object[] parameters)
         {
             return null;
         }

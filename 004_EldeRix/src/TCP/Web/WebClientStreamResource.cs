@@ -111,7 +111,7 @@ namespace EldeRix.TCP.Web
         /// <summary>
         /// The parameters are ignored. The instance itself is the stream resource.
         /// </summary>
-        public IStreamResource GetStreamResource(params object[] prarameters)
+        public IStreamResource GetStreamResource(params object[] parameters)
         {
             return this;
         }
