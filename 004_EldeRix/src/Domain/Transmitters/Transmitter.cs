@@ -13,7 +13,7 @@ namespace EldeRix.Domain.Transmitters
         public byte SWVersion { get; set; }
         public byte SWRevision { get; set; }
         public string IP { get; set; }
-        public TrasmitterChannelTypes Channel { get; set; }
+        public TransmitterChannelTypes Channel { get; set; }
 
         /// <summary>
         /// Текущее соединение; соединение, замененное новым, состояние уже не меняет

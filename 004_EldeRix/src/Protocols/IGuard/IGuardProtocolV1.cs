@@ -59,7 +59,7 @@ namespace EldeRix.Protocols.IGuard
         /// </summary>
         public int WaitConnectionTimeout { get; set; }
 
-        public TrasmitterChannelTypes Channel { get; }
+        public TransmitterChannelTypes Channel { get; }
         public Transmitter Transmitter { get; }
 
         private IStreamResource Stream { get; set; }
@@ -99,7 +99,7 @@ namespace EldeRix.Protocols.IGuard
         {
             Stream = stream;
             Server = server;
-            Channel = server.Type == ConnectionTypes.CSDReceiver ? TrasmitterChannelTypes.CSD : TrasmitterChannelTypes.GPRS;
+            Channel = server.Type == ConnectionTypes.CSDReceiver ? TransmitterChannelTypes.CSD : TransmitterChannelTypes.GPRS;
             Transmitter = TransmittersCollection.Instance.GetTransmitter(transmitterId);
             if (Transmitter == null)
             {
@@ -111,7 +111,7 @@ namespace EldeRix.Protocols.IGuard
             ReconnectWaitTimeout = settings.ReconnectTimeout * 1000;
             LostConnectionTimeout = settings.SendLostConnectionTimeout * 1000;
             SendConnectedAtStarted = settings.SendConnectedAtStarted;
-            WaitConnectionTimeout = ReconnectWaitTimeout + (Channel == TrasmitterChannelTypes.GPRS ? KeepAliveAddTimeoutGPRS : KeepAliveAddTimeoutCSD);
+            WaitConnectionTimeout = ReconnectWaitTimeout + (Channel == TransmitterChannelTypes.GPRS ? KeepAliveAddTimeoutGPRS : KeepAliveAddTimeoutCSD);
         }
 
         public void FillDeviceInfo(byte[] data)
@@ -187,7 +187,7 @@ namespace EldeRix.Protocols.IGuard
                         len = -1;
                     }
                     // TCP: 0 байт - соединение закрыто; CSD: 0 байт - тишина, пока звонок не завершен
-                    if (len == 0 && (Channel == TrasmitterChannelTypes.GPRS || !Stream.IsStarted))
+                    if (len == 0 && (Channel == TransmitterChannelTypes.GPRS || !Stream.IsStarted))
                     {
                         WriteLog("Соединение закрыто");
                         break;

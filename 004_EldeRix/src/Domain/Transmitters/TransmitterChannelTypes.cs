@@ -1,6 +1,6 @@
 namespace EldeRix.Domain.Transmitters
 {
-	public enum TrasmitterChannelTypes
+	public enum TransmitterChannelTypes
 	{
 		/// <summary>
 		/// Channel type decides which keep-alive timeout applies, GPRS or CSD.
