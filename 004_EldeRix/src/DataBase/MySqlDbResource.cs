@@ -574,10 +574,8 @@ namespace EldeRix.DataBase
                 return null;
             }
             var r = rows[0];
-            DBMacroscopTranslationInfo translationInfo =
-                new DBMacroscopTranslationInfo((uint)r["object_id"], (uint)r["connection_id"], (uint)r["workplace_id"],
+            return new DBMacroscopTranslationInfo((uint)r["object_id"], (uint)r["connection_id"], (uint)r["workplace_id"],
                                                 (uint)r["duplication_workplace_id"], (uint)r["reserve_workplace_id"], r["profile_id"].ToString());
-            return translationInfo;
         }
         #endregion
         #region DBObject

@@ -109,7 +109,7 @@ namespace EldeRix.Protocols
 
             // The Surgard payload is wrapped in a GuardMessage marked as already converted, so a
             // later Convert call returns it unchanged.
-            var res = new GuardMessage(new SurgardAlarmMessage(alarmBase.ID)
+            return new GuardMessage(new SurgardAlarmMessage(alarmBase.ID)
             {
                 ObjectNum = alarm.ObjectNum,
                 AlarmCode = alarm.Code,
@@ -124,7 +124,6 @@ namespace EldeRix.Protocols
                 NeedConvert = false,
                 IsConverted = true,
             };
-            return res;
         }
 
         private static IMessage GuardV1ToServerConfigConvert(IMessage msg)
@@ -138,7 +137,7 @@ namespace EldeRix.Protocols
             if (!(alarmBase is GuardV1AlarmMessage alarm))
                 throw new NotSupportedException();
 
-            var res = new ServerConfigLocalMessage(new ServerConfigAlarmMessage()
+            return new ServerConfigLocalMessage(new ServerConfigAlarmMessage()
             {
                 ID = alarm.ID,
                 Code = alarm.Code,
@@ -150,7 +149,6 @@ namespace EldeRix.Protocols
                 SectionNum = alarm.Section,
                 ZoneNumber = alarm.ZoneNum
             });
-            return res;
         }
 
         private static IMessage GuardV1ToMacroscopConvert(IMessage msg)
@@ -172,8 +170,7 @@ namespace EldeRix.Protocols
                 return null;
             }
 
-            var res = new MacroscopMessage(new MacroscopV2SetProfileMessage(alarm.ObjectID));
-            return res;
+            return new MacroscopMessage(new MacroscopV2SetProfileMessage(alarm.ObjectID));
         }
 
         private static IMessage SystemToSurgardConvert(IMessage msg)
