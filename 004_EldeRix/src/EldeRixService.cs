@@ -110,9 +110,9 @@ namespace EldeRix
             // The password is passed here but left out of the log line above.
             DBResource.SetResource(new MySqlDbResource(host, port, login, password, name));
 
-            // Period -1 makes this a one-shot timer; each callback re-arms it with Change, so
+            // An infinite period makes it one-shot; each callback re-arms it with Change, so
             // checks never overlap. The first check runs 10 ms after start.
-            CheckDBTimer = new Timer(CheckDBTimer_Callback, null, 10, -1);
+            CheckDBTimer = new Timer(CheckDBTimer_Callback, null, 10, Timeout.Infinite);
 
             // Runs without waiting for the database, so configuration clients can connect while
             // the database is down; a failure here is rethrown and fails OnStart.
@@ -129,7 +129,7 @@ namespace EldeRix
             {
                 DBResource.SetResource(new MySqlDbResource(AppSettings.Instance.DBHost, AppSettings.Instance.DBPort, AppSettings.Instance.DBLogin, AppSettings.Instance.DBPassword, AppSettings.Instance.DBName));
                 // The timer runs the check at once; checks never overlap (see CheckDBTimer_Callback).
-                CheckDBTimer?.Change(0, -1);
+                CheckDBTimer?.Change(0, Timeout.Infinite);
             }
         }
 
@@ -419,15 +419,15 @@ namespace EldeRix
                             DevicesCollection.Instance.Clear();
                             TransmittersCollection.Instance.Clear();
                             AppSettings.Instance.DBConnected = false;
-                            CheckDBTimer.Change(1000, -1);
+                            CheckDBTimer.Change(1000, Timeout.Infinite);
                             return;
                         }
                     }
-                    CheckDBTimer.Change(10000, -1);
+                    CheckDBTimer.Change(10000, Timeout.Infinite);
                 }
                 else
                 {
-                    CheckDBTimer.Change(1000, -1);
+                    CheckDBTimer.Change(1000, Timeout.Infinite);
                 }
             }
             catch (Exception ex)
@@ -458,7 +458,7 @@ namespace EldeRix
                     }
                     catch (Exception) { }
                 }
-                CheckDBTimer?.Change(1000, -1);
+                CheckDBTimer?.Change(1000, Timeout.Infinite);
             }
         }
 

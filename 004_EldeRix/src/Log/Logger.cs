@@ -23,7 +23,7 @@ namespace EldeRix.Log
         }
 
         private static readonly List<LogPath> _loggers = new List<LogPath>();
-        static readonly Timer _reopenTimer = new Timer(ReopenTimerCallback, null, GetReopenTime(), TimeSpan.FromMilliseconds(-1));
+        static readonly Timer _reopenTimer = new Timer(ReopenTimerCallback, null, GetReopenTime(), Timeout.InfiniteTimeSpan);
         private static readonly ReaderWriterLockSlim _locker = new ReaderWriterLockSlim();
 
         private static TimeSpan GetReopenTime()
@@ -38,7 +38,7 @@ namespace EldeRix.Log
         private static void ReopenTimerCallback(object state)
         {
             // Re-armed first, so the next rollover stays scheduled even if the work below throws.
-            _reopenTimer.Change(GetReopenTime(), TimeSpan.FromMilliseconds(-1));
+            _reopenTimer.Change(GetReopenTime(), Timeout.InfiniteTimeSpan);
             try
             {
                 _locker.EnterWriteLock();
@@ -105,7 +105,7 @@ namespace EldeRix.Log
             {
                 // Only errors outside archiving, such as a failed Reopen, cause the retry in one
                 // minute.
-                _reopenTimer.Change(TimeSpan.FromMinutes(1), TimeSpan.FromMilliseconds(-1));
+                _reopenTimer.Change(TimeSpan.FromMinutes(1), Timeout.InfiniteTimeSpan);
             }
             finally
             {

@@ -321,7 +321,7 @@ namespace EldeRix.Protocols.Macroscop
                 _reloadProfilesTimer = new Timer(LoadProfiles);
             }
             // Runs LoadProfiles at once and a single time; LoadProfiles reschedules itself.
-            _reloadProfilesTimer?.Change(0, -1);
+            _reloadProfilesTimer?.Change(0, Timeout.Infinite);
         }
 
         /// <summary>
@@ -514,7 +514,7 @@ namespace EldeRix.Protocols.Macroscop
             }
             finally
             {
-                _reloadProfilesTimer?.Change(5000, -1);
+                _reloadProfilesTimer?.Change(5000, Timeout.Infinite);
             }
         }
 
