@@ -69,12 +69,12 @@ namespace Tests.Server
             Run("mariadb", $"-h127.0.0.1 -uelderix -pelderix -N --default-character-set=utf8mb4 {db}", sql).Trim();
 
         /// <summary>
-        /// A new database made from 004_EldeRix/db/schema.sql, then the given SQL.
+        /// A new database made from EldeRix/db/schema.sql, then the given SQL.
         /// </summary>
         public static void CreateDatabase(string db, string sql = "")
         {
             Sql("", $"DROP DATABASE IF EXISTS {db}; CREATE DATABASE {db} CHARACTER SET utf8mb4 COLLATE utf8mb4_unicode_ci;");
-            Sql(db, File.ReadAllText(Path.Combine(RepoRoot(), "004_EldeRix", "db", "schema.sql")) + sql);
+            Sql(db, File.ReadAllText(Path.Combine(RepoRoot(), "EldeRix", "db", "schema.sql")) + sql);
         }
 
         /// <summary>
@@ -141,7 +141,7 @@ namespace Tests.Server
         /// </summary>
         public static string CopyBuild(string work, string db, int configuratorPort, params (string Key, string Value)[] settings)
         {
-            var build = Directory.GetFiles(Path.Combine(RepoRoot(), "004_EldeRix", "bin"), "EldeRix.exe", SearchOption.AllDirectories)
+            var build = Directory.GetFiles(Path.Combine(RepoRoot(), "EldeRix", "bin"), "EldeRix.exe", SearchOption.AllDirectories)
                 .OrderByDescending(File.GetLastWriteTimeUtc).First();
             var bin = Path.Combine(work, "bin");
             Directory.CreateDirectory(bin);

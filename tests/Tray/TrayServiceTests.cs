@@ -10,7 +10,7 @@ namespace Tests.Tray
 {
     /// <summary>
     /// Form1 created as Program creates it, on an X display (Xvfb, DISPLAY set), watching EldeRix from the repo build
-    /// (004_EldeRix/bin/Debug/net48) run under mono-service through the service manager stand-in.
+    /// (EldeRix/bin/Debug/net48) run under mono-service through the service manager stand-in.
     /// </summary>
     public class TrayServiceTests
     {
@@ -71,7 +71,7 @@ namespace Tests.Tray
         public void WatchdogTickAfterTheServiceWasRemovedDoesNotThrow()
         {
             string lockFile = Path.Combine(Path.GetTempPath(), "tray-test-" + Guid.NewGuid().ToString("N") + ".lock");
-            string exe = Path.Combine(RepoRoot(), "004_EldeRix", "bin", "Debug", "net48", "EldeRix.exe");
+            string exe = Path.Combine(RepoRoot(), "EldeRix", "bin", "Debug", "net48", "EldeRix.exe");
             UseService(exe, lockFile);
             Form1 form = new Form1(false);
             Member<System.Threading.Timer>(form, "WaitStartingServerTimer").Dispose();
@@ -93,7 +93,7 @@ namespace Tests.Tray
         public void SeesHandStartedServiceWatchdogRestartsKilledOneMenuStopsAndStarts()
         {
             string lockFile = Path.Combine(Path.GetTempPath(), "tray-test-" + Guid.NewGuid().ToString("N") + ".lock");
-            string exe = Path.Combine(RepoRoot(), "004_EldeRix", "bin", "Debug", "net48", "EldeRix.exe");
+            string exe = Path.Combine(RepoRoot(), "EldeRix", "bin", "Debug", "net48", "EldeRix.exe");
             UseService(exe, lockFile);
             Form1 form = new Form1(false);
             try
