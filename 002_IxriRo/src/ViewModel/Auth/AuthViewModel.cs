@@ -155,7 +155,7 @@ namespace IxriRo.ViewModel.Auth
             ChangeServersCommand.Subscribe(_ =>
             {
                 ServerConnectionsViewModel serversVM = new ServerConnectionsViewModel(ServersList);
-                ServerConnectionsWidow serversView = new ServerConnectionsWidow(serversVM);
+                ServerConnectionsWindow serversView = new ServerConnectionsWindow(serversVM);
 
                 if (serversView.ShowDialog() == true)
                 {

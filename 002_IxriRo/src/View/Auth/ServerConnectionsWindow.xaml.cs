@@ -4,9 +4,9 @@ using IxriRo.Domain;
 
 namespace IxriRo.View.Auth
 {
-    public partial class ServerConnectionsWidow
+    public partial class ServerConnectionsWindow
     {
-        public ServerConnectionsWidow(IClosableViewModel vm)
+        public ServerConnectionsWindow(IClosableViewModel vm)
         {
             InitializeComponent();
             DataContext = vm;
