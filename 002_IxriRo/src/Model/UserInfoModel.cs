@@ -9,11 +9,11 @@ namespace IxriRo.Model
     {
         public string Login { get; }
 
-        public UserPermissions UserUserPermissions { get; }
+        public UserPermissions UserPermissions { get; }
 
-        public UserInfoModel(UserPermissions userPermissionsObj, string userLogin)
+        public UserInfoModel(UserPermissions userPermissions, string userLogin)
         {
-            UserUserPermissions = userPermissionsObj;
+            UserPermissions = userPermissions;
             Login = userLogin;
         }
     }

@@ -2138,7 +2138,7 @@ namespace IxriRo.Protocols.ServerConfigurator
                 ChangeUser changePassword = new ChangeUser
                 {
                     Login = user.Login,
-                    Permissions = user.UserUserPermissions.GetPermissions()
+                    Permissions = user.UserPermissions.GetPermissions()
                 };
 
                 IClientPcMessage answer = WriteWaitAnswer(changePassword);

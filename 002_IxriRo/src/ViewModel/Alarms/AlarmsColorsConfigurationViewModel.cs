@@ -152,7 +152,7 @@ namespace IxriRo.ViewModel.Alarms
         /// <summary>
         /// Получить привилегии пользователя
         /// </summary>
-        public UserPermissions UserUserPermissions { get; }
+        public UserPermissions UserPermissions { get; }
         #endregion
 
         /// <summary>
@@ -160,9 +160,9 @@ namespace IxriRo.ViewModel.Alarms
         /// </summary>
         /// <param name="alarms">Список состояний тревог</param>
         /// <param name="alarmsGroups">Список групп</param>
-        public AlarmsColorsConfigurationViewModel(IEnumerable<AlarmColor> alarms, List<AlarmGroup> alarmsGroups, UserPermissions userUserPermissions)
+        public AlarmsColorsConfigurationViewModel(IEnumerable<AlarmColor> alarms, List<AlarmGroup> alarmsGroups, UserPermissions userPermissions)
         {
-            UserUserPermissions = userUserPermissions;
+            UserPermissions = userPermissions;
             // Each scheme gets its own group view models built from the shared group list.
             AlarmsColors = new ObservableCollection<AlarmColorViewModel>(alarms.ToList().ConvertAll(a => new AlarmColorViewModel(a, alarmsGroups)));
             //список отображения тревог

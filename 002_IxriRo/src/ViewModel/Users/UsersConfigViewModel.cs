@@ -197,7 +197,7 @@ namespace IxriRo.ViewModel.Users
                 try
                 {
                     UserInfoModel uPerm = new UserInfoModel(
-                        userPermissionsObj: tmpUser.UserPermissions,
+                        userPermissions: tmpUser.UserPermissions,
                         userLogin: tmpUser.Login);
 
                     string msg = string.Empty;
@@ -270,7 +270,7 @@ namespace IxriRo.ViewModel.Users
                     Users.Add(
                         new UserInfoViewModel(
                             login: info.Login,
-                            up: info.UserUserPermissions,
+                            up: info.UserPermissions,
                             current: AppSettings.Instance.Login.Equals(info.Login)));
                 }));
             });
