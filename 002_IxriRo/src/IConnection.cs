@@ -38,8 +38,8 @@ namespace IxriRo
         /// <summary>
         /// Возвращает ресурс стриминга
         /// </summary>
-        /// <param name="prarameters">Подключение</param>
+        /// <param name="parameters">Подключение</param>
         /// <returns>Ресурс подключения</returns>
-        IStreamResource GetStreamResource(params object[] prarameters);
+        IStreamResource GetStreamResource(params object[] parameters);
     }
 }

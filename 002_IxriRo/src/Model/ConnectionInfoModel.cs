@@ -245,18 +245,18 @@ namespace IxriRo.Model
         [NoMagic]
         public bool IsInputConnection { get; set; }
 
-        private int reconectTimeout;
+        private int reconnectTimeout;
         public int ReconnectTimeout
         {
             get
             {
-                return reconectTimeout;
+                return reconnectTimeout;
             }
             set
             {
-                if (reconectTimeout != value)
+                if (reconnectTimeout != value)
                 {
-                    reconectTimeout = value;
+                    reconnectTimeout = value;
                     RaisePropertyChanged("ReconnectTimeout");
                 }
             }

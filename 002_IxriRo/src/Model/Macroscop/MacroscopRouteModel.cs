@@ -40,11 +40,11 @@ namespace IxriRo.Model.Macroscop
         public bool IsConfigured { get => ConnectionID > 0 && WorkplaceID > 0 && !(string.IsNullOrWhiteSpace(ProfileID)); }
         #endregion
 
-        public MacroscopRouteModel(uint connID, uint wpID, uint duplicattionWpID, uint reserveWpID, string profile)
+        public MacroscopRouteModel(uint connID, uint wpID, uint duplicationWpID, uint reserveWpID, string profile)
         {
             ConnectionID = connID;
             WorkplaceID = wpID;
-            DuplicationWorkplaceID = duplicattionWpID;
+            DuplicationWorkplaceID = duplicationWpID;
             ReserveWorkplaceID = reserveWpID;
             // A null or whitespace profile is stored as Guid.Empty text, so the constructor never
             // stores a blank ProfileID.

@@ -117,7 +117,7 @@ namespace IxriRo.TCP.Client
             Start();
         }
 
-        public IStreamResource GetStreamResource(params object[] prarameters) => this;
+        public IStreamResource GetStreamResource(params object[] parameters) => this;
 
         /// <summary>
         /// Операции ввода-вывода передаются сокету; при ошибке состояние обновляется по сокету, а
