@@ -933,10 +933,10 @@ namespace IxriRo.Protocols.ServerConfigurator
                         workplacesList.Add(wp);
                     }
 
-                    MacroscopClusterModel existMsg = (from m in _appController.MacroscopClusters
+                    MacroscopClusterModel existingCluster = (from m in _appController.MacroscopClusters
                                                   where m.ID == msg.ID
                                                   select m).FirstOrDefault();
-                    if (existMsg == null)
+                    if (existingCluster == null)
                     {
                         Log.WriteLine($"Подключение Macroscop с данным ID={id} не найдено");
                         break;
@@ -944,7 +944,7 @@ namespace IxriRo.Protocols.ServerConfigurator
 
                     MacroscopClusterProfileModel[] profiles = msg.ClusterProfiles.Select(p => new MacroscopClusterProfileModel(p[0], p[1])).ToArray();
 
-                    existMsg.Refresh(msg.IsStarted, msg.Description, msg.IsUsed, serversList, workplacesList, profiles);
+                    existingCluster.Refresh(msg.IsStarted, msg.Description, msg.IsUsed, serversList, workplacesList, profiles);
                     _appController.OnMacroscopConnectionsChanged();
 
 
@@ -2027,8 +2027,8 @@ namespace IxriRo.Protocols.ServerConfigurator
             int defTimeout = ReadTimeout;
 
             ReadTimeout = 5000;
-            GetInfo deleteCommand = new GetInfo();
-            IClientPcMessage answer = WriteWaitAnswer(deleteCommand);
+            GetInfo getInfoCommand = new GetInfo();
+            IClientPcMessage answer = WriteWaitAnswer(getInfoCommand);
             ReadTimeout = defTimeout;
 
             if(answer != null)
@@ -2100,13 +2100,13 @@ namespace IxriRo.Protocols.ServerConfigurator
             int defTimeout = ReadTimeout;
 
             ReadTimeout = 5000;
-            AddUser changePassword = new AddUser
+            AddUser addUserCommand = new AddUser
             {
                 Login = login,
                 Password = Convert.ToBase64String(GetCipheredPass(login, pass))
             };
 
-            IClientPcMessage answer = WriteWaitAnswer(changePassword);
+            IClientPcMessage answer = WriteWaitAnswer(addUserCommand);
             ReadTimeout = defTimeout;
 
             if(answer != null)
@@ -2135,13 +2135,13 @@ namespace IxriRo.Protocols.ServerConfigurator
 
             try
             {
-                ChangeUser changePassword = new ChangeUser
+                ChangeUser changeUserCommand = new ChangeUser
                 {
                     Login = user.Login,
                     Permissions = user.UserPermissions.GetPermissions()
                 };
 
-                IClientPcMessage answer = WriteWaitAnswer(changePassword);
+                IClientPcMessage answer = WriteWaitAnswer(changeUserCommand);
                 ReadTimeout = defTimeout;
 
                 if (answer != null)

@@ -196,13 +196,13 @@ namespace IxriRo.ViewModel.Users
 
                 try
                 {
-                    UserInfoModel uPerm = new UserInfoModel(
+                    UserInfoModel userInfo = new UserInfoModel(
                         userPermissions: tmpUser.UserPermissions,
                         userLogin: tmpUser.Login);
 
                     string msg = string.Empty;
 
-                    if (!ServerConnection.ChangeUserInfo(uPerm, out msg))
+                    if (!ServerConnection.ChangeUserInfo(userInfo, out msg))
                     {
                         MessageBox.Show(string.Format("Ошибка при изменении данных пользователя. {0}", msg), "Ошибка", MessageBoxButton.OK, MessageBoxImage.Error);
                     }                    
