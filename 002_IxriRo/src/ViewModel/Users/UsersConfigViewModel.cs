@@ -84,7 +84,7 @@ namespace IxriRo.ViewModel.Users
         {            
             UserPermissions = userPermissions;
 
-            ServerConnection = serv;
+            ConfigProtocol = serv;
 
             // The dispatcher is captured here because LoadUsersInfoCallback may run on another
             // thread and has to add rows on the UI thread.
@@ -96,7 +96,7 @@ namespace IxriRo.ViewModel.Users
 
             // If the load request fails, the window asks to close at once and the commands below
             // are never created.
-            if (!ServerConnection.LoadUsersInfo(LoadUsersInfoCallback, out loadMsg))
+            if (!ConfigProtocol.LoadUsersInfo(LoadUsersInfoCallback, out loadMsg))
             {
                 MessageBox.Show(string.Format("Ошибка при загрузке данных. {0}", loadMsg), "Error", MessageBoxButton.OK, MessageBoxImage.Error);
 
@@ -129,7 +129,7 @@ namespace IxriRo.ViewModel.Users
                 if (dialogResult == true)
                 {
                     string msg = "";
-                    if (ServerConnection.SetUserPassword(SelectedUser.Login, vm.FirstPwd, out msg))
+                    if (ConfigProtocol.SetUserPassword(SelectedUser.Login, vm.FirstPwd, out msg))
                     {
                         MessageBox.Show("Пароль успешно изменен", "Успешно", MessageBoxButton.OK, MessageBoxImage.Information);
                     }
@@ -156,7 +156,7 @@ namespace IxriRo.ViewModel.Users
                 if (dialogResult == true)
                 {
                     string msg = "";
-                    if (!ServerConnection.AddUser(vm.Login, vm.FirstPass, out msg))
+                    if (!ConfigProtocol.AddUser(vm.Login, vm.FirstPass, out msg))
                     {
                         MessageBox.Show(string.Format("Ошибка при добавлении пользователя. {0}", msg), "Ошибка", MessageBoxButton.OK, MessageBoxImage.Error);
                     }
@@ -202,7 +202,7 @@ namespace IxriRo.ViewModel.Users
 
                     string msg = string.Empty;
 
-                    if (!ServerConnection.ChangeUserInfo(userInfo, out msg))
+                    if (!ConfigProtocol.ChangeUserInfo(userInfo, out msg))
                     {
                         MessageBox.Show(string.Format("Ошибка при изменении данных пользователя. {0}", msg), "Ошибка", MessageBoxButton.OK, MessageBoxImage.Error);
                     }                    
@@ -239,7 +239,7 @@ namespace IxriRo.ViewModel.Users
 
                 string msg = "";
 
-                if(!ServerConnection.DeleteUser(SelectedUser.Login, out msg))
+                if(!ConfigProtocol.DeleteUser(SelectedUser.Login, out msg))
                 {
                     MessageBox.Show(string.Format("Ошибка при удалении пользователя. {0}", msg), "Ошибка", MessageBoxButton.OK, MessageBoxImage.Error);
                 }
@@ -286,7 +286,7 @@ namespace IxriRo.ViewModel.Users
         public ReactiveCommand<object> ChangeUserPasswordCommand { get; }
         public ReactiveCommand<object> SaveCommand { get; }
         public UserPermissions UserPermissions { get; }
-        private IServerConfigurator ServerConnection { get; }
+        private IServerConfigurator ConfigProtocol { get; }
         private Dispatcher MainDispatcher { get; }
 
         private void OnClosingRequest()
