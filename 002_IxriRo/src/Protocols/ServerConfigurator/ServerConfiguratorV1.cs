@@ -824,13 +824,13 @@ namespace IxriRo.Protocols.ServerConfigurator
         private void ChangeConnection(IClientPcMessage configMsg)
         {
 
-                if(!(configMsg is TordeMex.ConfigurationMessages.Connections.Change))
+                if(!(configMsg is TordeMex.ConfigurationMessages.Connections.Change receiveCommand))
                 {
                     Log.WriteLine($"Не поддерживаемая команда. {configMsg.SerializeMessage()}");
                     return;
                 }
 
-                uint id = ((TordeMex.ConfigurationMessages.Connections.Change)configMsg).ID;
+                uint id = receiveCommand.ID;
                 ConnectionInfoModel connection = _appController.Connections.FirstOrDefault(c => c.ID == id);
                 if(connection == null)
                 {
@@ -838,11 +838,11 @@ namespace IxriRo.Protocols.ServerConfigurator
                     return;
                 }
                 connection.StopNotifyChanged();
-                connection.Type = ((TordeMex.ConfigurationMessages.Connections.Change)configMsg).Type;
-                connection.ProtocolType = ((TordeMex.ConfigurationMessages.Connections.Change)configMsg).ProtocolType;
-                connection.IsUsed = ((TordeMex.ConfigurationMessages.Connections.Change)configMsg).IsUsed;
-                connection.Description = ((TordeMex.ConfigurationMessages.Connections.Change)configMsg).Description;
-                connection.IsStarted = ((TordeMex.ConfigurationMessages.Connections.Change)configMsg).IsStarted;
+                connection.Type = receiveCommand.Type;
+                connection.ProtocolType = receiveCommand.ProtocolType;
+                connection.IsUsed = receiveCommand.IsUsed;
+                connection.Description = receiveCommand.Description;
+                connection.IsStarted = receiveCommand.IsStarted;
 
             switch(connection.ProtocolType)
             {
@@ -958,12 +958,12 @@ namespace IxriRo.Protocols.ServerConfigurator
 
         private void DeleteConnection(IClientPcMessage configMsg)
         {
-            if(!(configMsg is TordeMex.ConfigurationMessages.Connections.Delete))
+            if(!(configMsg is TordeMex.ConfigurationMessages.Connections.Delete receiveCommand))
             {
                 Log.WriteLine($"Не поддерживаемая команда. {configMsg.SerializeMessage()}");
                 return;
             }
-            uint id = ((TordeMex.ConfigurationMessages.Connections.Delete)configMsg).ID;
+            uint id = receiveCommand.ID;
             ConnectionInfoModel connection =_appController.Connections.FirstOrDefault(conn => conn.ID == id);
             if(connection!=null)
             {
