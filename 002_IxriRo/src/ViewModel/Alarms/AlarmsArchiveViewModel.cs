@@ -164,8 +164,7 @@ namespace IxriRo.ViewModel.Alarms
             for (int i = 0; i < alarms.Count; i++)
             {
                 var item = alarms.ElementAt(i);
-                var check_alarm = new CheckableAlarmViewModel(item.Code, item.Attribute, item.Description, true);
-                AlarmsFilter.Add(check_alarm);
+                AlarmsFilter.Add(new CheckableAlarmViewModel(item.Code, item.Attribute, item.Description, true));
             }
             // Attached after the initial items are added, so filling the list does not run the
             // filter logic.

@@ -62,10 +62,7 @@ namespace IxriRo.ViewModel.Auth
 
         public ServerConnectionsViewModel(ICollection<ServerConnection> servers)
         {
-            List<ServerConnection> serversList = new List<ServerConnection>();
-            serversList.AddRange(servers.Select(s => s.GetCopy()));
-
-            Servers = new ObservableCollection<ServerConnection>(serversList);
+            Servers = new ObservableCollection<ServerConnection>(servers.Select(s => s.GetCopy()));
             if (Servers.Count > 0)
                 SelectedServer = Servers[0];
 
