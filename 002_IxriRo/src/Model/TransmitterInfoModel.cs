@@ -11,14 +11,14 @@ namespace IxriRo.Model
     /// </summary>
     public class TransmitterInfoModel : PropertyChangedBase
     {
-        private uint _iD;
+        private uint _id;
         /// <summary>
         /// Номер передатчика
         /// </summary>
         public uint ID
         {
-            get => _iD;
-            set => Set(ref _iD, value);
+            get => _id;
+            set => Set(ref _id, value);
         }
 
         private bool _handled;
@@ -111,24 +111,24 @@ namespace IxriRo.Model
             set => Set(ref _zoneCount, value);
         }
 
-        private byte _sWVersion;
+        private byte _swVersion;
         /// <summary>
         /// Версия ПО
         /// </summary>
         public byte SWVersion
         {
-            get => _sWVersion;
-            set => Set(ref _sWVersion, value);
+            get => _swVersion;
+            set => Set(ref _swVersion, value);
         }
 
-        private byte _sWRevision;
+        private byte _swRevision;
         /// <summary>
         /// Ревизия ПО
         /// </summary>
         public byte SWRevision
         {
-            get => _sWRevision;
-            set => Set(ref _sWRevision, value);
+            get => _swRevision;
+            set => Set(ref _swRevision, value);
         }
 
         private uint _password;
@@ -161,44 +161,44 @@ namespace IxriRo.Model
             set => Set(ref _reconnectWait, value);
         }
 
-        private ushort _gPRSTimeout;
+        private ushort _gprsTimeout;
         /// <summary>
         /// Таймаут GPRS
         /// </summary>
         public ushort GPRSTimeout
         {
-            get => _gPRSTimeout;
-            set => Set(ref _gPRSTimeout, value);
+            get => _gprsTimeout;
+            set => Set(ref _gprsTimeout, value);
         }
 
-        private ushort _cSDTimeout;
+        private ushort _csdTimeout;
         /// <summary>
         /// Таймаут CSD
         /// </summary>
         public ushort CSDTimeout
         {
-            get => _cSDTimeout;
-            set => Set(ref _cSDTimeout, value);
+            get => _csdTimeout;
+            set => Set(ref _csdTimeout, value);
         }
 
-        private byte _gSMLevel;
+        private byte _gsmLevel;
         /// <summary>
         /// Уровень GSM сигнала
         /// </summary>
         public byte GSMLevel
         {
-            get => _gSMLevel;
-            set => Set(ref _gSMLevel, value);
+            get => _gsmLevel;
+            set => Set(ref _gsmLevel, value);
         }
 
-        private byte _gSMErrorsLevel;
+        private byte _gsmErrorsLevel;
         /// <summary>
         /// Уровень ошибок GSM
         /// </summary>
         public byte GSMErrorsLevel
         {
-            get => _gSMErrorsLevel;
-            set => Set(ref _gSMErrorsLevel, value);
+            get => _gsmErrorsLevel;
+            set => Set(ref _gsmErrorsLevel, value);
         }
 
         private double _voltage;
@@ -291,14 +291,14 @@ namespace IxriRo.Model
             set => Set(ref _simNumTwo, value);
         }
 
-        private string _iP;
+        private string _ip;
         /// <summary>
         /// IP-адрес передатчика
         /// </summary>
         public string IP
         {
-            get => _iP;
-            set => Set(ref _iP, value);
+            get => _ip;
+            set => Set(ref _ip, value);
         }
 
         /// <summary>
