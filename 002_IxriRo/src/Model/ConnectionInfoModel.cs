@@ -391,9 +391,9 @@ namespace IxriRo.Model
             this.WhenAnyValue(t => t.ComPort, t => t.IP, t => t.TCPPort, t => t.Type, t => t.COMBaudRate)
                 .Subscribe(_ =>
                 {
-                    // Type is treated as flags. IsTCP and IsCOM are mask bits, so the order
-                    // matters. CSDComServer is tested before the general COM mask so that it gets
-                    // the bare port name with no baud rate.
+                    // Type is treated as flags and tested against masks, so the order matters.
+                    // CSDReceiver is tested before the general COM mask so that it gets the bare
+                    // port name with no baud rate.
                     if ((Type & (ConnectionTypes.TCPClient | ConnectionTypes.TCPServer)) > 0)
                     {
                         Address = $"{IP}:{TCPPort}";

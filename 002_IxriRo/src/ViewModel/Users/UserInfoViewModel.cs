@@ -67,7 +67,7 @@ namespace IxriRo.ViewModel.Users
                 return changed;
             }
             // The setter is private, so the flag is only ever raised by a permission change and is
-            // never cleared in the shown code.
+            // never cleared.
             private set
             {
                 if (changed != value)
