@@ -1244,17 +1244,17 @@ namespace IxriRo.Protocols.ServerConfigurator
 
 
             int len = BitConverter.ToInt32(lenRaw, 0);
-            int totalReaded = 0;
-            while(totalReaded < len)
+            int totalRead = 0;
+            while(totalRead < len)
             {
-                int readed = StreamResource.Read(ReceiveBuffer, totalReaded, len - totalReaded, ReadTimeout);
-                if (readed == 0)
+                int read = StreamResource.Read(ReceiveBuffer, totalRead, len - totalRead, ReadTimeout);
+                if (read == 0)
                     break; // соединение закрыто посреди кадра
-                totalReaded += readed;
+                totalRead += read;
             }
 
-            string json = Encoding.UTF8.GetString(ReceiveBuffer, 0, totalReaded);
-            Log.Debug($"Read : {totalReaded} bytes");
+            string json = Encoding.UTF8.GetString(ReceiveBuffer, 0, totalRead);
+            Log.Debug($"Read : {totalRead} bytes");
             ResetKeepAliveTimer();
             return json;
         }
