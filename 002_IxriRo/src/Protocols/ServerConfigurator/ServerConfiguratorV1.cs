@@ -1495,7 +1495,7 @@ namespace IxriRo.Protocols.ServerConfigurator
         public bool TransmitterChanged(TransmitterInfoModel changeTransmitter, out string error)
         {
             error = null;
-            TransmitterMessages.Add changeCommand = new TransmitterMessages.Change
+            TransmitterMessages.Change changeCommand = new TransmitterMessages.Change
             {
                 ID = changeTransmitter.ID,
                 Handled = changeTransmitter.Handled,
