@@ -40,7 +40,7 @@ namespace IxriRo.Protocols.ServerConfigurator
         /// The old protocol, code and attribute are passed because the colour may have changed
         /// them, so the entry to replace has to be named by its previous values.
         /// </summary>
-        bool AlarmColorChanged(AlarmColor changeColor, ProtocolTypes oldProtCode, UInt32 oldCode, UInt32 oldAttr, out string error);
+        bool AlarmColorChanged(AlarmColor changeColor, ProtocolTypes oldProtocol, UInt32 oldCode, UInt32 oldAttr, out string error);
         bool AlarmColorDeleted(AlarmColor delColor, out string error);
 
         /// <summary>

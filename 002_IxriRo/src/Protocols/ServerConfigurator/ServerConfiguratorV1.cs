@@ -1950,7 +1950,7 @@ namespace IxriRo.Protocols.ServerConfigurator
             return false;
         }
 
-        public bool AlarmColorChanged(AlarmColor changeColor, ProtocolTypes oldProtCode, uint oldCode, uint oldAttr, out string error)
+        public bool AlarmColorChanged(AlarmColor changeColor, ProtocolTypes oldProtocol, uint oldCode, uint oldAttr, out string error)
         {
             error = null;
             int defTimeout = ReadTimeout;
